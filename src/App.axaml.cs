@@ -14,7 +14,7 @@ namespace BankStatementsExtractor
             if (lifetime is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
             {
                 // This window shows the license before launching main UI
-                var licenseWindow = new LicenseWindow(isStartup: true);
+                var licenseWindow = new LicenseWindow(gate: true);
                 licenseWindow.EnterWorkspace += license =>
                 {
                     var mainWindow = new MainWindow();

@@ -7,7 +7,7 @@ namespace BankStatementsExtractor
     {
         string? contentHash;
 
-        public Statement(string name, byte[] sourceBytes, string extension, string originalPath)
+        public Statement(string name, byte[] sourceBytes, string extension, string? originalPath)
         {
             Id = Guid.NewGuid();
             Name = name;
@@ -20,7 +20,7 @@ namespace BankStatementsExtractor
         public string Name { get; }
         public byte[] SourceBytes { get; }
         public string Extension { get; }
-        public string OriginalPath { get; }
+        public string? OriginalPath { get; }
         /// <summary>
         /// Hashed once on first read and then cached, so later changes to the contents of the
         /// SourceBytes array are not reflected.

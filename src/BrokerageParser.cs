@@ -441,7 +441,7 @@ internal static partial class BrokerageParser
             var start = label.Groups["start"].Value.ToLowerInvariant() is "opening" or "beginning" or "starting" or "prior" or "previous";
             if (!kind.StartsWith("cash", StringComparison.OrdinalIgnoreCase))
             {
-                SaveValue(statement, data, start ? BrokerageField.OpeningValue : BrokerageField.ClosingValue, amount);
+                SaveValue(statement, data, start ? BrokerageField.OpeningAccountValue : BrokerageField.ClosingAccountValue, amount);
                 continue;
             }
             var existing = start ? statement.Opening : statement.Closing;

@@ -208,7 +208,7 @@ public static class FirmWorkpaper
                     [
                         new(item.RequiresAttention ? "Open" : "Excluded"), new(item.Title),
                         new(item.Detail, item.DocumentId is { } id ? lookup.GetValueOrDefault(id) : null, item.Evidence),
-                        new(item.DocumentId is { } id ? lookup.GetValueOrDefault(id)?.Name ?? "" : "")
+                        new(item.DocumentId is { } file ? lookup.GetValueOrDefault(file)?.Name ?? "" : "")
                     ])
                 ], $"{open} finding(s) open."),
             new("BSE_Ledger",

@@ -182,7 +182,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private void PositionPreview(bool scrollToSource)
+    private void PositionPreview(bool scrollToSource = false)
     {
         if (bitmap is null || !PageCanvas.IsVisible)
         {
@@ -624,7 +624,7 @@ public sealed partial class MainWindow
     /// `save` returns null to close the dialog, or an error message to keep it open and show the
     /// message.
     /// </summary>
-    private async Task ShowEditorAsync(string title, string subtitle, Control[] fields, Func<string?> save, int width = 430, string action = "Save changes")
+    private async Task ShowEditorAsync(string title, string subtitle, Control[] fields, Func<string?> save, int width = 430, string commit = "Save changes")
     {
         var dialog = Dialog(title, width);
         var content = new StackPanel { Margin = new Thickness(21), Spacing = 10 };
@@ -649,7 +649,7 @@ public sealed partial class MainWindow
 
         var cancel = new Button { Content = "Cancel", IsCancel = true };
         // IsCancel and IsDefault bind Escape and Enter to these buttons.
-        var save_button = new Button { Content = action, IsDefault = true, Background = Brush.Parse("#593FAD"), Foreground = Brushes.White };
+        var save_button = new Button { Content = commit, IsDefault = true, Background = Brush.Parse("#593FAD"), Foreground = Brushes.White };
         cancel.Click += (_, _) => dialog.Close();
         save_button.Click += (_, _) =>
         {

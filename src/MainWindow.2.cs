@@ -26,6 +26,7 @@ public sealed partial class MainWindow
     public MainWindow()
     {
         InitializeComponent();
+        WireTemplates();
         Documents.ItemsSource = documents;
         AddHandler(DragDrop.DragOverEvent, DragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         AddHandler(DragDrop.DropEvent, Dropped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -248,7 +249,7 @@ public sealed partial class MainWindow
             using var data = new MemoryStream();
             await stream.CopyToAsync(data, cancellation.Token);
             var statement = await Task.Run(() => DocumentReader.ReadAsync(name, data.ToArray(),
-                cancellationToken: cancellation.Token), cancellation.Token);
+                cancellation: cancellation.Token), cancellation.Token);
             AddDocument(new DocumentItem(statement, true));
             SetActivity("Sample loaded. Select a field to see its source.");
         }

@@ -90,7 +90,6 @@ public sealed partial class MainWindow
         // Opening is ignored while an operation runs.
         if (operation != null) return;
         var dialog = Dialog("Cash workpaper", 760);
-        Func<Task>? chosen = null;
         var inspection = PacketIntake.Inspect(engagement);
         var payouts = CashWorkpaper.Payouts(engagement, inspection.Statements);
         var journals = CashWorkpaper.CurrentJournals(engagement, inspection.Statements);
@@ -101,7 +100,8 @@ public sealed partial class MainWindow
         content.Children.Add(new TextBlock { Text = engagement.Name, FontSize = 25, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
         content.Children.Add(new TextBlock { Text = "Cash workpaper", Foreground = Brush.Parse("#655F74") });
         var main = new StackPanel { Margin = new(24), Spacing = 16, Children = { content } };
-        void Add(string text, params (string Text, Func<Task> Run)[] actions) => main.Children.Add(Action(text, actions));
+        var menu = new CashMenuDialog { dialog = dialog, content = main };
+        void Add(string text, params (string Text, Func<Task> Run)[] actions) => menu.AddChoiceSection(text, actions);
         Add($"Payouts · {payouts.Count(row => row.Confirmed != null)} verified of {payouts.Length}",
             ("Import Stripe CSV…", ImportProcessorAsync), ("Review payout evidence…", ReviewPayoutsAsync));
         Add($"Journals · {journals.Count(row => row.Reviewer != null)} approved, {journals.Count(row => row.Reviewer == null)} drafts",
@@ -114,13 +114,13 @@ public sealed partial class MainWindow
         Add($"Client questions · {open} waiting or unreviewed",
             ("Draft a client question…", DraftClientQuestionAsync), ("Review requests and replies…", ReviewClientQuestionsAsync), ("Import a text reply…", ImportClientReplyAsync));
         var close = new Button { Content = "Close", IsCancel = true };
-        close.Click += (_, _) => dialog.Close();
+        close.Click += menu.OnCloseClicked;
         main.Children.Add(close);
         // The height is clamped to between 400 and 720. For example, a window 600 high gives 520,
         // and one 300 high gives 400.
         dialog.Content = new ScrollViewer { MaxHeight = Math.Max(400, Math.Min(720, Bounds.Height - 80)), Content = main };
         await dialog.ShowDialog(this);
-        if (chosen != null) await CashActionAsync(chosen);
+        if (menu.chosen != null) await CashActionAsync(menu.chosen);
     }
 
     async Task CashActionAsync(Func<Task> action)
@@ -236,7 +236,7 @@ public sealed partial class MainWindow
         var bank = matches.Select(row => new ReportItem(row.Label, row.Entry.Description + " · printed " + row.Source.Text,
             [row.Evidence("Open exact bank amount")])).ToArray();
         var trace = payout.Rows.Select(row => new ReportItem($"{payout.Report.FileName} · CSV line {row.Line} · {row.Transaction}",
-            $"{row.Category} · Gross {Display.Money(row.Gross)} · Fee {Display.Money(row.Fee)} · Net {Display.Money(row.Net)}")).ToArray();
+            $"{row.Category} · Gross {Display.Money(row.Gross)} · Fee {Display.Money(row.Fee)} · Net {Display.Money(row.Net)}", [])).ToArray();
         string detail = $"Charges {Display.Money(payout.Sales)} · Refunds {Display.Money(payout.Refunds)} · Fees {Display.Money(payout.Fees)}";
         // The difference is the nearby amount minus the payout net. For example, 1,050.00 against
         // 920.00 shows 130.00.

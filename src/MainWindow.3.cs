@@ -115,7 +115,7 @@ public partial class MainWindow
                 // The asset is copied into memory because the reader takes a byte array. The copy
                 // honours the operation's cancel token.
                 using var buffer = new MemoryStream(); await source.CopyToAsync(buffer, cancel.Token);
-                var statement = await DocumentReader.ReadAsync("January Stripe checking.pdf", buffer.ToArray(), cancellationToken: cancel.Token);
+                var statement = await DocumentReader.ReadAsync("January Stripe checking.pdf", buffer.ToArray(), cancellation: cancel.Token);
                 var meta = PacketIntake.Metadata(statement);
                 var result = new Engagement { Name = "Northline Stripe · sample", PacketReviewEnabled = true, Preparer = "Alex" };
                 result.Statements.Add(statement);

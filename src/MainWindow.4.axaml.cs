@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
                 using var bytes = new MemoryStream();
                 await stream.CopyToAsync(bytes, cancel.Token);
                 // Parsing runs off the UI thread and receives its own copy of the bytes.
-                var statement = await Task.Run(() => DocumentReader.ReadAsync(name, bytes.ToArray(), cancellationToken: cancel.Token), cancel.Token);
+                var statement = await Task.Run(() => DocumentReader.ReadAsync(name, bytes.ToArray(), cancellation: cancel.Token), cancel.Token);
                 AddDocument(new(statement, true), false);
             }
             SetActivity("Sample folder loaded. Choose the first decision and compare its OCR readings.");
@@ -359,8 +359,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         var kinds = Enum.GetValues<LayoutKind>();
-        // The index order must match the switch below: 0 is bank, 1 is brokerage activity and 2 is
-        // holdings.
+        // The index order must match kinds: 0 is bank, 1 is brokerage activity and 2 is holdings.
         var kind = new ComboBox { ItemsSource = new[] { "Bank transactions", "Brokerage activity", "Brokerage holdings" }, SelectedIndex = document.Brokerage is null ? 0 : HoldingsView.IsVisible ? 2 : 1 };
         var name = Input(null, "Institution and statement type");
         var mappings = groups.Select(group =>
@@ -374,37 +373,11 @@ public sealed partial class MainWindow : Window
             row.Children.Add(column);
             items.Add(row);
         }
-        void RefreshFieldChoices()
-        {
-            var brokerage = kind.SelectedIndex > 0;
-            foreach (var (group, column) in mappings)
-            {
-                object? selected = column.SelectedItem;
-                // Bank tables offer only the first five kinds, so the order of LayoutKind matters.
-                // Brokerage tables offer every kind except None.
-                column.ItemsSource = brokerage ? kinds.Where(value => value != LayoutKind.None).ToArray() : kinds[..5];
-                column.SelectedItem = selected;
-                // For activity tables only, an unmapped heading defaults to description if it
-                // mentions "activity", and to amount otherwise.
-                if (column.SelectedItem is null && brokerage && kind.SelectedIndex == 1)
-                    column.SelectedItem = group.Header.Contains("activity", StringComparison.OrdinalIgnoreCase) ? LayoutKind.ActivityDescription : LayoutKind.ActivityAmount;
-            }
-        }
-        kind.SelectionChanged += (_, _) => RefreshFieldChoices();
-        RefreshFieldChoices();
-        StatementLayout? layout = null;
-        await ShowEditorAsync("Capture statement layout", "Map printed headings to fields. Leave unrelated headings set to Ignore.", [.. items], () =>
-        {
-            if (string.IsNullOrWhiteSpace(name.Text)) return "Enter a layout name.";
-            layout = kind.SelectedIndex switch
-            {
-                0 => StatementLayout.From(name.Text!, "Bank transactions", "1.0", LayoutRole.BankTransactions, source, region, mappings),
-                1 => StatementLayout.From(name.Text!, "Brokerage activity", "1.0", LayoutRole.BrokerageActivity, source, region, mappings),
-                _ => StatementLayout.From(name.Text!, "Brokerage holdings", "1.0", LayoutRole.Holdings, source, region, mappings),
-            };
-            return layout.Columns.Any(column => column.Kind != LayoutKind.None) ? null : "Map at least one column.";
-        }, 520, "Save layout");
-        if (layout is null) return;
+        var editor = new ColumnMappingEditor { mappings = mappings, name = name, kinds = kinds, kind = kind };
+        kind.SelectionChanged += editor.OnKindChanged;
+        editor.RefreshFieldChoices();
+        await ShowEditorAsync("Capture statement layout", "Map printed headings to fields. Leave unrelated headings set to Ignore.", [.. items], editor.BuildLayout, 520, "Save layout");
+        if (editor.layout is not { } layout) return;
         try
         {
             var path = await PickDestinationAsync("Save local layout", LayoutFiles, "bslayout", SuggestedName(layout.Name));
@@ -455,7 +428,7 @@ public sealed partial class MainWindow : Window
         if (prior is null || current is null) return;
         var configured = new RollforwardRequest(prior.Id, current.Id,
             new DateOnly(2026, 9, 30), new DateOnly(2026, 10, 1), new DateOnly(2026, 10, 31),
-            IncludeCash: true, AllowAutomatedMatches: false);
+            SameAccountConfirmed: true, UseTradeDate: false);
         // The request is validated before it is stored on the engagement.
         if (HoldingsRollforward.Validate(engagement, configured) is { } problem)
         {

@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
     async void SignOffClick(object? sender, RoutedEventArgs e)
     {
         if (operation is not null) return;
-        var preparer = Input(engagement.Preparer); var reviewer = Input();
+        var preparer = Input(engagement.Preparer); var reviewer = Input(null);
         var note = Input(null, "Dispositions or context for the next reviewer");
         int openExceptions = engagement.Exceptions().Count;
         // The count is taken once before the editor opens; the checkbox stays hidden when it is
@@ -129,8 +129,8 @@ public sealed partial class MainWindow : Window
             {
                 var card = new StackPanel { Spacing = 5 };
                 card.Children.Add(new TextBlock { Text = item.Title, FontWeight = Avalonia.Media.FontWeight.SemiBold, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
-                card.Children.Add(new TextBlock { Text = item.Detail, Foreground = Avalonia.Media.Brush.Parse("#59536B"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
-                foreach (var evidence in item.Evidence)
+                card.Children.Add(new TextBlock { Text = item.Body, Foreground = Avalonia.Media.Brush.Parse("#59536B"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+                foreach (var evidence in item.Links)
                 {
                     var (value, error) = PdfLocator.Normalize(evidence.Source);
                     string label = error is not null && evidence.Source.Page >= 0 ?

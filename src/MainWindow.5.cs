@@ -103,7 +103,7 @@ public sealed partial class MainWindow
                 }
                 accepted = request;
                 return null;
-            }, width: 510, primary: "Compare holdings");
+            }, width: 510, commit: "Compare holdings");
 
         if (accepted is not null)
             await ShowRollforwardAsync(accepted);

@@ -3,15 +3,11 @@
   using Avalonia.Input;
   using Avalonia.Interactivity;
   using Avalonia.Platform;
-  using BankStatementsExtractor.Export;
-  using BankStatementsExtractor.Models;
-  using BankStatementsExtractor.Services;
   using System.IO;
   using System.Text.Json;
   using Avalonia.Markup.Xaml;
   using Avalonia.Threading;
   using Avalonia.VisualTree;
-  using BankStatementsExtractor.UI.Demo;
 
   namespace BankStatementsExtractor;
 

@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 
-using FirmNumbering;
 
 namespace BankStatementsExtractor;
 

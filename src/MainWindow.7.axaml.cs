@@ -18,7 +18,7 @@ namespace BankStatementsExtractor;
 
 public sealed partial class MainWindow : Window
 {
-    sealed record DocumentItem(Statement Statement, bool Sample)
+    sealed record DocumentItem(Statement Statement, bool Sample = false)
     {
         public string Title => Path.GetFileNameWithoutExtension(Statement.Name);
         /// <summary>

@@ -200,6 +200,20 @@ public partial class MainWindow
         UpdatePacketActions();
     }
 
+    /// <summary>Shows and enables the packet buttons as the selected item and any running operation allow.</summary>
+    void UpdatePacketActions()
+    {
+        var idle = operation == null;
+        var decision = packetCoverage || packetChanges ? null : PacketDecisionList.SelectedItem as PacketDecision;
+        PacketPrevious.IsEnabled = PacketNext.IsEnabled = idle && ActivePacketList.ItemCount > 0;
+        PacketRelated.IsVisible = packetChanges ? PacketChangesList.SelectedItem is PacketChange : decision?.RelatedEvidence != null;
+        PacketOpenStatement.IsEnabled = PacketAssign.IsEnabled = PacketExclude.IsEnabled = idle && SelectedPacketDocument != null;
+        PacketCompare.IsVisible = decision != null && PacketSuggestions.CanRead(decision);
+        PacketCompare.IsEnabled = idle;
+        PacketReviewFinding.IsVisible = decision?.Code == "SOURCE_ROW";
+        PacketAccept.IsVisible = idle && PacketCandidates.SelectedItem is CandidateChoice choice && CandidateOnScreen(choice.Item);
+    }
+
     void PacketNextClick(object? sender, RoutedEventArgs e) => MovePacketSelection(1);
 
     void PacketPreviousClick(object? sender, RoutedEventArgs e) => MovePacketSelection(-1);
@@ -279,7 +293,7 @@ public partial class MainWindow
             PacketDecisionNote.Text = item.Detail + " · Comparing local OCR readings…";
             UpdatePacketActions();
             var suggestions = await Task.Run(
-                () => PacketSuggestions.Find(layout!, doc.Rows, item), cancel.Token);
+                () => PacketSuggestions.ReadAsync(doc, item, cancel.Token), cancel.Token);
             // Drop the result if the read was cancelled, the packet view was left, or the reviewer
             // moved to another decision while OCR ran. Otherwise stale candidates would attach to
             // the wrong decision.
@@ -338,6 +352,8 @@ public partial class MainWindow
         // Captured before any name prompt, so the next decision is chosen relative to the decision
         // being accepted.
         var index = PacketDecisionList.SelectedIndex;
+        string? AcceptCandidate(string? actor, int index) =>
+            new CandidateAcceptance { window = this, choice = choice, index = index }.ApplyCorrection(actor?.Trim() ?? "");
         // With no review name yet, the name is asked for once. The editor's save runs the accept,
         // so nothing further happens here.
         if (packetActor.Length == 0)
@@ -470,19 +486,6 @@ public partial class MainWindow
             finally { EndOperation(); }
         }
         catch (Exception error) { await ShowNoticeAsync("Could not export engagement", error.Message); }
-    }
-
-    sealed class PacketChange(AuditEntry entry, string document)
-    {
-        public AuditEntry Entry { get; } = entry;
-        public string Title => Entry.FieldName;
-        public string Document { get; } = document;
-        public string Detail => $"{Clean(Document)} — {Clean(Entry.OriginalValue)} → {Clean(Entry.UpdatedValue)}";
-
-        /// <summary>
-        /// Empty or whitespace values read as "blank" in the change summary.
-        /// </summary>
-        static string Clean(string value) => string.IsNullOrWhiteSpace(value) ? "blank" : value;
     }
 
 }

@@ -223,8 +223,7 @@ public sealed partial class MainWindow : Window {
                     if (!DateOnly.TryParseExact(start.Text?.Trim(), "yyyy-MM-dd", out var first) ||
                         !DateOnly.TryParseExact(end.Text?.Trim(), "yyyy-MM-dd", out var last) || first > last)
                         return "Enter a valid ledger date range.";
-                    var error = AuditError(actor);
-                    if (error is not null) return error;
+                    if (string.IsNullOrWhiteSpace(actor.Text)) return "Enter your name.";
                     chosen = (group.Key, group.First().Account, first, last, reverse.IsChecked == true, actor.Text!.Trim());
                     return null;
                 }, 505, "Run tie-out");
@@ -233,7 +232,7 @@ public sealed partial class MainWindow : Window {
             if (chosen is not { } scope) return;
             using var token = BeginOperation("Reading ledger CSV…");
             try {
-                var imported = await Task.Run(() => LedgerImport.Read(file, Path.GetFileName(file),
+                var imported = await Task.Run(() => LedgerImport.Read(file,
                     scope.Account, scope.Label, scope.Start, scope.End, scope.Reverse, token.Token));
                 // An account keeps at most one ledger. A new import replaces the previous one for
                 // the same account key, and the old file name goes into the audit record.

@@ -240,7 +240,7 @@ public static class PacketExport
 			if (engagement.IntakeUpdates.Count > 0)
 				WriteUpdates(book.AddWorksheet("Import changes"), engagement, byId, refs);
 			// Evidence is written last because the ledger and import sheets also add references.
-			await Workpaper.WriteEvidenceAsync(evidence, refs, markPersonal: true, cancellation, fileIds, true);
+			await Workpaper.WriteEvidenceAsync(evidence, refs, packet: true, cancellation, fileIds, true);
 			return book;
 
 		void Put(int row, string label, XLCellValue value)

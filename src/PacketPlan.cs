@@ -27,7 +27,7 @@ public sealed record PacketMetadata(
     PacketPeriod Period,
     SourceSpan AccountSource,
     SourceSpan PeriodSource,
-    IReadOnlyList<(int Start, int End, SourceSpan Area)> PrintedPages,
+    IReadOnlyList<(int Number, int Total, SourceSpan Source)> PrintedPages,
     string[] PageFingerprints,
     bool MixedPeriods = false);
 

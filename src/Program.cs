@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
         {
             // The token passed to Task.Run only stops the delegate from starting if it is already
             // cancelled. Cancelling it does not interrupt the comparison once it is running.
-            try { preview = await Task.Run(() => FirmWorkpaper.PreviewRefresh(source, previous), token.Token); }
+            try { preview = await Task.Run(() => FirmWorkpaper.PreviewRefresh(source, engagement, previous, token.Token), token.Token); }
             finally { EndOperation(); }
         }
         var changes = preview.Changes.Select(WorkpaperChangeItem).ToArray();
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
         {
             // The snapshot is replaced only after RefreshAsync succeeds. If it fails, the
             // engagement keeps the previous snapshot.
-            engagement.CashWorkpaperSnapshot = await Task.Run(() => FirmWorkpaper.RefreshAsync(preview, target, engagement.Statements), update.Token);
+            engagement.CashWorkpaperSnapshot = await Task.Run(() => FirmWorkpaper.RefreshAsync(source, target, engagement, previous, preview, update.Token), update.Token);
             CashChanged($"Saved refreshed workpaper. {changes.Length} outputs changed.");
         }
         finally { EndOperation(); }
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
         if (next == 1)
         {
             var outputs = snapshot.Cells.Where(item => item.Sheet == sheet).Select(content => new ReportItem(
-                content.Sheet + "!" + content.Address + " · " + content.Field, DisplayContent(content),
+                content.Sheet + "!" + content.Address + " · " + content.Schedule, FirmWorkpaper.DisplayValue(content),
                 CellLinks(content))).ToArray();
             await ShowReportAsync(sheet, "Saved output values and their available evidence.", ("Outputs", outputs));
             return;
@@ -369,7 +369,7 @@ public sealed partial class MainWindow : Window
         if (opening) statement.OpeningOverrideSource = bound; else statement.ClosingOverrideSource = bound;
         engagement.Record(statement.Id, actor, "Edit", opening ? "Opening balance" : "Closing balance",
             RegionCorrection.Format(before), RegionCorrection.Format(value ?? original?.Value), reason,
-            source, bound ?? original?.Source, changedData: true);
+            source, bound ?? original?.Source, affectsEngagement: true);
     }
 
     async void NewEngagementClick(object sender, RoutedEventArgs e)
@@ -414,7 +414,7 @@ public sealed partial class MainWindow : Window
         catch (Exception error) { await ShowNoticeAsync("Could not open engagement", error.Message); }
     }
 
-    void DisplayEngagement(Engagement loaded, string? path)
+    void DisplayEngagement(Engagement loaded, string? path = null)
     {
         // In-flight region, preview and packet reads are cancelled before the swap, so work
         // started for the previous engagement stops. Callers that create a new engagement mark it

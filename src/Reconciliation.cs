@@ -90,7 +90,7 @@ public static class PacketSuggestions
     {
         // Rows and lists are rebuilt because Check writes NeedsReview on each row, and the
         // original rows must stay untouched.
-        var copy = new Statement(original.Name, original.SourceBytes, original.Extension)
+        var copy = new Statement(original.Name, original.SourceBytes, original.Extension, original.OriginalPath)
         {
             Opening = original.Opening, Closing = original.Closing, OpeningOverride = original.OpeningOverride, ClosingOverride = original.ClosingOverride,
             PrintedCredits = original.PrintedCredits, PrintedDebits = original.PrintedDebits, IsCreditCard = original.IsCreditCard, Brokerage = original.Brokerage,
@@ -188,7 +188,7 @@ public static class Reconciler
             issues.Add(new ReviewIssue("ROWS", "No transactions are included. Check the source for activity.", null, null));
         // Example: opening 1000, credits 200 and debits 50 give 1150. On a credit card they give
         // 850.
-        var work = skipPrintedRowTotals ? null : opening is decimal openingValue ?
+        decimal? work = skipPrintedRowTotals ? null : opening is decimal openingValue ?
             (statement.IsCreditCard ? openingValue + debits - credits : openingValue + credits - debits) : null;
         var ending = work is decimal value ? value : (decimal?)null;
         var difference = ending is decimal computed && endingValue is decimal reviewed ? computed - reviewed : (decimal?)null;

@@ -21,7 +21,7 @@ public sealed class RegionCorrection
     }
 
     /// <summary>Target a brokerage-table cell. A row anchor keeps the transaction, details, and evidence in step.</summary>
-    public RegionCorrection(Statement statement, BrokerageRecord record, BrokerageField field, Transaction? transaction)
+    public RegionCorrection(Statement statement, BrokerageRecord? record, BrokerageField field, Transaction? transaction = null)
     {
         this.statement = statement;
         brokerage = record;
@@ -83,8 +83,8 @@ public sealed class RegionCorrection
             // This finds the transaction field whose evidence is the same region as this brokerage
             // cell, so one correction updates both.
             var core = row?.Evidence.Where(pair => pair.Value == original).Select(pair => (Field?)pair.Key).FirstOrDefault();
-            if ((id is BrokerageField.TransactionDate or BrokerageField.SettlementDate) && !StatementParser.IsTransactionDate(text)) return "Enter a recognizable transaction date.";
-            if (id is BrokerageField.TransactionDate or BrokerageField.Description or BrokerageField.TransactionType or BrokerageField.Reference or BrokerageField.SettlementDate)
+            if ((id is BrokerageField.Date or BrokerageField.SettlementDate) && !StatementParser.IsTransactionDate(text)) return "Enter a recognizable transaction date.";
+            if (id is BrokerageField.Date or BrokerageField.Description or BrokerageField.Activity or BrokerageField.Symbol or BrokerageField.SettlementDate)
             {
                 // Of the text fields, only date and description have a matching row field to keep
                 // in step.

@@ -6,7 +6,8 @@ namespace BankStatementsExtractor;
 
 public sealed record BankMovement(PacketStatement Statement, Transaction Entry, DateOnly Date, decimal Amount)
 {
-    public SourceSpan Source => Entry.Evidence.GetValueOrDefault(Amount > 0L ? Field.Amount : Field.Description) ?? Entry.Source;
+    public string Typed => Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    public SourceSpan Source => Entry.Evidence.GetValueOrDefault(Amount > 0L ? Field.Credit : Field.Debit) ?? Entry.Source;
 
     public PositionEvidence Evidence(string label) => new(
         Statement.Document.Id,
@@ -176,7 +177,7 @@ public static partial class SourceCoverage
             .Where(source => !byPage[source.Page]
                 .Any(mark => Math.Abs(mark.Source.Box.CenterY - source.Box.CenterY) <= Math.Max(0.004, source.Box.Height * 0.6)))
             .Select(source => new CoverageMark(source, false)));
-        return new ReadOnlyItems<CoverageMark>(results);
+        return results.AsReadOnly();
     }
 
     /// <summary>

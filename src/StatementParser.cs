@@ -43,7 +43,7 @@ public static partial class StatementParser
     {
         var pages = statement.Pages.Select(page => (page, lines: Lines(page))).ToArray();
         // Page problems are recorded whichever parser handles the statement, with an empty region.
-        foreach (var page in statement.Pages.Where(page => page.Problem is not null)) statement.ExtractionIssues.Add(new ReviewIssue("PAGE", $"Page {page.Number}. {page.Problem}", new(page.Number, new(0, 0, 0, 0))));
+        foreach (var page in statement.Pages.Where(page => page.Problem is not null)) statement.ExtractionIssues.Add(new ReviewIssue("PAGE", $"Page {page.Number}. {page.Problem}", new(page.Number, new(0, 0, 0, 0), "", null)));
         var mapped = profile?.Match(statement, pages);
         // The brokerage parser runs when there is no profile, when the profile names a non-default
         // kind, or when the profile matched no header lines. It skips the bank parsing below if it

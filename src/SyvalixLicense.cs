@@ -28,7 +28,7 @@ internal sealed class SyvalixLicense : IAppLicense, IDisposable
     private readonly SemaphoreSlim requests = new(1);
     private LicenseState state;
     /// <summary>
-    /// This is not persisted, so after a restart a valid lease reports ProvisionalOffline until a
+    /// This is not persisted, so after a restart a valid lease reports Offline until a
     /// check succeeds.
     /// </summary>
     private bool verifiedOnline;
@@ -83,8 +83,8 @@ internal sealed class SyvalixLicense : IAppLicense, IDisposable
         if (now < state.LastSeen - ClockTolerance || !valid)
             return new LicenseSnapshot(LicenseStanding.CheckRequired, null);
         return new LicenseSnapshot(verifiedOnline
-                ? LicenseStanding.Licensed
-                : LicenseStanding.ProvisionalOffline,
+                ? LicenseStanding.Active
+                : LicenseStanding.Offline,
             DateTimeOffset.FromUnixTimeSeconds(lease!.Expires));
     }
 

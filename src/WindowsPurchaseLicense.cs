@@ -52,7 +52,7 @@ sealed class WindowsPurchaseLicense : IAppLicense
         if (receipt.Status != "active") return new(LicenseStanding.Inactive, null);
         if (!receipt.IsUsable(DateTimeOffset.UtcNow.ToUnixTimeSeconds()))
             return new(LicenseStanding.CheckRequired, null);
-        return new(online ? LicenseStanding.Valid : LicenseStanding.Offline,
+        return new(online ? LicenseStanding.Active : LicenseStanding.Offline,
                    receipt.Expires > 0 ? DateTimeOffset.FromUnixTimeSeconds(receipt.Expires) : null);
     }
 

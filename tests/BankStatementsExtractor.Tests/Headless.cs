@@ -1,0 +1,16 @@
+using Avalonia;
+using Avalonia.Headless;
+
+namespace BankStatementsExtractor.Tests;
+
+/// <summary>One headless Avalonia session, with the program's own App, shared by the window tests.</summary>
+public static class Headless
+{
+    static readonly Lazy<HeadlessUnitTestSession> session = new(() => HeadlessUnitTestSession.StartNew(typeof(Headless)));
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    public static Task<T> Run<T>(Func<Task<T>> action) => session.Value.Dispatch(action, CancellationToken.None);
+
+    public static Task Run(Func<Task> action) => session.Value.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
+}
