@@ -22,7 +22,7 @@ public sealed record BrokerageValue(
         BrokerageField.TotalHoldings => "Reported total holdings",
         _ => field.ToString()
     };
-    public int? ReportedPrecision => Number is not null && Field is BrokerageField.CostBasis or BrokerageField.GainLoss
+    public int? ReportedPrecision => Number is not null && Field is BrokerageField.Quantity or BrokerageField.UnitPrice or BrokerageField.CostBasis or BrokerageField.GainLoss
         ? (decimal.GetBits(Number.Value)[3] >> 16) & 0xFF
         : null;
     public string DisplayValue => Number.HasValue ? Number.Value.ToString($"N{ReportedPrecision ?? 2}", Display.Culture) : CorrectedText ?? Source.Text;
