@@ -154,4 +154,194 @@ public class BrokerageTests
         Assert.Contains(decision.Detail, engagement.Exceptions());
         window.Close();
     });
+
+    const string HoldingRow = "50:CRGX|110:CRGX Fund|330>140.000|390>1.00|480>1,000.00|560>900.00";
+    const string TradeRow = "50:10/03|110:10/05|170:Bought|240:CRGX|290:CRGX Fund|440>40.000|490>1.00|560>400.00";
+
+    static Task<Statement> Read(params string[] lines) => DocumentReader.ReadAsync("Statement.pdf", Pdf([.. Heading, .. lines]));
+
+    static string Codes(Statement statement) => string.Concat(statement.ExtractionIssues.Select(issue => " · " + issue.Code).Distinct());
+
+    [Theory]
+    [InlineData("", HoldingsHeader, HoldingRow, "1 holdings · 0 activity · 0 pending")]
+    [InlineData("", "50:Symbol|110:Description|330>Quantity|390>Price", HoldingRow, "0 holdings · 0 activity · 0 pending")]
+    [InlineData("", ActivityHeader, TradeRow, "0 holdings · 1 activity · 0 pending")]
+    [InlineData("50:Pending settlements", ActivityHeader, TradeRow, "0 holdings · 0 activity · 1 pending")]
+    [InlineData("50:Activity", "50:Trade date|170:Activity|240:Symbol|440>Quantity", TradeRow, "0 holdings · 0 activity · 0 pending · BROKERAGE_ACTIVITY")]
+    [InlineData("50:Activity", "50:Date|290:Description|560>Amount", "50:10/28|290:Advisory fee|560>60.00", "0 holdings · 1 activity · 0 pending")]
+    [InlineData("50:Disclosures", "50:Date|290:Description|560>Amount", "50:10/28|290:Advisory fee|560>60.00", "0 holdings · 0 activity · 0 pending")]
+    public async Task TheHeaderAndItsSectionDecideWhichTableARowBelongsTo(string section, string header, string row, string expected)
+    {
+        var statement = await Read([.. new[] { section }.Where(line => line.Length > 0), header, row]);
+        var activity = statement.Transactions;
+        Assert.Equal(expected, $"{statement.Brokerage!.Holdings.Count} holdings · {activity.Count(line => !line.Excluded)} activity · " +
+            $"{activity.Count(line => line.Brokerage!.PendingSettlement)} pending{Codes(statement)}");
+    }
+
+    [Theory]
+    [InlineData("3.412", "1,000.00", "3.412 · 1000.00")]
+    [InlineData("3.412", "(1,000.00)", "3.412 · -1000.00")]
+    [InlineData("3.412", "1,000.005", "3.412 ·  · Holding 1. Check market value.")]
+    [InlineData("3.412", "-", "3.412 ·  · Holding 1. Market value is missing.")]
+    [InlineData("-", "1,000.00", " · 1000.00 · Holding 1. Quantity is missing.")]
+    public async Task HoldingCellsKeepTheirPrecisionAndFlagWhatCannotBeRead(string quantity, string value, string expected)
+    {
+        var statement = await Read(HoldingsHeader, $"50:CRGX|110:CRGX Fund|330>{quantity}|390>1.00|480>{value}|560>900.00");
+        var holding = Assert.Single(statement.Brokerage!.Holdings);
+        Assert.Equal(expected, string.Join(" · ", [holding.Values.GetValueOrDefault(BrokerageField.Quantity)?.Number,
+            holding.Values.GetValueOrDefault(BrokerageField.MarketValue)?.Number, .. statement.ExtractionIssues.Select(issue => issue.Message)]));
+    }
+
+    [Theory]
+    [InlineData("Bought", "400.00", "debit 400.00")]
+    [InlineData("Dividend", "12.00", "credit 12.00")]
+    [InlineData("Journal", "+50.00", "credit 50.00")]
+    [InlineData("Journal", "50.00", "unassigned 50.00 · Cash direction is unclear. Check the activity and assign the amount.")]
+    [InlineData("Sold", "-250.00", "unassigned -250.00 · The printed amount sign conflicts with the activity type.")]
+    public async Task CashDirectionComesFromThePrintedSignOrTheActivity(string action, string amount, string expected)
+    {
+        var statement = await Read(ActivityHeader, $"50:10/03|110:10/05|170:{action}|240:CRGX|290:CRGX Fund|440>1.000|490>1.00|560>{amount}");
+        var row = Assert.Single(statement.Transactions);
+        var cash = row.Credit is { } credit ? $"credit {credit}" : row.Debit is { } debit ? $"debit {debit}" : $"unassigned {row.UnclassifiedAmount}";
+        Assert.Equal(expected, string.Join(" · ", [cash, .. row.ExtractionNotes.Take(1)]));
+    }
+
+    [Theory]
+    [InlineData("50:Beginning account value|330>3,000.00", "OpeningAccountValue 3000.00")]
+    [InlineData("50:Total holdings market value|330>2,800.00", "TotalHoldings 2800.00")]
+    [InlineData("50:Ending cash balance|330>815.88", "cash 815.88 · BROKERAGE_ACTIVITY")]
+    [InlineData("50:Ending account value|330>3,815.88|400>3,000.00", " · BROKERAGE_CONTROL")]
+    [InlineData("50:Ending account value|330>3,815.88\n50:Ending account value|330>3,800.00", "ClosingAccountValue 3815.88 · BROKERAGE_VALUE")]
+    [InlineData("50:Ending cash balance|330>815.88\n50:Ending cash balance|330>800.00", "cash 815.88 · BROKERAGE_CASH · BROKERAGE_ACTIVITY")]
+    public async Task SummaryLinesGiveTheAccountValuesAndTheCashBalances(string lines, string expected)
+    {
+        var statement = await Read(lines.Split('\n'));
+        var values = statement.Brokerage!.AccountValues.Values.Select(value => $"{value.Field} {value.Number}");
+        Assert.Equal(expected, string.Join(" ", [.. values, .. statement.Closing is { } closing ? [$"cash {closing.Value}"] : Array.Empty<string>()]) + Codes(statement));
+    }
+
+    [Theory]
+    [InlineData("50:Account number: XXXX-4521", "77304521 False")]
+    [InlineData("50:Account ending in 4521", "77304521 False")]
+    [InlineData("50:Account number: 8810-4521", " True · BROKERAGE_ACCOUNTS")]
+    [InlineData("50:Account number: 7730-9999", " True · BROKERAGE_ACCOUNTS")]
+    public async Task AnotherAccountNumberMarksTheStatementAsMultipleAccounts(string line, string expected)
+    {
+        var statement = await Read(line, HoldingsHeader, HoldingRow);
+        Assert.Equal(expected, $"{statement.Brokerage!.AccountId} {statement.Brokerage.MultipleAccounts}{Codes(statement)}");
+    }
+
+    static SourceSpan Span(string text) => new(1, new Region(0.1, 0.1, 0.1, 0.01), text, null);
+
+    static BrokerageRecord Record(params (BrokerageField Field, string? Text)[] cells)
+    {
+        var record = new BrokerageRecord(Span("row"));
+        foreach (var (field, text) in cells.Where(cell => cell.Text is not null))
+            record.Values[field] = new(field, Span(text!), field == BrokerageField.Quantity ? decimal.Parse(text!, CultureInfo.InvariantCulture) : null);
+        return record;
+    }
+
+    static Statement Holdings(string name, params (string Symbol, string? Quantity)[] holdings)
+    {
+        var statement = new Statement(name, [], ".pdf", null) { Brokerage = new() { AccountId = "77304521" } };
+        foreach (var (symbol, quantity) in holdings)
+            statement.Brokerage.Holdings.Add(Record((BrokerageField.Symbol, symbol), (BrokerageField.Quantity, quantity)));
+        return statement;
+    }
+
+    static Transaction Activity(Statement statement, string action, string symbol, string? quantity, string trade = "10/03", string settle = "10/05")
+    {
+        var row = new Transaction(statement.Transactions.Count + 1, Span(action)) { Date = trade, Brokerage = Record((BrokerageField.Date, trade),
+            (BrokerageField.SettlementDate, settle), (BrokerageField.Activity, action), (BrokerageField.Symbol, symbol), (BrokerageField.Quantity, quantity)) };
+        statement.Transactions.Add(row);
+        return row;
+    }
+
+    static (Engagement, RollforwardRequest) Comparison(Statement prior, Statement current, bool useTradeDate = false)
+    {
+        var engagement = new Engagement();
+        engagement.Statements.AddRange([prior, current]);
+        return (engagement, new(prior.Id, current.Id, new(2026, 9, 30), new(2026, 10, 1), new(2026, 10, 31), true, useTradeDate));
+    }
+
+    [Theory]
+    [InlineData("valid", null)]
+    [InlineData("masked account", null)]
+    [InlineData("period of 366 days", null)]
+    [InlineData("same statement", "Choose two different brokerage statements.")]
+    [InlineData("bank statement", "Choose two different brokerage statements.")]
+    [InlineData("multiple accounts", "Use statements for one account at a time.")]
+    [InlineData("other account", "The statements show different brokerage account identifiers.")]
+    [InlineData("unconfirmed", "Confirm that the two statements cover the same account.")]
+    [InlineData("gap after prior close", "Use consecutive periods and a current period no longer than one year.")]
+    [InlineData("end before start", "Use consecutive periods and a current period no longer than one year.")]
+    [InlineData("period of 367 days", "Use consecutive periods and a current period no longer than one year.")]
+    [InlineData("no current holdings", "Both statements need captured holdings to run the comparison.")]
+    public void ValidateRefusesWhatCannotBeCompared(string setup, string? expected)
+    {
+        var prior = Holdings("September.pdf", ("CRGX", "100"));
+        var current = Holdings("October.pdf", ("CRGX", "100"));
+        var (engagement, request) = Comparison(prior, current);
+        request = setup switch
+        {
+            "same statement" => request with { Current = prior.Id },
+            "unconfirmed" => request with { SameAccountConfirmed = false },
+            "gap after prior close" => request with { Start = new(2026, 10, 2) },
+            "end before start" => request with { End = new(2026, 9, 30) },
+            "period of 366 days" => request with { End = request.Start.AddDays(366) },
+            "period of 367 days" => request with { End = request.Start.AddDays(367) },
+            _ => request
+        };
+        if (setup == "masked account") current.Brokerage!.AccountId = "XXXX4521";
+        if (setup == "other account") current.Brokerage!.AccountId = "88104521";
+        if (setup == "multiple accounts") current.Brokerage!.MultipleAccounts = true;
+        if (setup == "no current holdings") current.Brokerage!.Holdings.Clear();
+        if (setup == "bank statement") current.Brokerage = null;
+        Assert.Equal(expected, HoldingsRollforward.Validate(engagement, request));
+    }
+
+    [Theory]
+    [InlineData("Bought", "10", "10/03", "10/05", false, false, "110", "Ties 0")]
+    [InlineData("Reinvestment", "0.5", "10/03", "10/05", false, false, "100.5", "Ties 0.0")]
+    [InlineData("Sold", "-10", "10/03", "10/05", false, false, "90", "Ties 0")]
+    [InlineData("Bought", "10", "10/03", "10/05", false, false, "111", "Share difference -1")]
+    [InlineData("Dividend", null, "10/03", "10/05", false, false, "100", "Ties 0")]
+    [InlineData("Bought", "10", "10/30", "11/02", false, false, "110", "Review · Activity 1 date needs review")]
+    [InlineData("Bought", "10", "10/30", "11/02", true, false, "110", "Ties 0")]
+    [InlineData("Stock split", "100", "10/03", "10/05", false, false, "200", "Review · Activity 1 needs corporate-action or transfer review")]
+    [InlineData("Bought", null, "10/03", "10/05", false, false, "110", "Review · Activity 1 quantity is missing")]
+    [InlineData("Bought", "10", "10/03", "10/05", false, true, "110", "Review · Activity 1 was excluded. Verify its effect on shares.")]
+    public void EachSecurityRollsFromItsOpeningThroughItsActivityToTheReportedQuantity(string action, string? quantity, string trade, string settle,
+        bool useTradeDate, bool excluded, string reported, string expected)
+    {
+        var prior = Holdings("September.pdf", ("CRGX", "100"));
+        var current = Holdings("October.pdf", ("CRGX", reported));
+        Activity(current, action, "CRGX", quantity, trade, settle).Excluded = excluded;
+        var (engagement, request) = Comparison(prior, current, useTradeDate);
+        var row = Assert.Single(HoldingsRollforward.Calculate(engagement, request).Rows);
+        Assert.Equal(expected, $"{row.Status} {row.Difference}".Trim());
+    }
+
+    [Theory]
+    [InlineData("activity without symbol", "Activity 2 may affect shares and has no reliable symbol.", "Review · incomplete evidence")]
+    [InlineData("holding without symbol", "Current holding has no reliable symbol in October.pdf.", "Review · incomplete evidence")]
+    [InlineData("unread page", "A source page could not be read. Check the completeness of the holdings and activity.", "Review · incomplete evidence")]
+    [InlineData("activity layout issue", "The current activity layout needs review before confirming position movements.", "Review · incomplete evidence")]
+    [InlineData("prior quantity missing", null, "Review · incomplete evidence")]
+    [InlineData("new position", null, "Ties")]
+    public void StatementNotesWithholdActivityFromEveryRow(string setup, string? note, string status)
+    {
+        var prior = Holdings("September.pdf", ("CRGX", setup == "prior quantity missing" ? null : "100"));
+        var current = Holdings("October.pdf", ("CRGX", setup == "new position" ? "10" : "110"));
+        Activity(current, "Bought", "CRGX", "10");
+        if (setup == "activity without symbol") Activity(current, "Sold", "", "5");
+        if (setup == "holding without symbol") current.Brokerage!.Holdings.Add(Record((BrokerageField.Quantity, "5")));
+        if (setup == "unread page") current.Pages.Add(new(1, "Tesseract OCR", [], "OCR returned no readable words."));
+        if (setup == "activity layout issue") current.ExtractionIssues.Add(new("BROKERAGE_ACTIVITY", "Could not identify columns in an activity table."));
+        if (setup == "new position") prior.Brokerage!.Holdings[0] = Record((BrokerageField.Symbol, "MPLE"), (BrokerageField.Quantity, "0"));
+        var (engagement, request) = Comparison(prior, current);
+        var report = HoldingsRollforward.Calculate(engagement, request);
+        Assert.Equal(note is null ? [] : [note], report.Notes);
+        Assert.Equal(status, report.Rows.Single(row => row.Symbol == "CRGX").Status);
+    }
 }
