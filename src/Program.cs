@@ -93,43 +93,45 @@ public sealed partial class MainWindow : Window
         var sheets = snapshot.Cells.Select(item => item.Sheet).Distinct().ToArray();
         if (sheets.Length == 0)
             throw new InvalidDataException("The current workbook has no mapped data or formulas to review.");
-        var pick = Picker(sheets.Select(name => name));
-        var action = Picker(new[] {
+        var state = new SheetApprovalState { snapshot = snapshot, window = this, next = -1 };
+        var pick = Picker(sheets.Select(name => state.DescribeSheet(name)!));
+        state.action = Picker(new[] {
             "Inspect changes awaiting review",
             "Inspect all saved worksheet outputs",
             "Record worksheet review"
         });
-        int next = -1;
         await ShowEditorAsync("Review worksheet outputs",
             "Scope is limited to the saved workbook " + snapshot.FileName + ".",
-            new[] { Labeled("Worksheet", pick), Labeled("Action", action) },
-            () => { next = action.SelectedIndex; return null; }, 680, "Continue");
+            new[] { Labeled("Worksheet", pick), Labeled("Action", state.action) },
+            state.ReadActionIndex, 680, "Continue");
         // next stays -1 unless Continue is pressed.
-        if (next < 0) return;
-        var sheet = sheets[pick.SelectedIndex];
-        if (next == 0)
+        if (state.next < 0) return;
+        state.sheet = sheets[pick.SelectedIndex];
+        var sheet = state.sheet;
+        if (state.next == 0)
         {
             // A missing PendingChanges list counts as no changes.
             var changes = (snapshot.PendingChanges ?? Array.Empty<WorkpaperChange>())
-                .Where(item => item.Cell.Sheet == sheet).Select(WorkpaperChangeItem).ToArray();
+                .Where(state.IsChangeInSheet).Select(WorkpaperChangeItem).ToArray();
             await ShowReportAsync(sheet, "Changes since the last recorded review for this worksheet.", ("Changes", changes));
             return;
         }
-        if (next == 1)
+        if (state.next == 1)
         {
-            var outputs = snapshot.Cells.Where(item => item.Sheet == sheet).Select(content => new ReportItem(
+            var outputs = snapshot.Cells.Where(state.IsCellInSheet).Select(content => new ReportItem(
                 content.Sheet + "!" + content.Address + " · " + content.Schedule, FirmWorkpaper.DisplayValue(content),
                 CellLinks(content))).ToArray();
             await ShowReportAsync(sheet, "Saved output values and their available evidence.", ("Outputs", outputs));
             return;
         }
-        var reviewer = Input(null, "Reviewer name");
-        var note = Input(null, "What did you verify?");
-        var approvedScope = false;
+        state.reviewer = Input(null, "Reviewer name");
+        state.note = Input(null, "What did you verify?");
+        // ApproveSheetScope stores the approval through FirmWorkpaper.ApproveScope, or returns its
+        // message to keep the dialog open.
         await ShowEditorAsync("Record worksheet review", sheet + " · " + snapshot.FileName,
-            new[] { Labeled("Reviewer", reviewer), Labeled("Review note", note) },
-            () => { approvedScope = true; return null; }, 600, "Record approval");
-        if (approvedScope) CashChanged("Saved approval for " + sheet + ".");
+            new[] { Labeled("Reviewer", state.reviewer), Labeled("Review note", state.note) },
+            state.ApproveSheetScope, 600, "Record approval");
+        if (state.approvedScope) CashChanged("Saved approval for " + sheet + ".");
     }
 
     /// <summary>
