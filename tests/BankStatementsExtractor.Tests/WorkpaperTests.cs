@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text.Json.Nodes;
 using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -288,4 +289,148 @@ public class WorkpaperTests
         Workspace.Set(main, "engagementDirty", false);
         main.Close();
     });
+
+    [Fact]
+    public Task E1NewEngagementTakesTheNameAndPreparer() => Headless.Run(async () =>
+    {
+        var main = await Workspace.OpenAsync(withStatement: false);
+        Workspace.Call(main, "NewEngagementClick", main, Click);
+        var editor = await Workspace.DialogAsync(main);
+        var boxes = Workspace.Find<TextBox>(editor).ToArray();
+        boxes[0].Text = " Harbor Dental 2026 "; boxes[1].Text = "Pat Preparer";
+        Workspace.Click(editor, "Create engagement");
+        var engagement = Workspace.Engagement(main);
+        Assert.Equal(("Harbor Dental 2026", "Pat Preparer"), (engagement.Name, engagement.Preparer));
+        Assert.True(Workspace.Get<bool>(main, "engagementDirty"));
+        Workspace.Set(main, "engagementDirty", false);
+        main.Close();
+    });
+
+    [Fact]
+    public Task E2OpenedEngagementIsShownWithItsStatementsAndPath() => Headless.Run(async () =>
+    {
+        var main = await Workspace.OpenAsync();
+        var saved = Output("Engagement.bse");
+        await EngagementStore.SaveAsync(saved, Workspace.Engagement(main));
+        var other = await Workspace.OpenAsync(withStatement: false);
+        Workspace.Call(other, "DisplayEngagement", await EngagementStore.OpenAsync(saved), saved);
+        Assert.Equal(saved, Workspace.Get<string>(other, "engagementPath"));
+        Assert.Equal("1", other.FindControl<TextBlock>("DocumentCount")!.Text);
+        Assert.Equal(2, Workspace.Engagement(other).Statements.Single().Transactions.Count);
+        Workspace.Set(main, "engagementDirty", false);
+        main.Close();
+        other.Close();
+    });
+
+    /// <summary>E4: each answer to the unsaved-changes prompt; in trial "Activate and save" opens the gate and saves nothing.</summary>
+    [Theory]
+    [InlineData("Cancel", false)]
+    [InlineData("Activate and save", false)]
+    [InlineData("Continue without saving", true)]
+    public Task E4ClosingWithUnsavedChangesAsksFirst(string answer, bool closes) => Headless.Run(async () =>
+    {
+        var main = await Workspace.OpenAsync();
+        main.Close();
+        var prompt = await Workspace.DialogAsync(main);
+        Workspace.Click(prompt, answer);
+        if (answer == "Activate and save") Assert.Equal(Refusal, await Workspace.RefusedAsync(main, () => null));
+        for (var wait = 0; wait < 40 && main.IsVisible == closes; wait++) await Task.Delay(25);
+        Assert.Equal(closes, !main.IsVisible);
+        Workspace.Set(main, "engagementDirty", false);
+        main.Close();
+    });
+
+    /// <summary>EngagementStore refuses a damaged or foreign packet with its own message.</summary>
+    [Theory]
+    [InlineData("source", "The embedded source for Northline October.pdf failed its integrity check.")]
+    [InlineData("version", "This engagement format or its document identifiers are invalid.")]
+    [InlineData("duplicate", "This engagement format or its document identifiers are invalid.")]
+    [InlineData("pages", "Page or transaction numbering is invalid in Northline October.pdf.")]
+    public Task E2DamagedEngagementIsRefused(string damage, string message) => Headless.Run(async () =>
+    {
+        var main = await Workspace.OpenAsync();
+        var saved = Output("Engagement.bse");
+        await EngagementStore.SaveAsync(saved, Workspace.Engagement(main));
+        JsonNode packet;
+        using (var read = new GZipStream(File.OpenRead(saved), CompressionMode.Decompress)) packet = JsonNode.Parse(read)!;
+        var document = packet["Documents"]![0]!;
+        if (damage == "source") document["Original"] = Convert.ToBase64String([.. Convert.FromBase64String((string)document["Original"]!).Append((byte)0)]);
+        if (damage == "version") packet["Version"] = 2;
+        if (damage == "duplicate") packet["Documents"]!.AsArray().Add(document.DeepClone());
+        if (damage == "pages") document["Pages"]![0]!["Number"] = 2;
+        using (var write = new GZipStream(File.Create(saved), CompressionLevel.Fastest)) JsonSerializer(write, packet);
+        Assert.Equal(message, (await Assert.ThrowsAsync<InvalidDataException>(() => EngagementStore.OpenAsync(saved))).Message);
+        Workspace.Set(main, "engagementDirty", false);
+        main.Close();
+    });
+
+    static void JsonSerializer(Stream stream, JsonNode node)
+    {
+        using var writer = new System.Text.Json.Utf8JsonWriter(stream);
+        node.WriteTo(writer);
+    }
+
+    /// <summary>Refresh refuses what would overwrite a reviewer's edit, values never previewed, or the source itself.</summary>
+    [Theory]
+    [InlineData("edited", "Transactions!C2 was edited. Preserve that edit in a separate copy before refreshing.")]
+    [InlineData("stale", "The workbook or statement data changed since preview. Run the preview again.")]
+    [InlineData("same file", "Choose a separate output file to keep the source workbook intact.")]
+    [InlineData("unmapped", "Add at least one supported workbook-level BSE_ named range.")]
+    public Task W6RefreshRules(string case_, string message) => Headless.Run(async () =>
+    {
+        var (main, engagement, filled) = await FilledAsync();
+        var previous = engagement.CashWorkpaperSnapshot!;
+        var preview = FirmWorkpaper.PreviewRefresh(filled, engagement, previous);
+        Func<Task> refresh = () => FirmWorkpaper.RefreshAsync(filled, Output("Refreshed.xlsx"), engagement, previous, preview);
+        if (case_ == "edited")
+        {
+            using var book = new XLWorkbook(filled);
+            book.Worksheet("Transactions").Cell("C2").Value = "Payroll (client note)";
+            book.Save();
+        }
+        if (case_ == "stale") engagement.Statements.Single().Transactions[0].Excluded = true;
+        if (case_ == "same file") refresh = () => FirmWorkpaper.RefreshAsync(filled, filled, engagement, previous, preview);
+        if (case_ == "unmapped")
+        {
+            var blank = Output("Blank.xlsx");
+            using (var book = new XLWorkbook()) { book.AddWorksheet("Sheet1"); book.SaveAs(blank); }
+            refresh = () => FirmWorkpaper.FillAsync(blank, Output("Filled.xlsx"), engagement);
+        }
+        Assert.Equal(message, (await Assert.ThrowsAsync<InvalidDataException>(refresh)).Message);
+        Workspace.Set(main, "engagementDirty", false);
+        main.Close();
+    });
+
+    /// <summary>A mapped copy needs a mapping, a header with data rows, known headings, and leaves existing values unless clearing is chosen.</summary>
+    [Theory]
+    [InlineData("none", "Map at least one schedule.")]
+    [InlineData("one row", "Select a header and data rows in a range of at most 150,000 cells.")]
+    [InlineData("headings", "BSE_Statements needs recognized, unique column headings.")]
+    [InlineData("data", "Bank!B3 contains data. Select clearing for that schedule or change the range.")]
+    [InlineData("cleared", null)]
+    public async Task W4MappingRules(string case_, string? message)
+    {
+        var template = Output("Template.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            var sheet = book.AddWorksheet("Bank");
+            sheet.Cell("B2").Value = "Account"; sheet.Cell("C2").Value = case_ == "headings" ? "Account" : "Closing";
+            sheet.Cell("B3").Value = "Last year's account";
+            book.SaveAs(template);
+        }
+        var mapped = Output("Mapped.xlsx");
+        WorkpaperRange[] mappings = case_ == "none" ? [] : [new("BSE_Statements", "Bank", case_ == "one row" ? "B2:C2" : "B2:C5", [], null)];
+        var clear = new HashSet<string>(case_ == "cleared" ? ["BSE_Statements"] : []);
+        var save = () => FirmWorkpaper.SaveTemplateAsync(template, mapped, mappings, clear);
+        if (message is not null)
+        {
+            Assert.Equal(message, (await Assert.ThrowsAnyAsync<InvalidDataException>(save)).Message);
+            Assert.False(File.Exists(mapped));
+            return;
+        }
+        await save();
+        using var result = new XLWorkbook(mapped);
+        Assert.True(result.Worksheet("Bank").Cell("B3").IsEmpty());
+        Assert.Equal("Account", result.Worksheet("Bank").Cell("B2").GetString());
+    }
 }
