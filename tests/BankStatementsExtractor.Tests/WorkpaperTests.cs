@@ -44,17 +44,23 @@ static class Workspace
 
     internal static string Activity(MainWindow main) => main.FindControl<TextBlock>("Activity")!.Text ?? "";
 
-    /// <summary>Waits for the newest dialog over the owner and hands it back once its buttons are free.</summary>
+    /// <summary>Waits for the newest dialog over the owner and hands it back once it can be closed.</summary>
     internal static async Task<Window> DialogAsync(Window owner, Func<Window, bool>? match = null)
     {
         for (var wait = 0; wait < 400; wait++)
         {
             if (owner.OwnedWindows.LastOrDefault(window => window.IsVisible && (match?.Invoke(window) ?? true)) is { } dialog
-                && Buttons(dialog).Any() && Buttons(dialog).All(button => button.IsEnabled || (string?)button.Content is "Activate online"))
+                && Buttons(dialog).Any(button => button.IsCancel && button.IsEnabled))
                 return dialog;
             await Task.Delay(25);
         }
         throw new TimeoutException("No dialog opened.");
+    }
+
+    internal static async Task WaitAsync(Func<bool> done)
+    {
+        for (var wait = 0; wait < 400 && !done(); wait++) await Task.Delay(25);
+        Assert.True(done());
     }
 
     internal static IEnumerable<T> Find<T>(Window dialog) where T : Control =>
