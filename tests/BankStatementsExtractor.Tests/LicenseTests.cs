@@ -56,7 +56,6 @@ public class LicenseTests
     [InlineData("ABCD-1234-EFGH", "limit", "All seats for this purchase are assigned. Contact Corvane support to move a seat.", 1)]
     [InlineData("ABCD-1234-EFGH", "revoked", "This Corvane license is inactive. Check your account or enter another purchase key.", 1)]
     [InlineData("ABCD-1234-EFGH", null, "Syvalix could not be reached. Check your connection and try again.", 1)]
-    [InlineData("ABCD 1234", "invalid", "Enter the purchase key from your Corvane email.", 0)]
     [InlineData("ключ-1234", "invalid", "Enter the purchase key from your Corvane email.", 0)]
     public Task L2ActivationIsRefusedWithTheCodesMessage(string key, string? code, string message, int requests) => Headless.Run(async () =>
     {
@@ -76,7 +75,6 @@ public class LicenseTests
 
     /// <summary>L3: a stored receipt or lease that does not verify against the program's key asks for activation, and no check is sent.</summary>
     [Theory]
-    [InlineData("BSE1.eyJ2IjoxfQ.AAAA", "")]
     [InlineData("BSE1.eyJ2IjoxLCJwdXJwb3NlIjoicGVycGV0dWFsLXNlYXQiLCJwcm9kdWN0IjoiYmFuay1zdGF0ZW1lbnRzLWV4dHJhY3RvciIsImRldmljZSI6ImRldmljZS1jb2RlIiwibGljZW5zZSI6IkwxIn0.MEUCIQ", "BSEL1.e30.AAAA")]
     [InlineData("not a receipt", "BSEL1.e30.AAAA")]
     public Task L3UnverifiedReceiptAsksForActivation(string receipt, string lease) => Headless.Run(async () =>

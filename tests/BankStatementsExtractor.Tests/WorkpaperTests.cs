@@ -146,6 +146,10 @@ public class WorkpaperTests
         var evidence = book.Worksheet("Source evidence");
         Assert.NotEmpty(evidence.Pictures);
         Assert.Contains("#page=1", evidence.Cell("G2").GetHyperlink().ExternalAddress.ToString());
+        engagement.Statements.Single().Brokerage = new BrokerageData();
+        await Workpaper.SaveAsync(path, engagement.Statements.Single(), default, engagement);
+        using var brokerage = new XLWorkbook(path);
+        Assert.Equal(["Brokerage activity", "Holdings"], brokerage.Worksheets.Select(sheet => sheet.Name).Skip(5));
         Workspace.Set(main, "engagementDirty", false);
         main.Close();
     });
