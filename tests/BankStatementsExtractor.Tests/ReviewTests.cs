@@ -215,4 +215,235 @@ public class ReviewTests
         Assert.Empty(Get<Engagement>(main, "engagement").Statements);
         main.Close();
     });
+
+    static readonly string[][] ErrorRows = [Rows[0], ["11/07", "Grocery store", "120.25", "", "1,389.75"], ["11/12", "Electric utility", "130.25", "", "1,249.50"]];
+
+    [Fact]
+    public Task OpeningAStatementShowsItsBalancesRowsExceptionsAndPages() => Headless.Run(async () =>
+    {
+        var (main, _) = await OpenStatement(StatementPdf("open.pdf", "1,249.50", ErrorRows, pages: 2));
+        Assert.Equal(["$1,000.00", "$1,249.50", "$1,249.50", "$0.00"], new[] { "OpeningValue", "CalculatedValue", "ClosingValue", "VarianceValue" }.Select(name => Text(main, name)));
+        Assert.Equal(3, main.FindControl<ListBox>("TransactionList")!.ItemCount);
+        Assert.Equal("Exceptions (2)", main.FindControl<Button>("ExceptionsTab")!.Content);
+        Assert.Equal("Page 1 / 2", Text(main, "PageLabel"));
+        Click(main, "NextClick");
+        await Until(() => Get<int>(main, "displayedPage") == 2);
+        Assert.Equal("Page 2 / 2", Text(main, "PageLabel"));
+        Click(main, "ZoomInClick");
+        Assert.Equal("135%", main.FindControl<Button>("ZoomLabel")!.Content);
+        Click(main, "ZoomFitClick");
+        Assert.Equal("Fit", main.FindControl<Button>("ZoomLabel")!.Content);
+        main.Close();
+    });
+
+    [Fact]
+    public Task SelectingARowAFieldABalanceOrAnExceptionShowsItsSource() => Headless.Run(async () =>
+    {
+        var (main, statement) = await OpenStatement(StatementPdf("trace.pdf", "1,249.50", ErrorRows));
+        string[] Shown() => [Text(main, "EvidenceTitle")!, Text(main, "EvidenceText")!.Split('\n').Last()];
+        main.FindControl<ListBox>("TransactionList")!.SelectedIndex = 1;
+        Assert.Equal(["Transaction 2", "Page 1 · 11/07 Grocery store 120.25 1,389.75"], Shown());
+        Assert.True(main.FindControl<Control>("Highlight")!.IsVisible && main.FindControl<Control>("EvidenceCrop")!.IsVisible);
+        Call(main, "FieldClick", new Button { DataContext = statement.Transactions[1], Tag = "Debit" }, new RoutedEventArgs());
+        Assert.Equal(["Debit · Transaction 2", "Page 1 · 120.25"], Shown());
+        Call(main, "CashEvidenceClick", new Button { Tag = "Opening" }, new RoutedEventArgs());
+        Assert.Equal(["Opening balance", "Page 1 · 1,000.00"], Shown());
+        main.FindControl<ListBox>("ExceptionList")!.SelectedIndex = 0;
+        Assert.Equal(["Exception · Transaction 2", "Page 1 · 1,389.75"], Shown());
+        Assert.True(main.FindControl<Control>("RereadButton")!.IsVisible);
+        main.Close();
+    });
+
+    [Fact]
+    public Task F8AndShiftF8StepThroughExceptionsAndWrapAround() => Headless.Run(async () =>
+    {
+        var main = Open();
+        await Import(main, StatementPdf("steps.pdf", "1,249.50", ErrorRows));
+        var exceptions = main.FindControl<ListBox>("ExceptionList")!;
+        var visited = new List<int>();
+        foreach (var modifiers in new[] { RawInputModifiers.None, RawInputModifiers.None, RawInputModifiers.None, RawInputModifiers.Shift })
+        {
+            main.KeyPress(Key.F8, modifiers, PhysicalKey.F8, null);
+            visited.Add(exceptions.SelectedIndex);
+        }
+        Assert.Equal([0, 1, 0, 1], visited);
+        Assert.True(main.FindControl<Control>("ExceptionsView")!.IsVisible);
+        main.Close();
+    });
+
+    [Fact]
+    public Task EditingARowNeedsANameAndReasonAndIsRecorded() => Headless.Run(async () =>
+    {
+        var main = Open();
+        await Import(main, StatementPdf("edit.pdf", "1,249.50", ErrorRows));
+        var statement = Get<Statement>(main, "statement");
+        main.FindControl<ListBox>("TransactionList")!.SelectedIndex = 1;
+        Click(main, "EditRowClick");
+        var editor = await Dialog(main);
+        var boxes = Boxes(editor);
+        boxes[4].Text = "1379.75";
+        Press(editor, "Save changes");
+        Assert.Equal("Enter your name and a reason for this change.", Error(editor));
+        boxes[5].Text = "Dana Lee";
+        boxes[6].Text = "Printed balance checked";
+        Press(editor, "Save changes");
+        Assert.Empty(main.OwnedWindows);
+        Assert.Equal(1379.75m, statement.Transactions[1].Balance);
+        var change = Get<Engagement>(main, "engagement").History.Single();
+        Assert.Equal(("Dana Lee", "1389.75", "1379.75", "Printed balance checked"), (change.Actor, change.Before, change.After, change.Reason));
+        Assert.Equal("Exceptions (0)", main.FindControl<Button>("ExceptionsTab")!.Content);
+        main.Close();
+    });
+
+    [Theory]
+    [InlineData("13/45", "", "120.25", false, false, "Enter a valid date (such as 10/31) and a description before including this row.")]
+    [InlineData("13/45", "", "120.25", false, true, null)]
+    [InlineData("11/07", "-5.00", "", false, false, "Enter amounts with up to two decimal places. Credits and debits must be positive or zero.")]
+    [InlineData("11/07", "", "120.255", false, false, "Enter amounts with up to two decimal places. Credits and debits must be positive or zero.")]
+    [InlineData("11/07", "", "", true, false, "Enter a credit or debit before confirming this row.")]
+    public Task RowEditsAreCheckedBeforeTheyApply(string date, string credit, string debit, bool reviewed, bool excluded, string? message) => Headless.Run(async () =>
+    {
+        var main = Open();
+        await Import(main, StatementPdf($"checks-{date.Replace('/', '-')}-{credit}-{debit}-{reviewed}-{excluded}.pdf"));
+        main.FindControl<ListBox>("TransactionList")!.SelectedIndex = 1;
+        Click(main, "EditRowClick");
+        var editor = await Dialog(main);
+        var boxes = Boxes(editor);
+        (boxes[0].Text, boxes[2].Text, boxes[3].Text, boxes[5].Text, boxes[6].Text) = (date, credit, debit, "Dana Lee", "Checked");
+        var checks = editor.GetLogicalDescendants().OfType<CheckBox>().ToArray();
+        (checks[0].IsChecked, checks[1].IsChecked) = (reviewed, excluded);
+        Press(editor, "Save changes");
+        Assert.Equal(message, main.OwnedWindows.Count == 0 ? null : Error(editor));
+        main.Close();
+    });
+
+    [Fact]
+    public Task ABalanceOverrideAppliesAndABlankRestoresTheCapturedValue() => Headless.Run(async () =>
+    {
+        var main = Open();
+        await Import(main, StatementPdf("balances.pdf"));
+        var statement = Get<Statement>(main, "statement");
+        async Task Override(string closing)
+        {
+            Click(main, "BalancesClick");
+            var editor = await Dialog(main);
+            var boxes = Boxes(editor);
+            (boxes[1].Text, boxes[2].Text, boxes[3].Text) = (closing, "Dana Lee", "Checked the closing balance");
+            Press(editor, "Save changes");
+            Assert.Empty(main.OwnedWindows);
+        }
+        await Override("1,400.00");
+        Assert.Equal((1400.00m, 1400.00m, "−$20.25"), (statement.ClosingOverride, statement.ClosingValue, Text(main, "VarianceValue")));
+        await Override("");
+        Assert.Equal((null, 1379.75m, "$0.00"), (statement.ClosingOverride, statement.ClosingValue, Text(main, "VarianceValue")));
+        Assert.Equal(["1379.75 → 1400.00", "1400.00 → 1379.75"], Get<Engagement>(main, "engagement").History.Select(change => change.Before + " → " + change.After));
+        main.Close();
+    });
+
+    [Fact]
+    public Task ReReadingABoxByOcrProposesItsTextAndAppliesTheRecordedCorrection() => Headless.Run(async () =>
+    {
+        var (main, statement) = await OpenStatement(StatementPdf("reread.pdf", "1,249.50", ErrorRows));
+        var row = statement.Transactions[1];
+        var printed = statement.Transactions[0].Evidence[Field.Balance].Box;
+        var box = Region.FromEdges(printed.X - 0.01, printed.Y - 0.005, printed.Right + 0.01, printed.Bottom + 0.005);
+        var reading = (Task)Call(main, "RereadRegionAsync", new RegionCorrection(statement, row, Field.Balance), 1, box)!;
+        var proposal = await Dialog(main);
+        var boxes = Boxes(proposal);
+        Assert.Equal("1,500.00", boxes[0].Text);
+        (boxes[1].Text, boxes[2].Text) = ("Dana Lee", "Read the balance again");
+        Press(proposal, "Apply correction");
+        await reading;
+        Assert.Equal(1500.00m, row.Balance);
+        Assert.Equal(("Dana Lee", "1389.75", "1500.00"), Get<Engagement>(main, "engagement").History.Select(change => (change.Actor, change.Before, change.After)).Single());
+        main.Close();
+    });
+
+    [Fact]
+    public Task TheRowOverlayMarksCapturedPossiblyMissedAndExcludedRows() => Headless.Run(async () =>
+    {
+        var (main, statement) = await OpenStatement(StatementPdf("coverage.pdf", "1,249.50", ErrorRows));
+        var missed = statement.Transactions[0];
+        statement.Transactions.Remove(missed);
+        statement.Transactions[0].Excluded = true;
+        Click(main, "ToggleCoverageClick");
+        Assert.StartsWith("2 captured · 1 possible misses on this page", Text(main, "CoverageLegend"));
+        var marks = SourceCoverage.Inspect(statement);
+        Assert.Equal([(true, true), (true, false), (false, false)], marks.Select(mark => (mark.Captured, mark.Excluded)));
+        Assert.Equal(missed.Source.Box.CenterY, marks[2].Source.Box.CenterY, 3);
+        Get<Engagement>(main, "engagement").ReviewedSourceRows.Add(SourceCoverage.Key(statement.Id, marks[2].Source));
+        Click(main, "ToggleCoverageClick");
+        Click(main, "ToggleCoverageClick");
+        Assert.StartsWith("2 captured · 0 possible misses on this page", Text(main, "CoverageLegend"));
+        Assert.Equal(3, main.FindControl<Canvas>("CoverageLayer")!.Children.Count);
+        main.Close();
+    });
+
+    [Fact]
+    public Task OpenOriginalHandsTheFilesPathToTheSystemOpener() => Headless.Run(async () =>
+    {
+        var bin = Directory.CreateDirectory(Path.Combine(Folder, "bin")).FullName;
+        var log = Path.Combine(Folder, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{log}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = StatementPdf("original file.pdf");
+        var main = Open();
+        await Import(main, path);
+        var searched = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + searched);
+        try { Click(main, "OpenOriginalClick"); }
+        finally { Environment.SetEnvironmentVariable("PATH", searched); }
+        await Until(() => File.Exists(log) && File.ReadAllText(log).Length > 0);
+        Assert.Equal(path, File.ReadAllText(log));
+        File.Delete(path);
+        Click(main, "OpenOriginalClick");
+        Assert.Equal("Could not open the original. The file is unavailable.", Text(main, "Activity"));
+        main.Close();
+    });
+
+    [Fact]
+    public Task TheReviewReportListsHistoryAndOpenExceptionsWhoseLinksOpenTheEvidence() => Headless.Run(async () =>
+    {
+        var main = Open();
+        await Import(main, StatementPdf("report.pdf", "1,249.50", ErrorRows));
+        var statement = Get<Statement>(main, "statement");
+        Get<Engagement>(main, "engagement").Record(statement.Id, "Dana Lee", "Edit", "Closing balance", "1249.50", "1250.00", "Checked");
+        Click(main, "ReviewHistoryClick");
+        var report = await Dialog(main);
+        var texts = report.GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Text).ToArray();
+        Assert.Contains("Awaiting sign-off · 2 open exception(s)", texts);
+        Assert.Contains("Edit · Closing balance", texts);
+        Assert.Contains("RUNNING · report.pdf", texts);
+        report.GetLogicalDescendants().OfType<Button>().Where(button => (button.Content as string)?.StartsWith("View Page 1") == true)
+            .ElementAt(1).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Empty(main.OwnedWindows);
+        Assert.True(main.FindControl<Control>("ExceptionsView")!.IsVisible);
+        Assert.Equal(1, main.FindControl<ListBox>("ExceptionList")!.SelectedIndex);
+        main.Close();
+    });
+
+    [Fact]
+    public Task SignOffRefusesAnEditorAndNeedsOpenExceptionsAcknowledgedWithANote() => Headless.Run(async () =>
+    {
+        var main = Open();
+        await Import(main, StatementPdf("signoff.pdf", "1,249.50", ErrorRows));
+        var engagement = Get<Engagement>(main, "engagement");
+        engagement.Record(Get<Statement>(main, "statement").Id, "Dana Lee", "Edit", "Closing balance", "1249.50", "1250.00", "Checked");
+        Click(main, "SignOffClick");
+        var editor = await Dialog(main);
+        var boxes = Boxes(editor);
+        (boxes[0].Text, boxes[1].Text) = ("Pat Quinn", "dana lee");
+        Press(editor, "Sign off");
+        Assert.Equal("Use a reviewer name distinct from the preparer and editors.", Error(editor));
+        boxes[1].Text = "Sam Park";
+        Press(editor, "Sign off");
+        Assert.Equal("Acknowledge the open exceptions and add a review note.", Error(editor));
+        editor.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        boxes[2].Text = "Running balances explained by the client";
+        Press(editor, "Sign off");
+        Assert.Empty(main.OwnedWindows);
+        Assert.True(engagement.SignedOff);
+        Assert.Equal(("Sam Park", "Pat Quinn", "Sign-off"), (engagement.Review!.Reviewer, engagement.Preparer, engagement.History[^1].Action));
+        main.Close();
+    });
 }
