@@ -1,7 +1,9 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
@@ -117,14 +119,19 @@ public class ReviewTests
     });
 
     [Fact]
-    public Task SeveralFilesMakeAPacketImportThatQueuesTheUnreadableOne() => Headless.Run(async () =>
+    public Task DroppingSeveralFilesMakesAPacketImportThatQueuesTheUnreadableOne() => Headless.Run(async () =>
     {
         var main = Open();
         var broken = Path.Combine(Folder, "packet", "broken.pdf");
         var first = StatementPdf("packet/first.pdf");
         File.WriteAllText(broken, "not a statement");
-        await Import(main, first, StatementPdf("packet/second.pdf", "1,400.00"), broken);
+        var dropped = new DataTransfer();
+        foreach (var path in new[] { first, StatementPdf("packet/second.pdf", "1,400.00"), broken })
+            dropped.Add(DataTransferItem.CreateFile((await main.StorageProvider.TryGetFileFromPathAsync(new Uri(path)))!));
+        main.DragDrop(new Point(300, 300), RawDragEventType.DragEnter, dropped, DragDropEffects.Copy);
+        main.DragDrop(new Point(300, 300), RawDragEventType.Drop, dropped, DragDropEffects.Copy);
         var engagement = Get<Engagement>(main, "engagement");
+        await Until(() => engagement.IntakeFailures.Count > 0 && Get<CancellationTokenSource?>(main, "operation") is null);
         Assert.Equal(2, engagement.Statements.Count);
         Assert.Contains(engagement.IntakeFailures.Keys, key => key.EndsWith("broken.pdf"));
         Assert.True(main.FindControl<Control>("PacketWorkspace")!.IsVisible);
@@ -446,4 +453,81 @@ public class ReviewTests
         Assert.Equal(("Sam Park", "Pat Quinn", "Sign-off"), (engagement.Review!.Reviewer, engagement.Preparer, engagement.History[^1].Action));
         main.Close();
     });
+
+    /// <summary>Parses one page whose lines are given as words and their left edges.</summary>
+    static Statement Parse(params (string Text, double X)[][] lines)
+    {
+        var statement = new Statement("built.pdf", [], ".pdf", null);
+        statement.Pages.Add(new SourcePage(1, "PDF text", [.. lines.SelectMany((line, index) => line.SelectMany(word => word.Text.Split(' ')
+            .Select((part, at) => new SourceWord(part, new Region(word.X + at * 0.05, 0.1 + index * 0.03, part.Length * 0.008, 0.01)))))]));
+        StatementParser.Parse(statement);
+        return statement;
+    }
+
+    [Theory]
+    [InlineData("10/31", true)]
+    [InlineData("10/31/2026", true)]
+    [InlineData("2026-10-31", true)]
+    [InlineData("Oct 31", true)]
+    [InlineData("10.31.26", true)]
+    [InlineData("2/29", true)]
+    [InlineData("2/30", false)]
+    [InlineData("13/01", false)]
+    [InlineData("31/10", false)]
+    public void TransactionDatesAreRecognizedInTheirPrintedForms(string text, bool date) =>
+        Assert.Equal(date, StatementParser.IsTransactionDate(text));
+
+    [Theory]
+    [InlineData("(12.00)", null, "12.00", null)]
+    [InlineData("-12.00", null, "12.00", null)]
+    [InlineData("12.00 DR", null, "12.00", null)]
+    [InlineData("+12.00", "12.00", null, null)]
+    [InlineData("$1,234.56 CR", "1234.56", null, null)]
+    [InlineData("1,234.56", null, null, "1234.56")]
+    [InlineData("-12.00 CR", null, null, null)]
+    [InlineData("12.0", null, null, null)]
+    public void ASignedAmountColumnTakesItsDirectionFromTheAmountsOwnSign(string amount, string? credit, string? debit, string? unassigned)
+    {
+        var row = Parse([("Date", 0.06), ("Description", 0.15), ("Amount", 0.70)], [("11/03", 0.06), ("Service fee", 0.15), (amount, 0.70)]).Transactions.SingleOrDefault();
+        Assert.Equal((credit, debit, unassigned), (row?.Credit?.ToString(), row?.Debit?.ToString(), row?.UnclassifiedAmount?.ToString()));
+    }
+
+    [Theory]
+    [InlineData("1,379.75", "1,379.75", "")]
+    [InlineData("1,389.75", "1,379.75", "RUNNING")]
+    [InlineData("1,379.75", "1,400.00", "ENDING_VARIANCE")]
+    [InlineData("", "1,379.75", "RUNNING_MISSING")]
+    public void ReconciliationChainsTheOpeningBalanceThroughTheRowsToTheClosingBalance(string printed, string closing, string issues)
+    {
+        var statement = Parse(
+            [("Beginning balance", 0.06), ("1,000.00", 0.4)],
+            [("Ending balance", 0.06), (closing, 0.4)],
+            [("Date", 0.06), ("Description", 0.15), ("Withdrawals", 0.55), ("Deposits", 0.70), ("Balance", 0.85)],
+            [("11/03", 0.06), ("Payroll", 0.15), ("500.00", 0.70), ("1,500.00", 0.85)],
+            [("11/07", 0.06), ("Grocery", 0.15), ("120.25", 0.55), (printed, 0.85)]);
+        var result = Reconciler.Check(statement);
+        Assert.Equal((1379.75m, issues), (result.ComputedEnding, string.Join(",", result.Issues.Select(issue => issue.Code))));
+    }
+
+    [Theory]
+    [InlineData(false, "Pat Quinn", "Sam Park", true, "Checked", "Import a statement before signing off.")]
+    [InlineData(true, "", "Sam Park", true, "Checked", "Enter the preparer's name first.")]
+    [InlineData(true, "Pat Quinn", "PAT QUINN", true, "Checked", "Use a reviewer name distinct from the preparer and editors.")]
+    [InlineData(true, "Pat Quinn", " Dana Lee ", true, "Checked", "Use a reviewer name distinct from the preparer and editors.")]
+    [InlineData(true, "Pat Quinn", " ", true, "Checked", "Use a reviewer name distinct from the preparer and editors.")]
+    [InlineData(true, "Pat Quinn", "Sam Park", false, "Checked", "Acknowledge the open exceptions and add a review note.")]
+    [InlineData(true, "Pat Quinn", "Sam Park", true, " ", "Acknowledge the open exceptions and add a review note.")]
+    [InlineData(true, "Pat Quinn", "Sam Park", true, "Checked", null)]
+    public void SignOffNeedsAnIndependentReviewerAndAcknowledgedExceptions(bool imported, string preparer, string reviewer, bool acknowledge, string note, string? error)
+    {
+        var engagement = new Engagement();
+        var statement = new Statement("empty.pdf", [], ".pdf", null);
+        if (imported) engagement.Statements.Add(statement);
+        engagement.Record(statement.Id, "Dana Lee", "Edit", "Closing balance", "1.00", "2.00", "Checked");
+        // An earlier sign-off by the same reviewer does not make them an editor.
+        engagement.Record(statement.Id, "Sam Park", "Sign-off", "Engagement", "", "", "Signed");
+        engagement.Preparer = preparer;
+        Assert.Equal(error, engagement.Sign(reviewer, note, acknowledge));
+        Assert.Equal(error is null, engagement.SignedOff);
+    }
 }
