@@ -638,16 +638,15 @@ public static class DocumentReader
         {
             throw new InvalidDataException(partial.Problem ?? "No readable text was found in this region.");
         }
-        // Words are joined in StatementParser.Lines order. Min over nullable confidences skips
-        // nulls and gives null only when no word has one.
-        SourceWord[] words = [.. StatementParser.Lines(partial).SelectMany(line => line.Words)];
-        Region covered = Region.Around([.. words.Select(word => word.Box)]);
-        Region mapped = Region.FromEdges(
-            Map(covered.X),
-            MapY(covered.Y),
-            Map(covered.Right),
-            MapY(covered.Bottom)
-        );
+        // Words are joined in StatementParser.Lines order, on boxes mapped back to the page so
+        // its line tolerance applies; in the enlarged crop a descender would split a line. Min
+        // over nullable confidences skips nulls and gives null only when no word has one.
+        SourceWord[] words =
+        [
+            .. StatementParser.Lines(partial with { Words = [.. partial.Words.Select(word => word with { Box = MapBox(word.Box), LayoutBox = word.LayoutBox is { } layout ? MapBox(layout) : null })] })
+                .SelectMany(line => line.Words),
+        ];
+        Region mapped = Region.Around([.. words.Select(word => word.Box)]);
         if (mapped.Width <= 0 || mapped.Height <= 0)
         {
             throw new InvalidDataException("The reading has no valid source box.");
@@ -659,6 +658,8 @@ public static class DocumentReader
             string.Join(' ', words.Select(word => word.Text)),
             words.Min(word => word.Confidence)
         );
+
+        Region MapBox(Region box) => Region.FromEdges(Map(box.X), MapY(box.Y), Map(box.Right), MapY(box.Bottom));
 
         // Undoes the margin and the scale, then clamps to the crop and normalizes to the page.
         double Map(double location)

@@ -366,6 +366,17 @@ public class ReviewTests
         main.Close();
     });
 
+    [Theory]
+    [InlineData("Card purchase hardware")]
+    [InlineData("Grocery supply store")]
+    public async Task RegionalOcrKeepsTheWordOrderOfTheField(string description)
+    {
+        var statement = await DocumentReader.ReadFileAsync(StatementPdf($"{description}.pdf", rows: [Rows[0], ["11/07", description, "120.25", "", "1,379.75"]]), null, default);
+        var printed = statement.Transactions[1].Evidence[Field.Description].Box;
+        var reading = await DocumentReader.RecognizeRegionAsync(statement, 1, Region.FromEdges(printed.X - 0.01, printed.Y - 0.005, printed.Right + 0.01, printed.Bottom + 0.005));
+        Assert.Equal(description, reading.Text);
+    }
+
     [Fact]
     public Task TheRowOverlayMarksCapturedPossiblyMissedAndExcludedRows() => Headless.Run(async () =>
     {
