@@ -354,7 +354,13 @@ public class ReviewTests
         var row = statement.Transactions[1];
         var printed = statement.Transactions[0].Evidence[Field.Balance].Box;
         var box = Region.FromEdges(printed.X - 0.01, printed.Y - 0.005, printed.Right + 0.01, printed.Bottom + 0.005);
-        var reading = (Task)Call(main, "RereadRegionAsync", new RegionCorrection(statement, row, Field.Balance), 1, box)!;
+        Call(main, "FieldClick", new Button { DataContext = row, Tag = "Balance" }, new RoutedEventArgs());
+        Click(main, "RereadClick");
+        Assert.True(main.FindControl<Control>("RegionActions")!.IsVisible);
+        main.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(main.FindControl<Control>("RegionActions")!.IsVisible);
+        Click(main, "RereadClick");
+        var reading = (Task)Call(main, "CompleteRegionAsync", box)!;
         var proposal = await Dialog(main);
         var boxes = Boxes(proposal);
         Assert.Equal("1,500.00", boxes[0].Text);
