@@ -19,57 +19,33 @@ public sealed partial class MainWindow : Window {
         // ignored.
         if (operation is not null) return;
         var movements = EngagementMovements.Read(PacketIntake.Inspect(engagement).Statements);
-        var withdrawals = movements.Where(item => item.Amount < 0).ToArray();
-        if (withdrawals.Length == 0) {
+        var state = new TransferDialogState { window = this, withdrawals = movements.Where(item => item.Amount < 0).ToArray() };
+        if (state.withdrawals.Length == 0) {
             await ShowNoticeAsync("Follow a transfer",
                 "Import statements with verified account assignments, periods, and withdrawals.");
             return;
         }
 
-        var filter = Input(null, "Amount, account, date or description");
-        var picker = new ComboBox { MaxWidth = 550, HorizontalAlignment = HorizontalAlignment.Stretch };
-        var visible = Array.Empty<BankMovement>();
-        BankMovement? selected = null;
-        void Refresh() {
-            var text = filter.Text?.Trim() ?? "";
-            // An empty filter lists every withdrawal. A match on the displayed amount, account,
-            // typed date or description also keeps a row. The list is capped at 100 so the picker
-            // stays short.
-            visible = withdrawals
-                .Where(item => text.Length == 0 ||
-                    Display.Money(item.Amount).Contains(text, StringComparison.OrdinalIgnoreCase) ||
-                    item.Statement.Account.Contains(text, StringComparison.OrdinalIgnoreCase) ||
-                    item.Typed.Contains(text, StringComparison.OrdinalIgnoreCase) ||
-                    item.Entry.Description.Contains(text, StringComparison.OrdinalIgnoreCase))
-                .Take(100).ToArray();
-            picker.ItemsSource = visible.Select(item => $"{Display.Money(item.Amount)} · {item.Date:MMM d} · {item.Typed}").ToArray();
-            // The first visible row is preselected, and an empty result clears the selection.
-            picker.SelectedIndex = visible.Length == 0 ? -1 : 0;
-            selected = visible.Length == 0 ? null : visible[0];
-        }
-        Refresh();
-        filter.TextChanged += (_, _) => Refresh();
+        state.filter = Input(null, "Amount, account, date or description");
+        state.picker = new ComboBox { MaxWidth = 550, HorizontalAlignment = HorizontalAlignment.Stretch };
+        state.ApplyFilter();
+        state.filter.TextChanged += state.OnFilterChanged;
 
         await ShowEditorAsync("Follow a transfer",
             "Choose a withdrawal. The app compares other accounts within three calendar days.",
-            [Labeled("Find withdrawal", filter), Labeled("Withdrawal", picker)], () => {
-                // The choice is read again from the picker on confirm, since the user may have
-                // changed it after the last refresh.
-                selected = picker.SelectedIndex >= 0 && picker.SelectedIndex < visible.Length
-                    ? visible[picker.SelectedIndex] : null;
-                return selected is null ? "Choose a withdrawal first." : null;
-            }, 600, "Find deposits");
-        if (selected is null) return;
+            [Labeled("Find withdrawal", state.filter), Labeled("Withdrawal", state.picker)], state.ValidateWithdrawal, 600, "Find deposits");
+        if (state.selected is null) return;
+        var selected = state.selected;
 
-        var matches = EngagementMovements.Trace(selected, movements);
+        state.matches = EngagementMovements.Trace(selected, movements);
+        var matches = state.matches;
         if (matches.Count == 0) {
             await ShowReportAsync("No matching deposits found", selected.Label,
                 ("Source", new[] { new ReportItem("Withdrawal", selected.Entry.Description, [selected.Evidence("View withdrawal")]) }));
             return;
         }
 
-        TransferCandidate? candidate = null;
-        var options = new ComboBox {
+        state.options = new ComboBox {
             MaxWidth = 630,
             SelectedIndex = 0,
             ItemsSource = matches.Select((item, index) => $"{index + 1}. " +
@@ -79,13 +55,8 @@ public sealed partial class MainWindow : Window {
         // A count of exactly 100 is shown as "100+", because the list may have been cut off at
         // that size.
         await ShowEditorAsync("Possible transfer matches", $"{selected.Label}\n{matches.Count}{(matches.Count == 100 ? "+" : "")} candidate(s). Verify the source before deciding.",
-            [Labeled("Deposit candidate", options)], () => {
-                candidate = options.SelectedIndex >= 0 && options.SelectedIndex < matches.Count
-                    ? matches[options.SelectedIndex] : null;
-                // Any candidate may be compared, so nothing is rejected here.
-                return null;
-            }, 680, "Compare evidence");
-        if (candidate is not null) await ShowTransferEvidenceAsync(candidate);
+            [Labeled("Deposit candidate", state.options)], state.ValidateCandidate, 680, "Compare evidence");
+        if (state.candidate is not null) await ShowTransferEvidenceAsync(state.candidate);
     }
 
     async Task ShowTransferEvidenceAsync(TransferCandidate candidate) {
@@ -195,55 +166,38 @@ public sealed partial class MainWindow : Window {
             var file = await PickLocalAsync("Choose a ledger CSV", LedgerCsv);
             if (file is null) return;
             // The picker's items follow the group order, so SelectedIndex indexes groups directly.
-            var picker = new ComboBox { ItemsSource = groups.Select(group => group.First().Account).ToArray(), SelectedIndex = 0 };
-            var start = Input(null, "YYYY-MM-DD");
-            var end = Input(null, "YYYY-MM-DD");
-            var reverse = new CheckBox { Content = "Reverse cash signs from this export" };
-            var actor = Input(packetActor.Length > 0 ? packetActor : engagement.Preparer, "Your name");
-            (string Account, string Label, DateOnly Start, DateOnly End, bool Reverse, string Actor)? chosen = null;
-            // The date fields are prefilled from the first statement's period in the chosen group.
-            // Changing the account overwrites any dates already typed.
-            void Refresh() {
-                var group = picker.SelectedIndex >= 0 && picker.SelectedIndex < groups.Length ? groups[picker.SelectedIndex] : null;
-                var period = group?.First().Metadata.Period;
-                if (group is not null && period is not null) {
-                    start.Text = period.Start.ToString("yyyy-MM-dd");
-                    end.Text = period.End.ToString("yyyy-MM-dd");
-                }
-            }
-            picker.SelectionChanged += (_, _) => Refresh();
-            Refresh();
+            var dialog = new LedgerImportDialog { window = this, groups = groups, file = file };
+            dialog.picker = new ComboBox { ItemsSource = groups.Select(group => group.First().Account).ToArray(), SelectedIndex = 0 };
+            dialog.start = Input(null, "YYYY-MM-DD");
+            dialog.end = Input(null, "YYYY-MM-DD");
+            dialog.reverse = new CheckBox { Content = "Reverse cash signs from this export" };
+            dialog.actor = Input(packetActor.Length > 0 ? packetActor : engagement.Preparer, "Your name");
+            // The date fields are prefilled from the chosen account's statement periods. Changing
+            // the account overwrites any dates already typed.
+            dialog.picker.SelectionChanged += dialog.OnPickerChanged;
+            dialog.UpdateDatePeriod();
             await ShowEditorAsync("Import ledger CSV",
                 "Use one cash account per export. Positive signed amounts and ledger debits are treated as money in.",
-                [Labeled("Bank account", picker), Labeled("Start date", start), Labeled("End date", end), reverse, Labeled("Your name", actor)], () => {
-                    var group = picker.SelectedIndex >= 0 && picker.SelectedIndex < groups.Length ? groups[picker.SelectedIndex] : null;
-                    if (group is null) return "Choose an account.";
-                    // Both dates must be exact yyyy-MM-dd. A one-day range is allowed, but a start
-                    // after the end is not.
-                    if (!DateOnly.TryParseExact(start.Text?.Trim(), "yyyy-MM-dd", out var first) ||
-                        !DateOnly.TryParseExact(end.Text?.Trim(), "yyyy-MM-dd", out var last) || first > last)
-                        return "Enter a valid ledger date range.";
-                    if (string.IsNullOrWhiteSpace(actor.Text)) return "Enter your name.";
-                    chosen = (group.Key, group.First().Account, first, last, reverse.IsChecked == true, actor.Text!.Trim());
-                    return null;
-                }, 505, "Run tie-out");
+                [Labeled("Bank account", dialog.picker), Labeled("Start date", dialog.start), Labeled("End date", dialog.end), dialog.reverse, Labeled("Your name", dialog.actor)],
+                dialog.ValidateSelection, 505, "Run tie-out");
             // chosen stays null unless the editor's check passed, for example when the editor is
             // dismissed.
-            if (chosen is not { } scope) return;
+            if (dialog.chosen is not { } scope) return;
+            dialog.scope = scope;
             using var token = BeginOperation("Reading ledger CSV…");
+            dialog.token = token;
             try {
-                var imported = await Task.Run(() => LedgerImport.Read(file,
-                    scope.Account, scope.Label, scope.Start, scope.End, scope.Reverse, token.Token));
-                // An account keeps at most one ledger. A new import replaces the previous one for
-                // the same account key, and the old file name goes into the audit record.
-                var previous = engagement.Ledgers.FirstOrDefault(item => item.AccountKey == imported.AccountKey);
+                var imported = await Task.Run(dialog.ReadLedger, token.Token);
+                // A new import replaces the ledger with the same account and period, and the old
+                // file name goes into the audit record.
+                var previous = engagement.Ledgers.FirstOrDefault(dialog.MatchesScope);
                 if (previous is not null) engagement.Ledgers.Remove(previous);
                 engagement.Ledgers.Add(imported);
                 EnablePacketReview();
                 // A ledger import belongs to no statement document, so the record uses an empty
                 // document id.
-                engagement.Record(Guid.Empty, scope.Actor, "Import ledger", scope.Label, previous?.FileName, imported.FileName,
-                    $"Ledger tie-out scope {scope.Start:yyyy-MM-dd} through {scope.End:yyyy-MM-dd}.", null, null, true);
+                engagement.Record(Guid.Empty, scope.Actor, "Import ledger", scope.Account, previous?.FileName, imported.FileName,
+                    $"Ledger tie-out scope {scope.From:yyyy-MM-dd} through {scope.To:yyyy-MM-dd}.", null, null, true);
                 EngagementChanged();
                 SetActivity($"{imported.Entries.Length} ledger lines imported.");
             } finally { EndOperation(); }
