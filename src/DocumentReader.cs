@@ -507,6 +507,8 @@ public static class DocumentReader
         byte[] png;
         try
         {
+            // Off Windows the WinRT renderer is not touched: its module finalizer ends the process.
+            if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Windows PDF rendering is unavailable.");
             using IRandomAccessStream stream =
                 new MemoryStream(statement.SourceBytes, false).AsRandomAccessStream();
             Windows.Data.Pdf.PdfDocument document =
@@ -695,7 +697,7 @@ public static class DocumentReader
     }
 
     /// <summary>
-    /// Windows OCR is used unless BANK_TESSERACT is set. An empty Windows result is returned as is,
+    /// Windows OCR is used on Windows unless BANK_TESSERACT is set. An empty Windows result is returned as is,
     /// and only a Windows failure falls through to Tesseract sparse-text mode (--psm 11).
     /// </summary>
     private static async Task<SourcePage> OcrPageAsync(
@@ -705,7 +707,7 @@ public static class DocumentReader
     )
     {
         string? windowsProblem = null;
-        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("BANK_TESSERACT")))
+        if (OperatingSystem.IsWindows() && string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("BANK_TESSERACT")))
         {
             try
             {
