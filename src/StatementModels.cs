@@ -6,7 +6,6 @@ namespace BankStatementsExtractor;
 
 public sealed record BankMovement(PacketStatement Statement, Transaction Entry, DateOnly Date, decimal Amount)
 {
-    public string Typed => Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     public SourceSpan Source => Entry.Evidence.GetValueOrDefault(Amount > 0L ? Field.Credit : Field.Debit) ?? Entry.Source;
 
     public PositionEvidence Evidence(string label) => new(
