@@ -12,5 +12,12 @@ public static class Headless
 
     public static Task<T> Run<T>(Func<Task<T>> action) => session.Value.Dispatch(action, CancellationToken.None);
 
+    /// <summary>Waits on the UI thread until the condition holds, then asserts it.</summary>
+    public static async Task Until(Func<bool> condition, int seconds = 240)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition() && DateTime.UtcNow < end;) await Task.Delay(25);
+        Assert.True(condition());
+    }
+
     public static Task Run(Func<Task> action) => session.Value.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
 }

@@ -87,12 +87,6 @@ public class PacketTests
 
     static Statement? Shown(MainWindow main) => (Statement?)Named<ListBox>(main, "Documents").SelectedItem?.GetType().GetProperty("Statement")!.GetValue(Named<ListBox>(main, "Documents").SelectedItem);
 
-    static async Task Until(Func<bool> condition)
-    {
-        for (var wait = 0; wait < 600 && !condition(); wait++) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     /// <summary>Imports the client folder as the window's folder import does, which opens the queue.</summary>
     static async Task<MainWindow> ImportAsync(string folder, MainWindow? main = null)
     {
@@ -106,7 +100,7 @@ public class PacketTests
     /// <summary>Fills the open editor's text boxes in order (null keeps a value) and presses its save button; returns the refusal shown, or null once it closed.</summary>
     static async Task<string?> Save(MainWindow main, params string?[] values)
     {
-        await Until(() => main.OwnedWindows.Count > 0);
+        await Headless.Until(() => main.OwnedWindows.Count > 0);
         var dialog = main.OwnedWindows[^1];
         var boxes = dialog.GetLogicalDescendants().OfType<TextBox>().ToArray();
         for (var index = 0; index < values.Length; index++) if (values[index] != null) boxes[index].Text = values[index];
@@ -151,7 +145,7 @@ public class PacketTests
     {
         var main = await ImportAsync(ClientFolder());
         var candidates = Named<ListBox>(main, "PacketCandidates");
-        await Until(() => candidates.ItemCount > 0);
+        await Headless.Until(() => candidates.ItemCount > 0);
         Assert.Equal("Credit $1,500.00", Assert.Single(candidates.Items)!.ToString());
         Assert.Contains("Closing balance ties with this assignment", Named<TextBlock>(main, "PacketCandidateReason").Text);
         main.Close();
@@ -161,7 +155,7 @@ public class PacketTests
     public Task AcceptingACandidateAsksTheNameOnceRecordsTheCorrectionAndMovesOn() => Headless.Run(async () =>
     {
         var main = await ImportAsync(ClientFolder());
-        await Until(() => Named<Button>(main, "PacketAccept").IsVisible);
+        await Headless.Until(() => Named<Button>(main, "PacketAccept").IsVisible);
         main.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
         Assert.Equal("Enter your name and a reason.", await Save(main, ""));
         Assert.Null(await Save(main, "Dana Lee"));
@@ -255,9 +249,9 @@ public class PacketTests
         var main = await ImportAsync(ClientFolder());
         main.AttachLicense(new TrialLicense());
         Click(main, "CopyMissingClick");
-        await Until(() => main.OwnedWindows.OfType<LicenseWindow>().Any());
+        await Headless.Until(() => main.OwnedWindows.OfType<LicenseWindow>().Any());
         main.OwnedWindows.OfType<LicenseWindow>().Single().Close();
-        await Until(() => Named<TextBlock>(main, "Activity").Text == "Review is free. Activate Syvalix to save or export your work.");
+        await Headless.Until(() => Named<TextBlock>(main, "Activity").Text == "Review is free. Activate Syvalix to save or export your work.");
         Assert.Null(await main.Clipboard!.TryGetTextAsync());
         main.Close();
     });
@@ -274,7 +268,7 @@ public class PacketTests
         var update = Assert.Single(EngagementOf(main).IntakeUpdates);
         Assert.Equal(["2026-02 checking.pdf"], update.AddedFiles);
         Click(main, "IntakeUpdatesClick");
-        await Until(() => main.OwnedWindows.Count > 0);
+        await Headless.Until(() => main.OwnedWindows.Count > 0);
         var texts = main.OwnedWindows[^1].GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text).ToArray();
         Assert.Contains("Cleared · Gap in statement coverage", texts);
         Assert.Contains("New · Closing balance does not carry forward", texts);

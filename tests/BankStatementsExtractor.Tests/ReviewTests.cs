@@ -74,19 +74,13 @@ public class ReviewTests
     {
         var main = Open();
         await Import(main, path);
-        await Until(() => main.FindControl<Image>("PageImage")!.Source is not null);
+        await Headless.Until(() => main.FindControl<Image>("PageImage")!.Source is not null);
         return (main, Get<Statement>(main, "statement"));
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var wait = 0; wait < 600 && !done(); wait++) await Task.Delay(25);
-        Assert.True(done());
     }
 
     static async Task<Window> Dialog(Window owner)
     {
-        await Until(() => owner.OwnedWindows.Count > 0);
+        await Headless.Until(() => owner.OwnedWindows.Count > 0);
         return owner.OwnedWindows[^1];
     }
 
@@ -131,7 +125,7 @@ public class ReviewTests
         main.DragDrop(new Point(300, 300), RawDragEventType.DragEnter, dropped, DragDropEffects.Copy);
         main.DragDrop(new Point(300, 300), RawDragEventType.Drop, dropped, DragDropEffects.Copy);
         var engagement = Get<Engagement>(main, "engagement");
-        await Until(() => engagement.IntakeFailures.Count > 0 && Get<CancellationTokenSource?>(main, "operation") is null);
+        await Headless.Until(() => engagement.IntakeFailures.Count > 0 && Get<CancellationTokenSource?>(main, "operation") is null);
         Assert.Equal(2, engagement.Statements.Count);
         Assert.Contains(engagement.IntakeFailures.Keys, key => key.EndsWith("broken.pdf"));
         Assert.True(main.FindControl<Control>("PacketWorkspace")!.IsVisible);
@@ -234,7 +228,7 @@ public class ReviewTests
         Assert.Equal("Exceptions (2)", main.FindControl<Button>("ExceptionsTab")!.Content);
         Assert.Equal("Page 1 / 2", Text(main, "PageLabel"));
         Click(main, "NextClick");
-        await Until(() => Get<int>(main, "displayedPage") == 2);
+        await Headless.Until(() => Get<int>(main, "displayedPage") == 2);
         Assert.Equal("Page 2 / 2", Text(main, "PageLabel"));
         Click(main, "ZoomInClick");
         Assert.Equal("135%", main.FindControl<Button>("ZoomLabel")!.Content);
@@ -417,7 +411,7 @@ public class ReviewTests
         Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + searched);
         try { Click(main, "OpenOriginalClick"); }
         finally { Environment.SetEnvironmentVariable("PATH", searched); }
-        await Until(() => File.Exists(log) && File.ReadAllText(log).Length > 0);
+        await Headless.Until(() => File.Exists(log) && File.ReadAllText(log).Length > 0);
         Assert.Equal(path, File.ReadAllText(log));
         File.Delete(path);
         Click(main, "OpenOriginalClick");

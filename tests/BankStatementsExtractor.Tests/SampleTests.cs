@@ -11,19 +11,13 @@ public class SampleTests
 {
     const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
-    static async Task Until(Func<bool> condition, int seconds = 240)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition() && DateTime.UtcNow < end;) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     static async Task<MainWindow> Start(string handler)
     {
         var main = new MainWindow();
         main.Show();
         typeof(MainWindow).GetMethod(handler, Private)!.Invoke(main, [main, new RoutedEventArgs()]);
         await Task.Delay(50);
-        await Until(() => typeof(MainWindow).GetField("operation", Private)!.GetValue(main) is null);
+        await Headless.Until(() => typeof(MainWindow).GetField("operation", Private)!.GetValue(main) is null);
         return main;
     }
 
@@ -32,7 +26,7 @@ public class SampleTests
     /// <summary>Waits for the report or notice the handler opens over the window, returns its text and closes it.</summary>
     static async Task<string> TakeDialog(MainWindow main)
     {
-        await Until(() => main.OwnedWindows.Any());
+        await Headless.Until(() => main.OwnedWindows.Any());
         var dialog = main.OwnedWindows.Last();
         await Task.Delay(100);
         var text = string.Join("\n", dialog.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text)

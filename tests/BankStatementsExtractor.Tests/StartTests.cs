@@ -7,12 +7,6 @@ namespace BankStatementsExtractor.Tests;
 
 public class StartTests
 {
-    static async Task Until(Func<bool> condition)
-    {
-        for (var wait = 0; wait < 200 && !condition(); wait++) await Task.Delay(25);
-        Assert.True(condition());
-    }
-
     [Fact]
     public Task LicenseGateReportsTheUnavailableStoreAndTryFreeOpensTheTrialWorkspace() => Headless.Run(async () =>
     {
@@ -21,7 +15,7 @@ public class StartTests
         gate.EnterWorkspace += license => { main = new MainWindow(); main.AttachLicense(license); main.Show(); };
         gate.Show();
         var texts = gate.GetVisualDescendants().OfType<TextBlock>();
-        await Until(() => texts.Any(text => text.Text?.Contains("Could not access the local license store") == true));
+        await Headless.Until(() => texts.Any(text => text.Text?.Contains("Could not access the local license store") == true));
         var tryFree = gate.GetVisualDescendants().OfType<Button>().Single(button => (string?)button.Content == "Try free");
         tryFree.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.NotNull(main);
@@ -29,9 +23,9 @@ public class StartTests
 
         // A save in trial opens the licence dialog over the workspace and, once it closes, refuses.
         var access = (Task<bool>)typeof(MainWindow).GetMethod("RequireExportAccessAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(main, null)!;
-        await Until(() => main.OwnedWindows.OfType<LicenseWindow>().Any());
+        await Headless.Until(() => main.OwnedWindows.OfType<LicenseWindow>().Any());
         var dialog = main.OwnedWindows.OfType<LicenseWindow>().Single();
-        await Until(() => dialog.GetVisualDescendants().OfType<Button>().Single(button => (string?)button.Content == "Done").IsEnabled);
+        await Headless.Until(() => dialog.GetVisualDescendants().OfType<Button>().Single(button => (string?)button.Content == "Done").IsEnabled);
         dialog.Close();
         Assert.False(await access);
         Assert.Equal("Review is free. Activate Syvalix to save or export your work.", main.FindControl<TextBlock>("Activity")!.Text);
