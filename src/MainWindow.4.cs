@@ -121,33 +121,8 @@ public sealed partial class MainWindow : Window
             TextWrapping = Avalonia.Media.TextWrapping.Wrap,
             Foreground = Avalonia.Media.Brush.Parse("#655F74")
         });
-        Control ReportList((string Tab, ReportItem[] Items) report)
-        {
-            var items = new StackPanel { Spacing = 10 };
-            if (report.Items.Length == 0) items.Children.Add(new TextBlock { Text = "Nothing to report.", Foreground = Avalonia.Media.Brush.Parse("#59536B") });
-            foreach (var item in report.Items)
-            {
-                var card = new StackPanel { Spacing = 5 };
-                card.Children.Add(new TextBlock { Text = item.Title, FontWeight = Avalonia.Media.FontWeight.SemiBold, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
-                card.Children.Add(new TextBlock { Text = item.Body, Foreground = Avalonia.Media.Brush.Parse("#59536B"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
-                foreach (var evidence in item.Links)
-                {
-                    var (value, error) = PdfLocator.Normalize(evidence.Source);
-                    string label = error is not null && evidence.Source.Page >= 0 ?
-                        "First page only. " + evidence.Source.Page : value.ToString();
-                    var view = new Button { Content = "View " + evidence.Label + ": " + label, Cursor = new(StandardCursorType.Hand) };
-                    view.Classes.Add("link");
-                    view.Click += (_, _) =>
-                    {
-                        OpenEvidence(evidence);
-                        dialog.Close();
-                    };
-                    card.Children.Add(view);
-                }
-                items.Children.Add(new Border { Background = Avalonia.Media.Brush.Parse("#F7F6FC"), Padding = new(14), CornerRadius = new(8), Child = card });
-            }
-            return new ScrollViewer { Height = 430, Content = items };
-        }
+        var builder = new ReportDialogBuilder { dialog = dialog, window = this };
+        Control ReportList((string Tab, ReportItem[] Items) report) => builder.BuildReportList(report.Items);
         if (second is { } extra)
         {
             var tabs = new TabControl();
@@ -157,7 +132,7 @@ public sealed partial class MainWindow : Window
         }
         else panel.Children.Add(ReportList(first));
         var close = new Button { Content = "Close", IsCancel = true };
-        close.Click += (_, _) => dialog.Close();
+        close.Click += builder.CloseOnClick;
         panel.Children.Add(close);
         dialog.Content = panel;
         await dialog.ShowDialog(this);

@@ -55,7 +55,7 @@ public sealed partial class MainWindow
         var sameAccount = new CheckBox
         {
             Content = "I verified these statements cover the same account",
-            IsChecked = existing?.SameAccountConfirmed
+            IsChecked = existing?.SameAccountConfirmed ?? false
         };
         var useTrade = new CheckBox
         {

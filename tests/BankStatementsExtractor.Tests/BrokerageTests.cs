@@ -112,11 +112,13 @@ public class BrokerageTests
         var boxes = Controls<TextBox>(dialog).ToArray();
         (boxes[0].Text, boxes[1].Text, boxes[2].Text, boxes[3].Text) = ("2026-09-30", "2026-10-01", "2026-10-31", "Dana");
         var compare = Controls<Button>(dialog).Single(button => (string?)button.Content == "Compare holdings");
+        var sameAccount = Controls<CheckBox>(dialog).Single(box => box.Content is "I verified these statements cover the same account");
+        Assert.False(sameAccount.IsChecked);
         Click(compare);
         Assert.Contains(Controls<TextBlock>(dialog), text => text.Text == "Confirm that the two statements cover the same account.");
         Assert.Null(engagement.HoldingsComparison);
 
-        Controls<CheckBox>(dialog).Single(box => box.Content is "I verified these statements cover the same account").IsChecked = true;
+        sameAccount.IsChecked = true;
         Click(compare);
         Assert.Equal(new RollforwardRequest(september.Id, october.Id, new(2026, 9, 30), new(2026, 10, 1), new(2026, 10, 31), true, false), engagement.HoldingsComparison);
         Assert.Equal(("Dana", "Comparison", "Holdings roll-forward"), (engagement.History[^1].Actor, engagement.History[^1].Action, engagement.History[^1].Field));
@@ -144,7 +146,7 @@ public class BrokerageTests
         Assert.Contains("RDGE · Share difference", texts);
         Assert.Contains("Opening 80   Movement -25   Expected 55\nReported 56   Difference -1", texts);
         Assert.Equal(["CRGX · Ties", "MPLE · Ties"], texts.Where(text => text?.EndsWith("· Ties") == true));
-        Assert.Contains(Controls<Button>(report), button => (string?)button.Content == "View Activity 3 · Sold: p. 1");
+        Assert.Contains(Controls<Button>(report), button => (string?)button.Content == "Activity 3 · Sold · p. 1");
         report.Close();
 
         Assert.Contains(engagement.Exceptions(), exception => exception == "RDGE · Share difference");

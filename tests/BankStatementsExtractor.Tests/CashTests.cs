@@ -482,7 +482,7 @@ public class CashTests
         var report = await Dialog(window, "Ledger tie-out");
         Assert.Contains("1 account-period import(s) · 3 open findings", Texts(report));
         Assert.Contains("Bank · Jan 20, 2026 · Northline Bank · checking •0735 · −$2,400.00 · ACH Maple Realty rent\nbooks.csv · line 5", Texts(report));
-        Assert.Contains("View Bank source: p. 1", report.GetLogicalDescendants().OfType<Button>().Select(button => button.Content as string));
+        Assert.Contains("Bank source · p. 1", report.GetLogicalDescendants().OfType<Button>().Select(button => button.Content as string));
         report.Close();
         await running;
         window.Close();

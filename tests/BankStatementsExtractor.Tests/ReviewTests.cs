@@ -7,6 +7,7 @@ using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -230,8 +231,12 @@ public class ReviewTests
         Click(main, "NextClick");
         await Headless.Until(() => Get<int>(main, "displayedPage") == 2);
         Assert.Equal("Page 2 / 2", Text(main, "PageLabel"));
+        var zoomIn = main.FindControl<StackPanel>("PageTools")!.Children.OfType<Button>().Single(button => button.Content is "+");
+        double place = zoomIn.Bounds.X;
         Click(main, "ZoomInClick");
         Assert.Equal("135%", main.FindControl<Button>("ZoomLabel")!.Content);
+        main.UpdateLayout();
+        Assert.Equal(place, zoomIn.Bounds.X);
         Click(main, "ZoomFitClick");
         Assert.Equal("Fit", main.FindControl<Button>("ZoomLabel")!.Content);
         main.Close();
@@ -428,13 +433,19 @@ public class ReviewTests
         Get<Engagement>(main, "engagement").Record(statement.Id, "Dana Lee", "Edit", "Closing balance", "1249.50", "1250.00", "Checked");
         Click(main, "ReviewHistoryClick");
         var report = await Dialog(main);
-        var texts = report.GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Text).ToArray();
-        Assert.Contains("Awaiting sign-off · 2 open exception(s)", texts);
-        Assert.Contains("Edit · Closing balance", texts);
-        Assert.Contains("RUNNING · report.pdf", texts);
-        report.GetLogicalDescendants().OfType<Button>().Where(button => (button.Content as string)?.StartsWith("View Page 1") == true)
+        string?[] Texts() => [.. report.GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Text)];
+        var tabs = report.GetLogicalDescendants().OfType<TabControl>().Single();
+        tabs.SelectedIndex = 1;
+        report.UpdateLayout();
+        Assert.Contains("Edit · Closing balance", Texts());
+        tabs.SelectedIndex = 0;
+        report.UpdateLayout();
+        Assert.Contains("Awaiting sign-off · 2 open exception(s)", Texts());
+        Assert.Contains("RUNNING · report.pdf", Texts());
+        report.GetLogicalDescendants().OfType<Button>().Where(button => (button.Content as string) == "Page 1 · p. 1")
             .ElementAt(1).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Empty(main.OwnedWindows);
+        Dispatcher.UIThread.RunJobs();
         Assert.True(main.FindControl<Control>("ExceptionsView")!.IsVisible);
         Assert.Equal(1, main.FindControl<ListBox>("ExceptionList")!.SelectedIndex);
         main.Close();
