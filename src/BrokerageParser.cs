@@ -94,7 +94,7 @@ internal static partial class BrokerageParser
                 {
                     section = heading.Value;
                     if (layout?.Section != heading) layout = null;
-                    activityHeading = !sawActivity && section == Section.Activity ? line.Span : null;
+                    activityHeading = !sawActivity && section == Section.Activity ? line.Span : activityHeading;
                     continue;
                 }
 
@@ -109,7 +109,7 @@ internal static partial class BrokerageParser
                     }
                 }
                 var candidate = LayoutFor(columns, section);
-                if (candidate is not null) { layout = candidate; continuedPage = false; sawActivity |= candidate.Section == Section.Activity; activityHeading = null; continue; }
+                if (candidate is not null) { layout = candidate; continuedPage = false; sawActivity |= candidate.Section == Section.Activity; continue; }
                 if (columns.Length >= 3 && !line.Words.Any(word => TryNumber(word.Text, out _, out _)))
                 {
                     if (section == Section.Activity)

@@ -233,7 +233,7 @@ public static class DocumentReader
         // the candidate has none.
         if (balanceGain == 0 &&
             (!original.Transactions.Any(t => t.ExpectsBalance) ||
-             candidate.Transactions.Any(t => !t.ExpectsBalance)))
+             candidate.Transactions.Any(t => t.ExpectsBalance)))
         {
             return null;
         }

@@ -122,10 +122,12 @@ public sealed partial class MainWindow
         SourceMethod.Text = statement.Pages.FirstOrDefault(x => x.Number == page)?.Method;
 
         // The page is already on screen, so no render is needed and only the highlight and scroll
-        // are refreshed.
+        // are refreshed. A cancelled render may have hidden the canvas, so it is shown again.
         if (displayedPage == renderedPage)
         {
             previewOperation = null;
+            PreviewMessage.IsVisible = false;
+            PageCanvas.IsVisible = true;
             PositionPreview(scrollToSource: true);
             return;
         }

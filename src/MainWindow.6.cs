@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using ClosedXML.Excel;
 
 
 namespace BankStatementsExtractor;
@@ -33,12 +34,12 @@ public sealed partial class MainWindow : Window
             TemplateCell[] source = this.preview.Sheets[this.sheet.SelectedIndex].Cells;
             int top = source.Min(cell => cell.Row);
             int left = source.Min(cell => cell.Column);
-            // Adds one 27-pixel row per distinct row number and one 94-pixel column per distinct
-            // column number.
+            // Adds one 27-pixel row per row number and one 94-pixel column per column number from
+            // the smallest to the largest, so a row or column with no cell keeps its place.
             this.grid.RowDefinitions = new RowDefinitions(
-                string.Join(",", source.Select(cell => cell.Row).Distinct().Select(_ => "27")));
+                string.Join(",", Enumerable.Range(top, source.Max(cell => cell.Row) - top + 1).Select(_ => "27")));
             this.grid.ColumnDefinitions = new ColumnDefinitions(
-                string.Join(",", source.Select(cell => cell.Column).Distinct().Select(_ => "94")));
+                string.Join(",", Enumerable.Range(left, source.Max(cell => cell.Column) - left + 1).Select(_ => "94")));
             foreach (TemplateCell cell in source)
             {
                 Button button = new()
@@ -73,15 +74,13 @@ public sealed partial class MainWindow : Window
 
                     // Normalises the two corners so either click order gives
                     // top-left:bottom-right. Example: a first click at row 5, column 3 and a
-                    // second at row 2, column 7 give row 2/column 3 to row 5/column 7. Single
-                    // throws if no cell exists at either computed corner.
-                    TemplateCell a = source.Single(item => item.Row == Math.Min(this.corner.Row, cell.Row)
-                        && item.Column == Math.Min(this.corner.Column, cell.Column));
-                    TemplateCell z = source.Single(item => item.Row == Math.Max(this.corner.Row, cell.Row)
-                        && item.Column == Math.Max(this.corner.Column, cell.Column));
+                    // second at row 2, column 7 give row 2/column 3 to row 5/column 7. The
+                    // addresses are built from the numbers, since a corner may hold no cell.
+                    string a = XLHelper.GetColumnLetterFromNumber(Math.Min(this.corner.Column, cell.Column)) + Math.Min(this.corner.Row, cell.Row);
+                    string z = XLHelper.GetColumnLetterFromNumber(Math.Max(this.corner.Column, cell.Column)) + Math.Max(this.corner.Row, cell.Row);
                     // Clears the corner so the next click starts a new range.
                     this.corner = null;
-                    this.address.Text = a.Address + ":" + z.Address;
+                    this.address.Text = a + ":" + z;
                 };
                 this.grid.Children.Add(button);
             }

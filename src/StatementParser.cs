@@ -250,6 +250,8 @@ public static partial class StatementParser
     {
         if (DateTime.TryParseExact(text, ["M/d/yyyy", "M/d/yy", "M/d", "yyyy-M-d", "MMM d", "MMMM d", "MMM d yyyy", "MMM d, yyyy", "MMMM d yyyy", "MMMM d, yyyy"],
             Display.Culture, DateTimeStyles.AllowWhiteSpaces, out _)) return true;
+        // A written date with no year is also tried in leap year 2000, so "Feb 29" reads in any year.
+        if (DateTime.TryParseExact(text + " 2000", ["MMM d yyyy", "MMMM d yyyy"], Display.Culture, DateTimeStyles.AllowWhiteSpaces, out _)) return true;
         var normalized = text.Replace('.', '/').Replace('-', '/');
         var parts = normalized.Split('/');
         if (parts.Length == 2 && int.TryParse(parts[0], out var month) && int.TryParse(parts[1], out var day))
@@ -552,7 +554,7 @@ public static partial class StatementParser
             var active = lines.TakeWhile(l => !RegisterHeader(l)).ToArray();
             if (balances.Count > 0)
                 foreach (var (control, entry) in new[] { (Control.Opening, balances[0]), (Control.Closing, balances[^1]) })
-                    if (active.Any(l => l.Words.Any(w => DateTime.TryParseExact(w.Text, ["M/d/yy", "M/d/yyyy"], Display.Culture, DateTimeStyles.None, out var d) && d.ToString("MM/dd") == entry.Date) ||
+                    if (active.Any(l => l.Words.Any(w => DateTime.TryParseExact(w.Text, ["M/d/yy", "M/d/yyyy"], Display.Culture, DateTimeStyles.None, out var d) && d.ToString("MM/dd", Display.Culture) == entry.Date) ||
                         Money(l, 0).Any(m => m.Value == entry.Amount.Value))) SaveControl(doc, control, entry.Amount);
 
             // A date word here must contain "/" and may carry trailing "_", "-" or "." marks.

@@ -494,6 +494,10 @@ public class CashTests
     {
         var window = Open(await Client(withReserve: true));
         Handler(window, "TraceTransferClick");
+        Click(await Dialog(window, "Follow a transfer"), "Cancel");
+        await Task.Delay(200);
+        Assert.Empty(window.OwnedWindows);
+        Handler(window, "TraceTransferClick");
         var find = await Dialog(window, "Follow a transfer");
         Field<TextBox>(find, "Find withdrawal").Text = "5000";
         Dispatcher.UIThread.RunJobs();

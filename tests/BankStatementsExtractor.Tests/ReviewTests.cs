@@ -231,6 +231,10 @@ public class ReviewTests
         Click(main, "NextClick");
         await Headless.Until(() => Get<int>(main, "displayedPage") == 2);
         Assert.Equal("Page 2 / 2", Text(main, "PageLabel"));
+        // Back to the page on screen before the other page's render ends: the page stays shown.
+        Click(main, "PreviousClick");
+        Click(main, "NextClick");
+        Assert.True(main.FindControl<Control>("PageCanvas")!.IsVisible && !main.FindControl<Control>("PreviewMessage")!.IsVisible);
         var zoomIn = main.FindControl<StackPanel>("PageTools")!.Children.OfType<Button>().Single(button => button.Content is "+");
         double place = zoomIn.Bounds.X;
         Click(main, "ZoomInClick");
