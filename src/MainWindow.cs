@@ -1,117 +1,280 @@
+using System.Collections.ObjectModel;
+using System.Security.Cryptography;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Media;
+using Avalonia.Layout;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using SkiaSharp;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
-using ClosedXML.Excel;
 
 namespace BankStatementsExtractor;
 
-public sealed partial class MainWindow : Window
+public sealed partial class MainWindow
 {
-    private bool showCoverage;
-    const string SampleName = "Northline Checking - October 2026.pdf";
-    const string BrokerageSampleName = "Cedar Ridge Brokerage - Scanned.pdf";
-    private Statement? statement;
-    private Transaction? selectedRow;
-    private SourceSpan? activeSource;
-    private CancellationTokenSource? operation;
-    private CancellationTokenSource? previewOperation;
-    private Bitmap? bitmap;
-    private int displayedPage;
-    private string? engagementPath;
-    private bool engagementDirty;
-    private bool confirmingClose;
-    private bool allowClose;
-    private LicenseMonitor? licenseMonitor;
-    private bool preservePacketView;
-    private bool refreshingPacket;
-    private bool packetCoverage;
-    private bool packetChanges;
-    private bool showingRelated;
-    private CancellationTokenSource? packetRead;
-    private RegionCorrection? evidenceTarget;
-    private Func<Region, Task>? regionAction;
-    private Region? existingBox;
-    private Point? regionStart;
-    private IPointer? regionPointer;
-    private static Action<object>? ErrorCallback;
+    readonly ObservableCollection<DocumentItem> documents = [];
+    int page = 1;
+    double zoom = 1;
+    Engagement engagement = new();
+    PacketInspection packetInspection = new([], []);
+    string packetActor = "";
 
-    const string PriorBrokerageSampleName =
-        "Cedar Ridge Brokerage - September Sample.pdf";
-
-    /// <summary>
-    /// Records one intake update from a snapshot taken before the new files were added. Call it
-    /// only after they are in the engagement, or the comparison misses them.
-    /// </summary>
-    private void RecordIntakeUpdate(
-        PacketInspection before,
-        IReadOnlySet<Guid> ids)
+    public MainWindow()
     {
-        var after = PacketIntake.Inspect(engagement);
-        var update = IntakeUpdate.Compare(before, after, ids);
-        // An import that adds no files and changes no findings leaves no entry and does not mark
-        // the engagement as changed.
-        if (update.AddedFiles.Length == 0 && update.Findings.Length == 0)
-            return;
-        engagement.IntakeUpdates.Add(update);
-        engagement.Touch();
-        EngagementChanged();
-        // Any finding state other than "Cleared" counts as new or changed in this summary.
-        SetActivity(
-            $"{update.AddedFiles.Length} new file(s) · {update.Findings.Count(row => row.State == "Cleared")} cleared · {update.Findings.Count(row => row.State != "Cleared")} new or changed findings.");
+        InitializeComponent();
+        WireTemplates();
+        Documents.ItemsSource = documents;
+        AddHandler(DragDrop.DragOverEvent, DragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        AddHandler(DragDrop.DropEvent, Dropped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        Closing += ConfirmEngagementClose;
+        AddHandler(KeyDownEvent, ReviewKeyDown, RoutingStrategies.Tunnel);
+        SizeChanged += (_, _) => PositionPreview();
+        Closed += (_, _) =>
+        {
+            // Closing the window cancels every running read and releases the page bitmap.
+            operation?.Cancel();
+            previewOperation?.Cancel();
+            packetRead?.Cancel();
+            bitmap?.Dispose();
+        };
+        // Only the first matching flag applies. The packet sample wins over the brokerage sample,
+        // and the brokerage sample wins over the plain sample.
+        if (Environment.GetCommandLineArgs()
+            .Contains("--packet-sample", StringComparer.Ordinal))
+        {
+            // Deferred to Opened so the sample loads once the window exists.
+            Opened += (_, _) => PacketSampleClick(this, new RoutedEventArgs());
+        }
+        else if (Environment.GetCommandLineArgs()
+                 .Contains("--brokerage-sample", StringComparer.Ordinal))
+        {
+            Opened += (_, _) => BrokerageSampleClick(this, new RoutedEventArgs());
+        }
+        else if (Environment.GetCommandLineArgs()
+                 .Contains("--sample", StringComparer.Ordinal))
+        {
+            Opened += (_, _) => SampleClick(this, new RoutedEventArgs());
+        }
     }
 
-    private async void IntakeUpdatesClick(
-        object? sender,
-        RoutedEventArgs e)
+    async void ImportClick(object? _, RoutedEventArgs e)
     {
-        // Does nothing while another operation is running.
-        if (operation is not null)
-            return;
-        // LINQ Reverse lists the newest update first without changing the stored order. Each
-        // update gives one header row, followed by its findings.
-        ReportItem[] items = engagement.IntakeUpdates
-            .AsEnumerable()
-            .Reverse()
-            .ToArray()
-            .SelectMany(update
-                => new[]
+        if (operation is not null) return;
+        try
+        {
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            {
+                Title = "Import statements",
+                AllowMultiple = true,
+                FileTypeFilter = [StatementFiles]
+            });
+            await ImportAsync(files);
+        }
+        catch (Exception error)
+        {
+            SetActivity("Import could not start. " + error.Message);
+        }
+    }
+
+    async Task ImportAsync(IEnumerable<IStorageItem> items, StatementLayout? profile = null)
+    {
+        if (operation is not null) return;
+        var selected = items.ToArray();
+        if (selected.Length == 0) return;
+        // Several items or any folder make this a packet import. Documents are not auto-selected,
+        // and failures go to packet review instead of a dialog.
+        var packet = selected.Length > 1 || selected.Any(item => item is IStorageFolder);
+        // The existing IDs and inspection let RecordIntakeUpdate describe what this import
+        // changed. Both are absent when the engagement was empty.
+        var beforeIds = engagement.Statements.Select(doc => doc.Id).ToHashSet();
+        PacketInspection? before = beforeIds.Count == 0
+            ? null
+            : PacketIntake.Inspect(engagement);
+        using var cancellation = BeginOperation("Importing statements…");
+        var failures = new Dictionary<string, string>();
+        var added = 0;
+        try
+        {
+            // Items with no local path are dropped without a failure entry.
+            var files = selected.OfType<IStorageFile>()
+                .Select(file => file.TryGetLocalPath())
+                .OfType<string>()
+                .ToArray();
+            var folders = selected.OfType<IStorageFolder>()
+                .Select(folder => folder.TryGetLocalPath())
+                .OfType<string>()
+                .ToArray();
+
+            // Discovery may record failures itself, so "nothing found" is reported only when it
+            // returned neither paths nor failures.
+            var paths = await Task.Run(() => FindImportFiles(files, folders, failures, cancellation.Token), cancellation.Token);
+            if (paths.Length == 0 && failures.Count == 0)
+            {
+                SetActivity("No supported statements were found.");
+                return;
+            }
+            if (packet) EnablePacketReview();
+            for (var index = 0; index < paths.Length; index++)
+            {
+                cancellation.Token.ThrowIfCancellationRequested();
+                var path = paths[index];
+                var name = Path.GetFileName(path);
+                var sourceLabel = IntakeFileLabel(path, folders);
+                var label = packet ? $"{index + 1} of {paths.Length} · {sourceLabel}" : name;
+                var progress = new Progress<string>(value => SetActivity(label + " · " + value));
+                try
                 {
-                    new ReportItem(
-                        $"Import · {update.Time.ToLocalTime():g}",
-                        update.AddedFiles.Length
-                        + " file(s) added · "
-                        + update.Unchanged
-                        + " findings unchanged.\n"
-                        + string.Join(", ", update.AddedFiles),
-                        Array.Empty<PositionEvidence>())
-                }.Concat(update.Findings.Select(item
-                    => new ReportItem(
-                        item.State + " · " + item.Title,
-                        item.Detail,
-                        item.DocumentId is { } documentId
-                        && item.Evidence is not null
-                            ? [new PositionEvidence(
-                                documentId,
-                                "Source",
-                                item.Evidence)]
-                            : Array.Empty<PositionEvidence>()))))
-            .ToArray();
-        await ShowReportAsync(
-            "What changed after import",
-            "Each update compares the queue before and after the new files arrived.",
-            ("Updates", items));
+                    // A repeat of an open path is skipped only if its SHA-256 also matches, so an
+                    // edited file at the same path is read as a new statement. The path comparison
+                    // ignores case only on Windows.
+                    var earlier = documents.Where(item => string.Equals(item.Statement.OriginalPath, path,
+                        OperatingSystem.IsWindows()
+                            ? StringComparison.OrdinalIgnoreCase
+                            : StringComparison.Ordinal)).ToArray();
+                    if (earlier.Length > 0)
+                    {
+                        string hash;
+                        await using (var stream = File.OpenRead(path))
+                            hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellation.Token));
+                        var match = earlier.FirstOrDefault(item => item.Statement.ContentHash == hash);
+                        if (match is not null)
+                        {
+                            // Packet imports skip duplicates silently so the selection does not
+                            // jump.
+                            if (!packet) Documents.SelectedItem = match;
+                            continue;
+                        }
+                    }
+                    var statement = await Task.Run(() => DocumentReader.ReadFileAsync(path, progress,
+                        cancellation.Token, profile), cancellation.Token);
+                    AddDocument(new DocumentItem(statement), !packet);
+                    // A successful read clears any failure recorded earlier under the same label,
+                    // so a retry resolves that intake failure.
+                    if (engagement.IntakeFailures.Remove(sourceLabel))
+                    {
+                        engagement.Touch();
+                        EngagementChanged();
+                    }
+                    added++;
+                }
+                catch (Exception error) when (error is not OperationCanceledException)
+                {
+                    failures[sourceLabel] = error.Message;
+                }
+            }
+            SetActivity(failures.Count == 0
+                ? (added == 0 ? "Selected statements are already open." : $"Imported {added} {(added == 1 ? "statement" : "statements")}.")
+                : $"Imported {added}. Failed {failures.Count}.");
+            // A dialog appears only for a non-packet import into an empty engagement. Otherwise
+            // failures are kept on the engagement for packet review.
+            if (failures.Count > 0 && !packet && before is null)
+            {
+                await ShowNoticeAsync("Some files could not be imported",
+                    string.Join(Environment.NewLine, failures.Select(failure => failure.Key + " · " + failure.Value)));
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            SetActivity($"Import canceled. {added} {(added == 1 ? "statement" : "statements")} imported.");
+        }
+        finally
+        {
+            // Runs in finally so that failures gathered before a cancellation are still saved on
+            // the engagement.
+            if (packet || before is not null)
+            {
+                if (failures.Count > 0)
+                {
+                    EnablePacketReview();
+                    foreach (var (source, message) in failures) engagement.IntakeFailures[source] = message;
+                    engagement.Touch();
+                    EngagementChanged();
+                }
+            }
+            EndOperation();
+            // An intake update is recorded only when an existing engagement actually gained
+            // statements or failures.
+            if (before is not null && (added > 0 || failures.Count > 0))
+            {
+                EnablePacketReview();
+                RecordIntakeUpdate(before, beforeIds);
+            }
+            if ((packet || before is not null) && engagement.PacketReviewEnabled) ShowPacketOverview();
+        }
+    }
+
+    void DragOver(object? sender, DragEventArgs e)
+    {
+        // Drops are accepted only while idle and only when files are carried.
+        e.DragEffects = operation is null && e.DataTransfer.Contains(DataFormat.File)
+            ? DragDropEffects.Copy
+            : DragDropEffects.None;
+    }
+
+    async void Dropped(object? sender, DragEventArgs e)
+    {
+        try
+        {
+            // A missing file list becomes empty, which ImportAsync ignores.
+            await ImportAsync(e.DataTransfer.TryGetFiles() ?? []);
+        }
+        catch (Exception error)
+        {
+            SetActivity("Import failed. " + error.Message);
+        }
+    }
+
+    async void SampleClick(object? _, RoutedEventArgs e) => await OpenSampleAsync(SampleName);
+    async void BrokerageSampleClick(object? _, RoutedEventArgs e) => await OpenSampleAsync(BrokerageSampleName);
+
+    async Task OpenSampleAsync(string name)
+    {
+        if (operation is not null) return;
+        // A sample that is already open is reselected instead of read again.
+        var existing = documents.FirstOrDefault(x => x.Sample && x.Statement.Name == name);
+        if (existing is not null)
+        {
+            Documents.SelectedItem = existing;
+            return;
+        }
+        using var cancellation = BeginOperation("Reading sample…");
+        try
+        {
+            // The name is escaped because it becomes a path segment of the asset URI.
+            using var stream = AssetLoader.Open(new Uri("avares://BankStatementsExtractor/Assets/" + Uri.EscapeDataString(name)));
+            using var data = new MemoryStream();
+            await stream.CopyToAsync(data, cancellation.Token);
+            var statement = await Task.Run(() => DocumentReader.ReadAsync(name, data.ToArray(),
+                cancellation: cancellation.Token), cancellation.Token);
+            AddDocument(new DocumentItem(statement, true));
+            SetActivity("Sample loaded. Select a field to see its source.");
+        }
+        catch (OperationCanceledException)
+        {
+            SetActivity("Sample import canceled.");
+        }
+        catch (Exception error)
+        {
+            SetActivity("Sample could not be loaded. " + error.Message);
+        }
+        finally
+        {
+            EndOperation();
+        }
+    }
+
+    void AddDocument(DocumentItem item, bool select = true)
+    {
+        // The engagement and the visible list grow together. DocumentCount mirrors the list.
+        engagement.Statements.Add(item.Statement);
+        engagement.Touch();
+        EngagementChanged();
+        documents.Add(item);
+        DocumentCount.Text = documents.Count.ToString();
+        if (select) Documents.SelectedItem = item;
     }
 }
