@@ -223,15 +223,15 @@ public static class DocumentReader
             return null;
         }
 
-        int balanceGain = ScoreStatement(candidate) - ScoreStatement(original);
-        if (balanceGain < 0 || candidate.Transactions.Count == 0)
+        int scoreGain = ScoreStatement(candidate) - ScoreStatement(original);
+        if (scoreGain < 0 || candidate.Transactions.Count == 0)
         {
             return null;
         }
 
         // On a tie, the candidate wins only if the first reading had rows expecting a balance and
         // the candidate has none.
-        if (balanceGain == 0 &&
+        if (scoreGain == 0 &&
             (!original.Transactions.Any(t => t.ExpectsBalance) ||
              candidate.Transactions.Any(t => t.ExpectsBalance)))
         {
@@ -659,10 +659,10 @@ public static class DocumentReader
             words.Min(word => word.Confidence)
         );
 
-        Region MapBox(Region box) => Region.FromEdges(Map(box.X), MapY(box.Y), Map(box.Right), MapY(box.Bottom));
+        Region MapBox(Region box) => Region.FromEdges(MapX(box.X), MapY(box.Y), MapX(box.Right), MapY(box.Bottom));
 
         // Undoes the margin and the scale, then clamps to the crop and normalizes to the page.
-        double Map(double location)
+        double MapX(double location)
         {
             double sourceX =
                 x + (location * image.Width - 20) * width / scaledWidth;
