@@ -106,12 +106,12 @@ public static partial class StatementParser
                     columns = null;
                     continue;
                 }
-                if (dates.Length == 0 && Heads(line) is { Length: > 0 } mapped2)
+                if (dates.Length == 0 && Heads(line) is { Length: > 0 } heads)
                 {
-                    anchors = mapped2;
+                    anchors = heads;
                     // Explicit credit or debit columns override the section, so direction comes
                     // from the column.
-                    if (mapped2.Any(a => a.Column is Column.Credit or Column.Debit)) section = null;
+                    if (heads.Any(a => a.Column is Column.Credit or Column.Debit)) section = null;
                     expectingBalance = true;
                     pending = null;
                     columns = null;
@@ -229,7 +229,7 @@ public static partial class StatementParser
         if (money.Count > 0) descriptionWords = descriptionWords.Take(Math.Max(0, money[0].First - dateWords.Length));
         else if (anchors.Length > 0) descriptionWords = descriptionWords.TakeWhile(w => w.ReadingBox.Right < anchors[0].X - .035);
         var description = descriptionWords.ToArray();
-        if (description.Length > 0) { var d = line.Trace(description); row.Description = d.Text; row.Evidence[Field.Description] = d; }
+        if (description.Length > 0) { var source = line.Trace(description); row.Description = source.Text; row.Evidence[Field.Description] = source; }
         if (money.Count == 0) row.ExtractionNotes.Add("No readable transaction amount was found.");
         else FillAmounts(row, money, anchors, section);
         return row;
@@ -673,8 +673,8 @@ public static partial class StatementParser
                     // Only the amount after the ending-balance date, up to the next date, is taken
                     // as the closing balance.
                     for (var i = 0; balanceDate is not null && i + 1 < words.Count; i++)
-                        if (words[i].Text == balanceDate && Money(Slice(line, words.Skip(i + 1).TakeWhile(w => !IsTransactionDate(w.Text))), 0) is [var control])
-                            SaveControl(doc, Control.Closing, control);
+                        if (words[i].Text == balanceDate && Money(Slice(line, words.Skip(i + 1).TakeWhile(w => !IsTransactionDate(w.Text))), 0) is [var amount])
+                            SaveControl(doc, Control.Closing, amount);
                 }
                 else if (checkStarts.Length > 0)
                 {
@@ -768,8 +768,8 @@ public static partial class StatementParser
             var amounts = Money(lines[i + 1], 0);
             foreach (var (header, control) in new[] { (headers[0], Control.Opening), (headers[1], Control.Closing) })
             {
-                var table = amounts.Where(a => Math.Abs(a.Source.Box.X - header.Box.X) < .025).ToArray();
-                if (table is [var amount]) SaveControl(doc, control, amount);
+                var matching = amounts.Where(a => Math.Abs(a.Source.Box.X - header.Box.X) < .025).ToArray();
+                if (matching is [var amount]) SaveControl(doc, control, amount);
             }
         }
     }
