@@ -843,18 +843,18 @@ public static class DocumentReader
     {
         double radians = degrees * Math.PI / 180;
         double sin = Math.Sin(radians), cos = Math.Cos(radians);
-        (double, double)[] corners =
+        (double X, double Y)[] corners =
         [
             Map(left, top), Map(right, top), Map(right, bottom), Map(left, bottom),
         ];
         return Region.FromEdges(
-            corners.Min(p => p.Item1),
-            corners.Min(p => p.Item2),
-            corners.Max(p => p.Item1),
-            corners.Max(p => p.Item2)
+            corners.Min(p => p.X),
+            corners.Min(p => p.Y),
+            corners.Max(p => p.X),
+            corners.Max(p => p.Y)
         );
 
-        (double, double) Map(double x, double y) => (
+        (double X, double Y) Map(double x, double y) => (
             0.5 + ((x - width / 2.0) * cos - (y - height / 2.0) * sin) / width,
             0.5 + ((x - width / 2.0) * sin + (y - height / 2.0) * cos) / height
         );

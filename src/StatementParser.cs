@@ -370,12 +370,12 @@ public static partial class StatementParser
             // The first part runs from the first "total" up to the second one, and the second part
             // runs to the end of the line.
             var part = new SourceLine(line.Span.Page, line.Words.Skip(start).Take((i == 0 ? parts[1] : line.Words.Count) - start).ToArray());
-            return (FindControl(part.Text), Money(part, 0));
+            return (Control: FindControl(part.Text), Amounts: Money(part, 0));
         }).ToArray();
         // Both halves must be credit or debit totals with exactly one amount each, or the line is
         // left for normal parsing.
-        if (resolved.Any(p => p.Item1 is not (Control.Credits or Control.Debits) || p.Item2.Count != 1)) return false;
-        foreach (var part in resolved) SaveControl(statement, part.Item1!.Value, part.Item2[0]);
+        if (resolved.Any(p => p.Control is not (Control.Credits or Control.Debits) || p.Amounts.Count != 1)) return false;
+        foreach (var part in resolved) SaveControl(statement, part.Control!.Value, part.Amounts[0]);
         return true;
     }
     private static void FillAmounts(Transaction row, IReadOnlyList<MoneyToken> money, Anchor[] anchors, Column? section)
