@@ -646,7 +646,7 @@ public static class DocumentReader
             .. StatementParser.Lines(partial with { Words = [.. partial.Words.Select(word => word with { Box = MapBox(word.Box), LayoutBox = word.LayoutBox is { } layout ? MapBox(layout) : null })] })
                 .SelectMany(line => line.Words),
         ];
-        Region mapped = Region.Around([.. words.Select(word => word.Box)]);
+        Region mapped = Region.Around(words.Select(word => word.Box));
         if (mapped.Width <= 0 || mapped.Height <= 0)
         {
             throw new InvalidDataException("The reading has no valid source box.");

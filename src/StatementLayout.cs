@@ -87,7 +87,7 @@ public sealed record StatementLayout(string Name, LayoutKind Kind, LayoutColumn[
                         headers.Add(Region.Around(parts.Select(word => word.ReadingBox)));
                 }
                 if (headers.Count > 0)
-                    columns.Add(column with { Position = headers.MinBy(box => Math.Abs(box.X - column.Position.X))! });
+                    columns.Add(column with { Position = headers.MinBy(box => Math.Abs(box.X - column.Position.X)) });
             }
             if (columns.Count == Columns.Length)
             {

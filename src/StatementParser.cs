@@ -375,7 +375,7 @@ public static partial class StatementParser
         // Both halves must be credit or debit totals with exactly one amount each, or the line is
         // left for normal parsing.
         if (resolved.Any(p => p.Control is not (Control.Credits or Control.Debits) || p.Amounts.Count != 1)) return false;
-        foreach (var part in resolved) SaveControl(statement, part.Control!.Value, part.Amounts[0]);
+        foreach (var part in resolved) SaveControl(statement, part.Control.Value, part.Amounts[0]);
         return true;
     }
     private static void FillAmounts(Transaction row, IReadOnlyList<MoneyToken> money, Anchor[] anchors, Column? section)
