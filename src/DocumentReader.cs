@@ -912,7 +912,7 @@ public static class DocumentReader
         // orientations that swap width and height.
         bool rotated = origin is >= SKEncodedOrigin.LeftTop and <= SKEncodedOrigin.LeftBottom;
         // For example, a 4000 × 3000 photo tagged RightTop gets scale 0.8 and becomes 2400 × 3200.
-        double scale = Math.Min(1, 3200.0 / Math.Max(source.Width, source.Height));
+        double scale = Math.Min(1, RenderSize / (double)Math.Max(source.Width, source.Height));
         int width = Math.Max(1, (int)Math.Round((rotated ? source.Height : source.Width) * scale));
         int height = Math.Max(1, (int)Math.Round((rotated ? source.Width : source.Height) * scale));
         using var corrected = new SKBitmap(width, height, false);
