@@ -54,7 +54,7 @@ internal static partial class BrokerageParser
         statement.Brokerage = data;
         var section = Section.Other;
         Layout layout = null;
-        var continuedPage = false;
+        var mappedLayout = false;
         var accounts = new HashSet<string>(StringComparer.Ordinal);
         var sawActivity = false;
         var accountConflict = false;
@@ -62,8 +62,8 @@ internal static partial class BrokerageParser
 
         foreach (var (_, lines) in pages)
         {
-            if (continuedPage) layout = null;
-            continuedPage = false;
+            if (mappedLayout) layout = null;
+            mappedLayout = false;
             for (var index = 0; index < lines.Count; index++)
             {
                 var line = lines[index];
@@ -84,7 +84,7 @@ internal static partial class BrokerageParser
                     var mapped = profile.Kind == LayoutKind.BrokerageHoldings ? Section.Holdings :
                         section == Section.Pending ? Section.Pending : Section.Activity;
                     layout = new Layout(mapped, [.. mappedColumns.Select(column => new Column(column.Field, column.Position))]);
-                    continuedPage = true;
+                    mappedLayout = true;
                     sawActivity |= mapped == Section.Activity;
                     activityHeading = null;
                     continue;
@@ -109,7 +109,7 @@ internal static partial class BrokerageParser
                     }
                 }
                 var candidate = LayoutFor(columns, section);
-                if (candidate is not null) { layout = candidate; continuedPage = false; sawActivity |= candidate.Section == Section.Activity; continue; }
+                if (candidate is not null) { layout = candidate; mappedLayout = false; sawActivity |= candidate.Section == Section.Activity; continue; }
                 if (columns.Length >= 3 && !line.Words.Any(word => TryNumber(word.Text, out _, out _)))
                 {
                     if (section == Section.Activity)
@@ -143,9 +143,9 @@ internal static partial class BrokerageParser
         if (first[^4..] != second[^4..]) return false;
         if (first.Length == 4 || second.Length == 4) return true;
 
-        var firstMasked = first.All(char.IsDigit);
-        var secondMasked = second.All(char.IsDigit);
-        return !(firstMasked && secondMasked);
+        var firstUnmasked = first.All(char.IsDigit);
+        var secondUnmasked = second.All(char.IsDigit);
+        return !(firstUnmasked && secondUnmasked);
     }
 
     private static bool IsPageFurniture(SourceLine line) =>
