@@ -133,24 +133,24 @@ public static class HoldingsRollforward
 
         foreach (var transaction in currentStatement.Transactions)
         {
-            if (transaction.Brokerage is not { } text || text.PendingSettlement)
+            if (transaction.Brokerage is not { } record || record.PendingSettlement)
             {
                 continue;
             }
-            var action = text.Text(BrokerageField.Activity);
-            if (action.Length == 0) action = text.Text(BrokerageField.Description);
+            var action = record.Text(BrokerageField.Activity);
+            if (action.Length == 0) action = record.Text(BrokerageField.Description);
             var movement = ShareAction(action);
             // Lines with no share action and no quantity, such as cash-only entries, are ignored.
             // A quantity with an unrecognized action still reaches the review flag below.
-            if (movement == 0 && !text.Values.ContainsKey(BrokerageField.Quantity))
+            if (movement == 0 && !record.Values.ContainsKey(BrokerageField.Quantity))
             {
                 continue;
             }
-            var symbol = Symbol(text);
-            var quantity = text.Values.GetValueOrDefault(BrokerageField.Quantity);
+            var symbol = Symbol(record);
+            var quantity = record.Values.GetValueOrDefault(BrokerageField.Quantity);
             var evidence = new PositionEvidence(currentStatement.Id,
                 $"Activity {transaction.Number} · {action}",
-                quantity?.Source ?? text.Values.GetValueOrDefault(BrokerageField.Activity)?.Source ?? text.Source);
+                quantity?.Source ?? record.Values.GetValueOrDefault(BrokerageField.Activity)?.Source ?? record.Source);
             if (symbol is null)
             {
                 unassigned.Add(evidence);
@@ -161,7 +161,7 @@ public static class HoldingsRollforward
             position.Evidence.Add(evidence);
             // The activity type gets its own evidence entry only when it was read from a different
             // source than the quantity.
-            if (text.Values.GetValueOrDefault(BrokerageField.Activity) is { Source: not null } actionValue
+            if (record.Values.GetValueOrDefault(BrokerageField.Activity) is { Source: not null } actionValue
                 && actionValue.Source != evidence.Source)
             {
                 position.Evidence.Add(new PositionEvidence(currentStatement.Id,
@@ -169,10 +169,10 @@ public static class HoldingsRollforward
             }
             // Trade date is used only when requested and present; otherwise settlement date, then
             // the transaction's own date.
-            var tradeText = request.UseTradeDate ? text.Text(BrokerageField.Date) : null;
+            var tradeText = request.UseTradeDate ? record.Text(BrokerageField.Date) : null;
             var date = tradeText is { Length: > 0 }
                 ? tradeText
-                : text.Text(BrokerageField.SettlementDate) is { Length: > 0 } settlement
+                : record.Text(BrokerageField.SettlementDate) is { Length: > 0 } settlement
                     ? settlement : transaction.Date;
             // Checks run in order and stop at the first flag, so an out-of-period date hides any
             // later problem with the same activity.
