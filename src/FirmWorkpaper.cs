@@ -383,17 +383,17 @@ public static class FirmWorkpaper
                 map.Cell("A1").Value = ColumnMapMarker;
                 // Map layout: column A holds the schedule, B the field count, and C onward the
                 // field labels, one row per schedule. Resolve reads the same layout.
-                int columnsInsteadOfRows = 2;
+                int mapRow = 2;
                 foreach (WorkpaperRange range in mappings.Where(item => item.Fields is not null))
                 {
                     string[] fields = range.Fields!;
-                    map.Cell(columnsInsteadOfRows, 1).Value = range.Schedule;
-                    map.Cell(columnsInsteadOfRows, 2).Value = fields.Length;
+                    map.Cell(mapRow, 1).Value = range.Schedule;
+                    map.Cell(mapRow, 2).Value = fields.Length;
                     for (int index = 0; index < fields.Length; index++)
                     {
-                        map.Cell(columnsInsteadOfRows, index + 3).Value = fields[index];
+                        map.Cell(mapRow, index + 3).Value = fields[index];
                     }
-                    columnsInsteadOfRows++;
+                    mapRow++;
                 }
                 // VeryHidden cannot be unhidden from Excel's sheet menu.
                 map.Visibility = XLWorksheetVisibility.VeryHidden;
@@ -551,7 +551,7 @@ public static class FirmWorkpaper
                     // formatting wins. For example, -1234.5 shows as a red (1,234.50).
                     if (cell.Style.NumberFormat.NumberFormatId == 0 && value.Amount)
                     {
-                        cell.Style.NumberFormat.Format = "#,##0.00;[Red](#,##0.00);0.00";
+                        cell.Style.NumberFormat.Format = Workpaper.AmountFormat;
                     }
                     // ISO dates are applied only when the template gave the cell no format.
                     if (value.Cell.Type == XLDataType.DateTime && cell.Style.NumberFormat.NumberFormatId == 0 &&
