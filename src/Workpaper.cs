@@ -23,11 +23,11 @@ public static class Workpaper
         var issues = workbook.AddWorksheet("Exceptions");
         var evidence = workbook.AddWorksheet("Source evidence");
         var references = new List<(IXLCell Cell, string Label, SourceSpan Span)>();
-        var lastRow = statement.Transactions.Count;
+        var transactionCount = statement.Transactions.Count;
         // Keeps formula ranges at least I2:I2 when there are no transactions, so the end row never
         // falls above the start row. Transactions occupy rows 2 to count + 1, for example rows 2
         // to 4 for three entries.
-        var lastRange = Math.Max(2, lastRow + 1);
+        var lastRange = Math.Max(2, transactionCount + 1);
         var brokerage = statement.Brokerage;
         var activityLabel = brokerage == null ? "" : " cash";
         // When the cash ledger is incomplete, this puts TRUE as the first argument of each OR. The
@@ -119,7 +119,7 @@ public static class Workpaper
                 references.Add((transactions.Cell(r, (int)field + 2), field.ToString(), source));
             references.Add((transactions.Cell(r, 12), "Transaction row", row.Source));
         }
-        if (lastRow > 0)
+        if (transactionCount > 0)
         {
             transactions.Range($"A1:M{lastRange}").SetAutoFilter();
             transactions.Range($"H2:H{lastRange}").AddConditionalFormat().WhenIsTrue("AND(ISNUMBER(H2),H2<>0)").Font.SetFontColor(XLColor.FromHtml("#8E3025")).Font.SetBold();
@@ -155,17 +155,17 @@ public static class Workpaper
         // The temporary file sits beside the target, so the final move stays on one volume. The
         // existing file is replaced only after a complete save, and the finally removes the
         // temporary file after a failure or cancellation.
-        var finished = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, $".{Guid.NewGuid():N}.xlsx");
+        var temporaryPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, $".{Guid.NewGuid():N}.xlsx");
         try
         {
             cancellation.ThrowIfCancellationRequested();
             // Evaluated values are stored so that readers which do not recalculate still show
             // numbers.
-            workbook.SaveAs(finished, new SaveOptions { EvaluateFormulasBeforeSaving = true, ValidatePackage = true });
+            workbook.SaveAs(temporaryPath, new SaveOptions { EvaluateFormulasBeforeSaving = true, ValidatePackage = true });
             cancellation.ThrowIfCancellationRequested();
-            File.Move(finished, path, true);
+            File.Move(temporaryPath, path, true);
         }
-        finally { if (File.Exists(finished)) File.Delete(finished); }
+        finally { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
     }
 
     internal sealed record EvidenceReference(IXLCell Cell, string Label, Statement Document, SourceSpan Span);
