@@ -48,7 +48,7 @@ public sealed record WorkpaperSnapshot(
     public string Fingerprint => CashWorkpaper.Hash(new { Ranges, Cells });
 
     /// <summary>A fingerprint of only what was asked for, so unrelated sheets do not invalidate a sheet's review.</summary>
-    public string Scope(string sheet) => CashWorkpaper.Hash<WorkpaperCell[]>(Cells.Where(cell => cell.Sheet == sheet).ToArray());
+    public string Scope(string sheet) => CashWorkpaper.Hash(Cells.Where(cell => cell.Sheet == sheet).ToArray());
 }
 
 /// <summary>One cell's contents before and after a rewrite; either side is <c>null</c> where the cell does not exist.</summary>
