@@ -28,20 +28,20 @@ public static class PacketSuggestions
             // Pads the box by 0.004 on each side horizontally and 0.003 vertically; for example, X
             // 0.500 to 0.600 becomes 0.496 to 0.604.
             var box = Region.FromEdges(source.Box.X - 0.004, source.Box.Y - 0.003, source.Box.Right + 0.004, source.Box.Bottom + 0.003);
-            SourceSpan source2;
-            try { source2 = await DocumentReader.RecognizeRegionAsync(document, source.Page, box, cancellation); }
+            SourceSpan reread;
+            try { reread = await DocumentReader.RecognizeRegionAsync(document, source.Page, box, cancellation); }
             catch (InvalidDataException) { continue; }
-            if (!BrokerageParser.TryFieldNumber(BrokerageField.CashBalance, source2.Text, out var value)) continue;
+            if (!BrokerageParser.TryFieldNumber(BrokerageField.CashBalance, reread.Text, out var value)) continue;
             if (field is Field.Credit or Field.Debit)
             {
                 // A printed sign that contradicts the field is skipped: a debit must read negative
                 // and a credit positive.
-                if (BrokerageParser.TryExplicitCashSign(source2.Text, out var explicitNegative) && explicitNegative != (field == Field.Debit)) continue;
+                if (BrokerageParser.TryExplicitCashSign(reread.Text, out var explicitNegative) && explicitNegative != (field == Field.Debit)) continue;
                 value = Math.Abs(value);
             }
             // A value equal to the current one would change nothing.
             if ((field == Field.Credit ? row.Credit : field == Field.Debit ? row.Debit : row.Balance) == value) continue;
-            var result = Project(document, row.Number, field, value, source2);
+            var result = Project(document, row.Number, field, value, reread);
             if (result == null) continue;
             var remaining = ArithmeticChecks(result);
             var improved = baseline.Where(pair => !remaining.ContainsKey(pair.Key)).Select(pair => pair.Value).ToList();
@@ -52,7 +52,7 @@ public static class PacketSuggestions
             // reaches the baseline; a tie here is counted explicitly.
             if (decision.Code == "AMOUNT" && result.ComputedEnding.HasValue && result.Variance == 0) improved.Add("Closing balance ties with this assignment");
             if (improved.Count == 0) continue;
-            found.Add(new PacketSuggestion(document, row.Number, field, previous, value, source2, improved.Distinct().ToArray()));
+            found.Add(new PacketSuggestion(document, row.Number, field, previous, value, reread, improved.Distinct().ToArray()));
         }
         // Candidates that clear the most checks come first.
         return found.OrderByDescending(item => item.Checks.Count).ToArray();
@@ -135,7 +135,7 @@ public static class Reconciler
         // An incomplete brokerage cash ledger disables running balance checks and the computed
         // closing balance.
         var cashLedgerReliable = statement.Brokerage?.CashLedgerIncomplete != true;
-        var skipPrintedRowTotals = !cashLedgerReliable;
+        var skipComputedEnding = !cashLedgerReliable;
         var included = 0;
         foreach (var row in statement.Transactions)
         {
@@ -152,7 +152,7 @@ public static class Reconciler
                 issues.Add(new ReviewIssue("AMOUNT", message, row.Source, row));
                 // A single missing or unread amount makes the summed totals unreliable for the
                 // closing balance.
-                skipPrintedRowTotals = true;
+                skipComputedEnding = true;
             }
             if (!row.SourceReviewed)
                 foreach (var (field, source) in row.Evidence.Where(x => x.Value.Confidence < 75))
@@ -188,13 +188,12 @@ public static class Reconciler
             issues.Add(new ReviewIssue("ROWS", "No transactions are included. Check the source for activity.", null, null));
         // Example: opening 1000, credits 200 and debits 50 give 1150. On a credit card they give
         // 850.
-        decimal? work = skipPrintedRowTotals ? null : opening is decimal openingValue ?
+        decimal? computedEnding = skipComputedEnding ? null : opening is decimal openingValue ?
             (statement.IsCreditCard ? openingValue + debits - credits : openingValue + credits - debits) : null;
-        var ending = work is decimal value ? value : (decimal?)null;
-        var difference = ending is decimal computed && endingValue is decimal reviewed ? computed - reviewed : (decimal?)null;
+        var difference = computedEnding is decimal computed && endingValue is decimal reviewed ? computed - reviewed : (decimal?)null;
         if (difference is decimal outstanding && outstanding != 0) issues.Add(new ReviewIssue("ENDING_VARIANCE", $"Closing{cashLabel} balance differs by {Display.Money(outstanding)}.", statement.Closing?.Source, null));
         CheckTotal("Credits", credits, statement.PrintedCredits, issues); CheckTotal("Debits", debits, statement.PrintedDebits, issues);
-        return new Reconciliation(credits, debits, work, difference, issues);
+        return new Reconciliation(credits, debits, computedEnding, difference, issues);
     }
     private static void CheckConfidence(string label, SourceTotal? total, bool edited, List<ReviewIssue> issues)
     {
