@@ -139,10 +139,9 @@ public static partial class PacketIntake
 
     public static PacketMetadata Metadata(Statement statement)
     {
-        var tag = statement.CachedPacketMetadata;
         // Only the value read from the pages is cached. The assignment is applied on every call,
         // so changing it takes effect without clearing the cache.
-        var value = tag ?? (statement.CachedPacketMetadata = ReadMetadata(statement));
+        var value = statement.CachedPacketMetadata ?? (statement.CachedPacketMetadata = ReadMetadata(statement));
         // A statement with mixed periods keeps its printed reading and ignores any assignment.
         if (value.MixedPeriods || statement.PacketAssignment is not { } assignment) return value;
         return value with { AccountKey = "review:" + Key(assignment.Account), AccountLabel = assignment.Account, Period = new(assignment.Start, assignment.End, true) };
@@ -234,12 +233,12 @@ public static partial class PacketIntake
 
     private static bool SamePrintedAccount(string first, string second)
     {
-        var a = first.Split(':');
-        var b = second.Split(':');
+        var firstParts = first.Split(':');
+        var secondParts = second.Split(':');
         // The label must match, and either the digits are equal or the second is exactly four
         // digits that end the first. For example, checking:123456789 and checking:6789 match, but
         // checking and bank prefixes never do.
-        return a[0] == b[0] && (a[1] == b[1] || b[1].Length == 4 && a[1].EndsWith(b[1], StringComparison.Ordinal));
+        return firstParts[0] == secondParts[0] && (firstParts[1] == secondParts[1] || secondParts[1].Length == 4 && firstParts[1].EndsWith(secondParts[1], StringComparison.Ordinal));
     }
 
     private static void CheckPages(Statement statement, PacketMetadata meta, List<PacketDecision> decisions)
