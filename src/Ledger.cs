@@ -102,8 +102,8 @@ public static class LedgerTieOut
                 var different = memo.Length < 5 ? [] : ledger.Entries.Where(row => !reverse.Contains(row) && Math.Abs(row.Date.DayNumber - source.Date.DayNumber) <= 3 && Math.Sign(row.Amount) == Math.Sign(source.Amount) && LedgerImport.Normalize(row.Description) == memo).ToArray();
                 // A single amount difference also needs exactly one unmatched movement with this
                 // memo near that entry; otherwise the pairing stays ambiguous.
-                var one = different.Length == 1 && sourceByMemo[memo].Count(row => Math.Abs(row.Date.DayNumber - different[0].Date.DayNumber) <= 3 && Math.Sign(row.Amount) == Math.Sign(source.Amount)) == 1;
-                findings.Add(new(one ? "Possible amount difference" : different.Length > 0 ? "Ambiguous amount difference" : "Missing from books", [source], different));
+                var unambiguous = different.Length == 1 && sourceByMemo[memo].Count(row => Math.Abs(row.Date.DayNumber - different[0].Date.DayNumber) <= 3 && Math.Sign(row.Amount) == Math.Sign(source.Amount)) == 1;
+                findings.Add(new(unambiguous ? "Possible amount difference" : different.Length > 0 ? "Ambiguous amount difference" : "Missing from books", [source], different));
                 used.UnionWith(different);
             }
         }
