@@ -198,8 +198,8 @@ public static class PacketExport
 				decisions.Cell(findingRow, 4).Value = decision.Detail;
 				decisions.Cell(findingRow, 4).Style.Alignment.WrapText = true;
 				decisions.Row(findingRow).Height = 32;
-				Action(decision.DocumentId, decision.Evidence, 5);
-				Action(decision.RelatedDocumentId, decision.RelatedEvidence, 7);
+				PutFile(decision.DocumentId, decision.Evidence, 5);
+				PutFile(decision.RelatedDocumentId, decision.RelatedEvidence, 7);
 				if (decision.Request != null) decisions.Cell(findingRow, 9).Value = decision.Request;
 				findingRow++;
 			}
@@ -262,7 +262,7 @@ public static class PacketExport
 				brokerRow++;
 			}
 		}
-		void Action(Guid? id, SourceSpan? source, int column)
+		void PutFile(Guid? id, SourceSpan? source, int column)
 		{
 			// Nothing is written for a null id or an unknown statement. Any id found in byId was
 			// given a file ID in the statement loop, so the indexer below finds it.
@@ -310,7 +310,7 @@ public static class PacketExport
 			{
 				// DefaultIfEmpty gives one null, so a finding with no ledger entries still gets a
 				// row. Several entries give one row each.
-				foreach (LedgerEntry? entry in finding.Books.Cast<LedgerEntry?>().DefaultIfEmpty())
+				foreach (LedgerEntry? entry in finding.Books.DefaultIfEmpty())
 				{
 					sheet.Cell(row, 1).Value = ledger.Account;
 					sheet.Cell(row, 2).Value = finding.Status;
