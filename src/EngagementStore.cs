@@ -158,7 +158,7 @@ public static class EngagementStore
             return await ReadAsync(stream, cancellation);
         using ZipArchive archive = new(stream, ZipArchiveMode.Read);
         // The packet must sit in the archive under exactly this entry name.
-        ZipArchiveEntry entry = archive.GetEntry("Review packet.bse")
+        ZipArchiveEntry entry = archive.GetEntry(PacketExport.PacketEntry)
             ?? throw new InvalidDataException("The ZIP has no engagement packet.");
         await using Stream packet = entry.Open();
         return await ReadAsync(packet, cancellation);

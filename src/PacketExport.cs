@@ -163,7 +163,7 @@ public static class PacketExport
 					// The variance is blank unless both J and K hold numbers.
 					if (row.Review.Variance != null) statements.Cell(statementRow, 12).FormulaA1 =
 						$"IF(COUNT(J{statementRow}:K{statementRow})=2,ROUND(J{statementRow}-K{statementRow},2),\"\")";
-					statements.Range(statementRow, 7, statementRow, 12).Style.NumberFormat.Format = "#,##0.00;[Red](#,##0.00);0.00";
+					statements.Range(statementRow, 7, statementRow, 12).Style.NumberFormat.Format = Workpaper.AmountFormat;
 					if (document.Brokerage != null)
 					{
 						AddBrokerage(document, fileId, "Account", null, document.Brokerage.AccountValues.Values);
@@ -386,7 +386,7 @@ public static class PacketExport
 	static void MoneyCell(IXLCell cell, decimal? amount)
 	{
 		Workpaper.Number(cell, amount);
-		cell.Style.NumberFormat.Format = "#,##0.00;[Red](#,##0.00);0.00";
+		cell.Style.NumberFormat.Format = Workpaper.AmountFormat;
 	}
 
 	static bool WorkpaperDate(string value, PacketPeriod? period, out DateTime result)
