@@ -163,7 +163,7 @@ public static class PacketExport
 					// The variance is blank unless both J and K hold numbers.
 					if (row.Review.Variance != null) statements.Cell(statementRow, 12).FormulaA1 =
 						$"IF(COUNT(J{statementRow}:K{statementRow})=2,ROUND(J{statementRow}-K{statementRow},2),\"\")";
-					statements.Range(statementRow, 7, statementRow, 12).Style.NumberFormat.Format = "#,##0.00;[Red](#,##0.00);0.00";
+					statements.Range(statementRow, 7, statementRow, 12).Style.NumberFormat.Format = Workpaper.AmountFormat;
 					if (document.Brokerage != null)
 					{
 						AddBrokerage(document, fileId, "Account", null, document.Brokerage.AccountValues.Values);
@@ -198,8 +198,8 @@ public static class PacketExport
 				decisions.Cell(findingRow, 4).Value = decision.Detail;
 				decisions.Cell(findingRow, 4).Style.Alignment.WrapText = true;
 				decisions.Row(findingRow).Height = 32;
-				Action(decision.DocumentId, decision.Evidence, 5);
-				Action(decision.RelatedDocumentId, decision.RelatedEvidence, 7);
+				PutFile(decision.DocumentId, decision.Evidence, 5);
+				PutFile(decision.RelatedDocumentId, decision.RelatedEvidence, 7);
 				if (decision.Request != null) decisions.Cell(findingRow, 9).Value = decision.Request;
 				findingRow++;
 			}
@@ -262,7 +262,7 @@ public static class PacketExport
 				brokerRow++;
 			}
 		}
-		void Action(Guid? id, SourceSpan? source, int column)
+		void PutFile(Guid? id, SourceSpan? source, int column)
 		{
 			// Nothing is written for a null id or an unknown statement. Any id found in byId was
 			// given a file ID in the statement loop, so the indexer below finds it.
@@ -310,7 +310,7 @@ public static class PacketExport
 			{
 				// DefaultIfEmpty gives one null, so a finding with no ledger entries still gets a
 				// row. Several entries give one row each.
-				foreach (LedgerEntry? entry in finding.Books.Cast<LedgerEntry?>().DefaultIfEmpty())
+				foreach (LedgerEntry? entry in finding.Books.DefaultIfEmpty())
 				{
 					sheet.Cell(row, 1).Value = ledger.Account;
 					sheet.Cell(row, 2).Value = finding.Status;
@@ -386,7 +386,7 @@ public static class PacketExport
 	static void MoneyCell(IXLCell cell, decimal? amount)
 	{
 		Workpaper.Number(cell, amount);
-		cell.Style.NumberFormat.Format = "#,##0.00;[Red](#,##0.00);0.00";
+		cell.Style.NumberFormat.Format = Workpaper.AmountFormat;
 	}
 
 	static bool WorkpaperDate(string value, PacketPeriod? period, out DateTime result)
