@@ -252,7 +252,7 @@ public sealed partial class MainWindow : Window
 
         public MainWindow window = null!;
 
-        internal void CloseOnClick(object? a, RoutedEventArgs b)
+        internal void CloseOnClick(object? sender, RoutedEventArgs e)
         {
             this.dialog.Close();
         }
@@ -420,7 +420,7 @@ public sealed partial class MainWindow : Window
         /// Closes the report first. Opening the evidence is then queued on the UI thread, so it
         /// runs after this click handler has returned.
         /// </summary>
-        internal void OnLinkClicked(object? a, RoutedEventArgs b)
+        internal void OnLinkClicked(object? sender, RoutedEventArgs e)
         {
             this.reportDialog.dialog.Close();
             // The delegate is created on the first click and reused after that.
@@ -510,7 +510,7 @@ public sealed partial class MainWindow : Window
 
         public StatementLayout layout;
 
-        internal void OnKindChanged(object? a, SelectionChangedEventArgs b)
+        internal void OnKindChanged(object? sender, SelectionChangedEventArgs e)
         {
             this.RefreshFieldChoices();
         }
@@ -584,7 +584,7 @@ public sealed partial class MainWindow : Window
 
         public MainWindow window = null!;
 
-        internal void OnFilterChanged(object? a, TextChangedEventArgs b)
+        internal void OnFilterChanged(object? sender, TextChangedEventArgs e)
         {
             this.ApplyFilter();
         }
@@ -660,7 +660,7 @@ public sealed partial class MainWindow : Window
 
         public CancellationTokenSource token = null!;
 
-        internal void OnPickerChanged(object? a, SelectionChangedEventArgs b)
+        internal void OnPickerChanged(object? sender, SelectionChangedEventArgs e)
         {
             this.UpdateDatePeriod();
         }
@@ -732,7 +732,7 @@ public sealed partial class MainWindow : Window
 
         public StackPanel content;
 
-        internal void OnCloseClicked(object? a, RoutedEventArgs b)
+        internal void OnCloseClicked(object? sender, RoutedEventArgs e)
         {
             this.dialog.Close();
         }
