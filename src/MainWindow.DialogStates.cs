@@ -31,16 +31,16 @@ public sealed partial class MainWindow : Window
             // the first corner is dropped.
             this.corner = null;
             this.grid.Children.Clear();
-            TemplateCell[] source = this.preview.Sheets[this.sheet.SelectedIndex].Cells;
-            int top = source.Min(cell => cell.Row);
-            int left = source.Min(cell => cell.Column);
+            TemplateCell[] cells = this.preview.Sheets[this.sheet.SelectedIndex].Cells;
+            int top = cells.Min(cell => cell.Row);
+            int left = cells.Min(cell => cell.Column);
             // Adds one 27-pixel row per row number and one 94-pixel column per column number from
             // the smallest to the largest, so a row or column with no cell keeps its place.
             this.grid.RowDefinitions = new RowDefinitions(
-                string.Join(",", Enumerable.Range(top, source.Max(cell => cell.Row) - top + 1).Select(_ => "27")));
+                string.Join(",", Enumerable.Range(top, cells.Max(cell => cell.Row) - top + 1).Select(_ => "27")));
             this.grid.ColumnDefinitions = new ColumnDefinitions(
-                string.Join(",", Enumerable.Range(left, source.Max(cell => cell.Column) - left + 1).Select(_ => "94")));
-            foreach (TemplateCell cell in source)
+                string.Join(",", Enumerable.Range(left, cells.Max(cell => cell.Column) - left + 1).Select(_ => "94")));
+            foreach (TemplateCell cell in cells)
             {
                 Button button = new()
                 {
@@ -76,11 +76,11 @@ public sealed partial class MainWindow : Window
                     // top-left:bottom-right. Example: a first click at row 5, column 3 and a
                     // second at row 2, column 7 give row 2/column 3 to row 5/column 7. The
                     // addresses are built from the numbers, since a corner may hold no cell.
-                    string a = XLHelper.GetColumnLetterFromNumber(Math.Min(this.corner.Column, cell.Column)) + Math.Min(this.corner.Row, cell.Row);
-                    string z = XLHelper.GetColumnLetterFromNumber(Math.Max(this.corner.Column, cell.Column)) + Math.Max(this.corner.Row, cell.Row);
+                    string topLeft = XLHelper.GetColumnLetterFromNumber(Math.Min(this.corner.Column, cell.Column)) + Math.Min(this.corner.Row, cell.Row);
+                    string bottomRight = XLHelper.GetColumnLetterFromNumber(Math.Max(this.corner.Column, cell.Column)) + Math.Max(this.corner.Row, cell.Row);
                     // Clears the corner so the next click starts a new range.
                     this.corner = null;
-                    this.address.Text = a + ":" + z;
+                    this.address.Text = topLeft + ":" + bottomRight;
                 };
                 this.grid.Children.Add(button);
             }
