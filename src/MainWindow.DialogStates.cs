@@ -274,7 +274,7 @@ public sealed partial class MainWindow : Window
             return new ListBox
             {
                 ItemsSource = rows,
-                Background = (IBrush?)Brushes.Transparent,
+                Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0),
                 Height = Math.Clamp(this.window.Bounds.Height - 225, 190, 500),
                 ItemTemplate = new FuncDataTemplate<ReportItem>((item, _) =>
@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window
 
                     Border border = new()
                     {
-                        Background = (IBrush?)Brushes.White,
+                        Background = Brushes.White,
                         BorderBrush = Brush.Parse("#E8E3EE"),
                         BorderThickness = new Thickness(1),
                         CornerRadius = new CornerRadius(8),
@@ -396,7 +396,7 @@ public sealed partial class MainWindow : Window
 
             Border border = new()
             {
-                Background = (IBrush?)Brushes.White,
+                Background = Brushes.White,
                 BorderBrush = Brush.Parse("#E8E3EE"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8),
