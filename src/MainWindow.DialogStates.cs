@@ -346,7 +346,7 @@ public sealed partial class MainWindow : Window
         /// Builds the same card as the list template: a title, a body, then one button per evidence
         /// link showing its label and page.
         /// </summary>
-        internal Control BuildReportItem(ReportItem? item, Avalonia.Controls.INameScope a)
+        internal Control BuildReportItem(ReportItem? item, INameScope scope)
         {
             StackPanel stackPanel = new()
             {
