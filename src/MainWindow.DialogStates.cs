@@ -195,12 +195,10 @@ public sealed partial class MainWindow : Window
 
         internal string? DescribeSheet(string sheet)
         {
-            string text = sheet;
-            string text2 = " · ";
             // SingleOrDefault throws if a sheet has more than one approval, so at most one
             // approval per sheet is expected.
             WorkpaperApproval? workpaperApproval = this.snapshot.Approvals.SingleOrDefault(item => item.Sheet == sheet);
-            return text + text2 + ((workpaperApproval != null) ? ("Reviewed by " + workpaperApproval.Reviewer) : "Needs review");
+            return sheet + " · " + ((workpaperApproval != null) ? ("Reviewed by " + workpaperApproval.Reviewer) : "Needs review");
         }
 
         /// <summary>
@@ -229,12 +227,10 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal string? ApproveSheetScope()
         {
-            string? result;
             try
             {
                 FirmWorkpaper.ApproveScope(
                     this.window.engagement!, this.sheet, this.reviewer.Text ?? "", this.note.Text ?? "");
-                result = null;
             }
             catch (InvalidDataException ex)
             {
@@ -242,7 +238,7 @@ public sealed partial class MainWindow : Window
             }
 
             this.approvedScope = true;
-            return result;
+            return null;
         }
     }
 
