@@ -515,16 +515,16 @@ public sealed partial class MainWindow : Window
         {
             // Columns left on "Ignore" (no field) are dropped from the layout. Every other column
             // keeps its header and position.
-            LayoutColumn[] array = [.. from item in this.mappings
+            LayoutColumn[] columns = [.. from item in this.mappings
                                       where item.Item2.SelectedItem is FieldChoice fieldChoice && fieldChoice.Field.HasValue
                                       select new LayoutColumn(item.Item1.Header,
                                           ((FieldChoice)item.Item2.SelectedItem!).Field!.Value, item.Item1.Position)];
             // Requires a kind to be selected. A SelectedIndex of -1 would index outside kinds.
-            StatementLayout statementLayout = new(this.name.Text?.Trim() ?? "", this.kinds[this.kind.SelectedIndex], array, 1);
-            string? text = statementLayout.Validate();
-            if (text != null)
+            StatementLayout statementLayout = new(this.name.Text?.Trim() ?? "", this.kinds[this.kind.SelectedIndex], columns, 1);
+            string? problem = statementLayout.Validate();
+            if (problem != null)
             {
-                return text;
+                return problem;
             }
 
             // layout is replaced only when Validate reports no problem.
@@ -547,15 +547,13 @@ public sealed partial class MainWindow : Window
             List<FieldChoice> list = [new FieldChoice(null, "Ignore")];
             list.AddRange(from field in StatementLayout.AvailableFields(this.kinds[this.kind.SelectedIndex])
                           select new FieldChoice(field, BrokerageValue.LabelFor(field)));
-            FieldChoice[] array = list.ToArray();
-            (HeaderGroup group, ComboBox comboBox)[] array2 = this.mappings;
-            for (int i = 0; i < array2.Length; i++)
+            FieldChoice[] choices = list.ToArray();
+            foreach (var (group, comboBox) in this.mappings)
             {
-                var (group, comboBox) = array2[i];
-                comboBox.ItemsSource = array;
+                comboBox.ItemsSource = choices;
                 // Falls back to "Ignore" when the guessed field is not among the fields offered
                 // for this kind.
-                comboBox.SelectedItem = array.FirstOrDefault(item => item.Field == BrokerageParser.GuessHeader(group.Header)) ?? array[0];
+                comboBox.SelectedItem = choices.FirstOrDefault(item => item.Field == BrokerageParser.GuessHeader(group.Header)) ?? choices[0];
             }
         }
     }
