@@ -464,10 +464,10 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal string? ApplyCorrection(string actor)
         {
-            string? text = PacketSuggestions.Apply(this.window.engagement!, this.choice.Item, actor);
-            if (text != null)
+            string? error = PacketSuggestions.Apply(this.window.engagement!, this.choice.Item, actor);
+            if (error != null)
             {
-                return text;
+                return error;
             }
 
             // The actor is remembered only after a correction succeeds.
