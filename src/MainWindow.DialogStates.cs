@@ -623,10 +623,10 @@ public sealed partial class MainWindow : Window
             // At most 500 withdrawals are listed.
             this.visible = [.. source.Take(500)];
             this.picker.ItemsSource = this.visible.Select(item => item.Label + " · " + item.Entry.Description).ToArray();
-            int num = Array.FindIndex(this.visible, item => item.Entry == this.window.selectedRow);
+            int index = Array.FindIndex(this.visible, item => item.Entry == this.window.selectedRow);
             // Preselects the main window's row if it is listed. Otherwise it picks the first
             // entry, or -1 when the list is empty.
-            this.picker.SelectedIndex = ((num >= 0) ? num : ((this.visible.Length != 0) ? 0 : (-1)));
+            this.picker.SelectedIndex = index >= 0 ? index : this.visible.Length != 0 ? 0 : -1;
         }
     }
 
