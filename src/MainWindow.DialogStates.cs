@@ -711,10 +711,10 @@ public sealed partial class MainWindow : Window
 
             // Proposes the span from the earliest statement start to the latest end for the
             // account. A group always has at least one statement, so Min and Max have input.
-            PacketPeriod[] array = this.groups[this.picker.SelectedIndex]
+            PacketPeriod[] periods = this.groups[this.picker.SelectedIndex]
                 .Select(item => item.Metadata.Period).ToArray();
-            this.start.Text = MainWindow.DateEntry(array.Min(period => period.Start));
-            this.end.Text = MainWindow.DateEntry(array.Max(period => period.End));
+            this.start.Text = MainWindow.DateEntry(periods.Min(period => period.Start));
+            this.end.Text = MainWindow.DateEntry(periods.Max(period => period.End));
         }
     }
 
