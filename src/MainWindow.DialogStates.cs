@@ -496,7 +496,7 @@ public sealed partial class MainWindow : Window
 
     private sealed class ColumnMappingEditor
     {
-        public (HeaderGroup, ComboBox)[] mappings = null!;
+        public (HeaderGroup Group, ComboBox Column)[] mappings = null!;
 
         public TextBox name = null!;
 
@@ -516,9 +516,9 @@ public sealed partial class MainWindow : Window
             // Columns left on "Ignore" (no field) are dropped from the layout. Every other column
             // keeps its header and position.
             LayoutColumn[] columns = [.. from item in this.mappings
-                                      where item.Item2.SelectedItem is FieldChoice fieldChoice && fieldChoice.Field.HasValue
-                                      select new LayoutColumn(item.Item1.Header,
-                                          ((FieldChoice)item.Item2.SelectedItem!).Field!.Value, item.Item1.Position)];
+                                      where item.Column.SelectedItem is FieldChoice fieldChoice && fieldChoice.Field.HasValue
+                                      select new LayoutColumn(item.Group.Header,
+                                          ((FieldChoice)item.Column.SelectedItem!).Field!.Value, item.Group.Position)];
             // Requires a kind to be selected. A SelectedIndex of -1 would index outside kinds.
             StatementLayout statementLayout = new(this.name.Text?.Trim() ?? "", this.kinds[this.kind.SelectedIndex], columns, 1);
             string? problem = statementLayout.Validate();
