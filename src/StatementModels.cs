@@ -6,7 +6,7 @@ namespace BankStatementsExtractor;
 
 public sealed record BankMovement(PacketStatement Statement, Transaction Entry, DateOnly Date, decimal Amount)
 {
-    public SourceSpan Source => Entry.Evidence.GetValueOrDefault(Amount > 0L ? Field.Credit : Field.Debit) ?? Entry.Source;
+    public SourceSpan Source => Entry.Evidence.GetValueOrDefault(Amount > 0 ? Field.Credit : Field.Debit) ?? Entry.Source;
 
     public PositionEvidence Evidence(string label) => new(
         Statement.Document.Id,
