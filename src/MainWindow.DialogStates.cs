@@ -31,16 +31,16 @@ public sealed partial class MainWindow : Window
             // the first corner is dropped.
             this.corner = null;
             this.grid.Children.Clear();
-            TemplateCell[] source = this.preview.Sheets[this.sheet.SelectedIndex].Cells;
-            int top = source.Min(cell => cell.Row);
-            int left = source.Min(cell => cell.Column);
+            TemplateCell[] cells = this.preview.Sheets[this.sheet.SelectedIndex].Cells;
+            int top = cells.Min(cell => cell.Row);
+            int left = cells.Min(cell => cell.Column);
             // Adds one 27-pixel row per row number and one 94-pixel column per column number from
             // the smallest to the largest, so a row or column with no cell keeps its place.
             this.grid.RowDefinitions = new RowDefinitions(
-                string.Join(",", Enumerable.Range(top, source.Max(cell => cell.Row) - top + 1).Select(_ => "27")));
+                string.Join(",", Enumerable.Range(top, cells.Max(cell => cell.Row) - top + 1).Select(_ => "27")));
             this.grid.ColumnDefinitions = new ColumnDefinitions(
-                string.Join(",", Enumerable.Range(left, source.Max(cell => cell.Column) - left + 1).Select(_ => "94")));
-            foreach (TemplateCell cell in source)
+                string.Join(",", Enumerable.Range(left, cells.Max(cell => cell.Column) - left + 1).Select(_ => "94")));
+            foreach (TemplateCell cell in cells)
             {
                 Button button = new()
                 {
@@ -76,11 +76,11 @@ public sealed partial class MainWindow : Window
                     // top-left:bottom-right. Example: a first click at row 5, column 3 and a
                     // second at row 2, column 7 give row 2/column 3 to row 5/column 7. The
                     // addresses are built from the numbers, since a corner may hold no cell.
-                    string a = XLHelper.GetColumnLetterFromNumber(Math.Min(this.corner.Column, cell.Column)) + Math.Min(this.corner.Row, cell.Row);
-                    string z = XLHelper.GetColumnLetterFromNumber(Math.Max(this.corner.Column, cell.Column)) + Math.Max(this.corner.Row, cell.Row);
+                    string topLeft = XLHelper.GetColumnLetterFromNumber(Math.Min(this.corner.Column, cell.Column)) + Math.Min(this.corner.Row, cell.Row);
+                    string bottomRight = XLHelper.GetColumnLetterFromNumber(Math.Max(this.corner.Column, cell.Column)) + Math.Max(this.corner.Row, cell.Row);
                     // Clears the corner so the next click starts a new range.
                     this.corner = null;
-                    this.address.Text = a + ":" + z;
+                    this.address.Text = topLeft + ":" + bottomRight;
                 };
                 this.grid.Children.Add(button);
             }
@@ -195,12 +195,10 @@ public sealed partial class MainWindow : Window
 
         internal string? DescribeSheet(string sheet)
         {
-            string text = sheet;
-            string text2 = " · ";
             // SingleOrDefault throws if a sheet has more than one approval, so at most one
             // approval per sheet is expected.
             WorkpaperApproval? workpaperApproval = this.snapshot.Approvals.SingleOrDefault(item => item.Sheet == sheet);
-            return text + text2 + ((workpaperApproval != null) ? ("Reviewed by " + workpaperApproval.Reviewer) : "Needs review");
+            return sheet + " · " + ((workpaperApproval != null) ? ("Reviewed by " + workpaperApproval.Reviewer) : "Needs review");
         }
 
         /// <summary>
@@ -229,12 +227,10 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal string? ApproveSheetScope()
         {
-            string? result;
             try
             {
                 FirmWorkpaper.ApproveScope(
                     this.window.engagement!, this.sheet, this.reviewer.Text ?? "", this.note.Text ?? "");
-                result = null;
             }
             catch (InvalidDataException ex)
             {
@@ -242,7 +238,7 @@ public sealed partial class MainWindow : Window
             }
 
             this.approvedScope = true;
-            return result;
+            return null;
         }
     }
 
@@ -252,7 +248,7 @@ public sealed partial class MainWindow : Window
 
         public MainWindow window = null!;
 
-        internal void CloseOnClick(object? a, RoutedEventArgs b)
+        internal void CloseOnClick(object? sender, RoutedEventArgs e)
         {
             this.dialog.Close();
         }
@@ -274,7 +270,7 @@ public sealed partial class MainWindow : Window
             return new ListBox
             {
                 ItemsSource = rows,
-                Background = (IBrush?)Brushes.Transparent,
+                Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0),
                 Height = Math.Clamp(this.window.Bounds.Height - 225, 190, 500),
                 ItemTemplate = new FuncDataTemplate<ReportItem>((item, _) =>
@@ -329,7 +325,7 @@ public sealed partial class MainWindow : Window
 
                     Border border = new()
                     {
-                        Background = (IBrush?)Brushes.White,
+                        Background = Brushes.White,
                         BorderBrush = Brush.Parse("#E8E3EE"),
                         BorderThickness = new Thickness(1),
                         CornerRadius = new CornerRadius(8),
@@ -346,7 +342,7 @@ public sealed partial class MainWindow : Window
         /// Builds the same card as the list template: a title, a body, then one button per evidence
         /// link showing its label and page.
         /// </summary>
-        internal Control BuildReportItem(ReportItem? item, Avalonia.Controls.INameScope a)
+        internal Control BuildReportItem(ReportItem? item, INameScope scope)
         {
             StackPanel stackPanel = new()
             {
@@ -396,7 +392,7 @@ public sealed partial class MainWindow : Window
 
             Border border = new()
             {
-                Background = (IBrush?)Brushes.White,
+                Background = Brushes.White,
                 BorderBrush = Brush.Parse("#E8E3EE"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8),
@@ -420,7 +416,7 @@ public sealed partial class MainWindow : Window
         /// Closes the report first. Opening the evidence is then queued on the UI thread, so it
         /// runs after this click handler has returned.
         /// </summary>
-        internal void OnLinkClicked(object? a, RoutedEventArgs b)
+        internal void OnLinkClicked(object? sender, RoutedEventArgs e)
         {
             this.reportDialog.dialog.Close();
             // The delegate is created on the first click and reused after that.
@@ -468,10 +464,10 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal string? ApplyCorrection(string actor)
         {
-            string? text = PacketSuggestions.Apply(this.window.engagement!, this.choice.Item, actor);
-            if (text != null)
+            string? error = PacketSuggestions.Apply(this.window.engagement!, this.choice.Item, actor);
+            if (error != null)
             {
-                return text;
+                return error;
             }
 
             // The actor is remembered only after a correction succeeds.
@@ -500,7 +496,7 @@ public sealed partial class MainWindow : Window
 
     private sealed class ColumnMappingEditor
     {
-        public (HeaderGroup, ComboBox)[] mappings = null!;
+        public (HeaderGroup Group, ComboBox Column)[] mappings = null!;
 
         public TextBox name = null!;
 
@@ -510,7 +506,7 @@ public sealed partial class MainWindow : Window
 
         public StatementLayout layout;
 
-        internal void OnKindChanged(object? a, SelectionChangedEventArgs b)
+        internal void OnKindChanged(object? sender, SelectionChangedEventArgs e)
         {
             this.RefreshFieldChoices();
         }
@@ -519,16 +515,16 @@ public sealed partial class MainWindow : Window
         {
             // Columns left on "Ignore" (no field) are dropped from the layout. Every other column
             // keeps its header and position.
-            LayoutColumn[] array = [.. from item in this.mappings
-                                      where item.Item2.SelectedItem is FieldChoice fieldChoice && fieldChoice.Field.HasValue
-                                      select new LayoutColumn(item.Item1.Header,
-                                          ((FieldChoice)item.Item2.SelectedItem!).Field!.Value, item.Item1.Position)];
+            LayoutColumn[] columns = [.. from item in this.mappings
+                                      where item.Column.SelectedItem is FieldChoice fieldChoice && fieldChoice.Field.HasValue
+                                      select new LayoutColumn(item.Group.Header,
+                                          ((FieldChoice)item.Column.SelectedItem!).Field!.Value, item.Group.Position)];
             // Requires a kind to be selected. A SelectedIndex of -1 would index outside kinds.
-            StatementLayout statementLayout = new(this.name.Text?.Trim() ?? "", this.kinds[this.kind.SelectedIndex], array, 1);
-            string? text = statementLayout.Validate();
-            if (text != null)
+            StatementLayout statementLayout = new(this.name.Text?.Trim() ?? "", this.kinds[this.kind.SelectedIndex], columns, 1);
+            string? problem = statementLayout.Validate();
+            if (problem != null)
             {
-                return text;
+                return problem;
             }
 
             // layout is replaced only when Validate reports no problem.
@@ -551,15 +547,13 @@ public sealed partial class MainWindow : Window
             List<FieldChoice> list = [new FieldChoice(null, "Ignore")];
             list.AddRange(from field in StatementLayout.AvailableFields(this.kinds[this.kind.SelectedIndex])
                           select new FieldChoice(field, BrokerageValue.LabelFor(field)));
-            FieldChoice[] array = list.ToArray();
-            (HeaderGroup group, ComboBox comboBox)[] array2 = this.mappings;
-            for (int i = 0; i < array2.Length; i++)
+            FieldChoice[] choices = list.ToArray();
+            foreach (var (group, comboBox) in this.mappings)
             {
-                var (group, comboBox) = array2[i];
-                comboBox.ItemsSource = array;
+                comboBox.ItemsSource = choices;
                 // Falls back to "Ignore" when the guessed field is not among the fields offered
                 // for this kind.
-                comboBox.SelectedItem = array.FirstOrDefault(item => item.Field == BrokerageParser.GuessHeader(group.Header)) ?? array[0];
+                comboBox.SelectedItem = choices.FirstOrDefault(item => item.Field == BrokerageParser.GuessHeader(group.Header)) ?? choices[0];
             }
         }
     }
@@ -584,7 +578,7 @@ public sealed partial class MainWindow : Window
 
         public MainWindow window = null!;
 
-        internal void OnFilterChanged(object? a, TextChangedEventArgs b)
+        internal void OnFilterChanged(object? sender, TextChangedEventArgs e)
         {
             this.ApplyFilter();
         }
@@ -629,10 +623,10 @@ public sealed partial class MainWindow : Window
             // At most 500 withdrawals are listed.
             this.visible = [.. source.Take(500)];
             this.picker.ItemsSource = this.visible.Select(item => item.Label + " · " + item.Entry.Description).ToArray();
-            int num = Array.FindIndex(this.visible, item => item.Entry == this.window.selectedRow);
+            int index = Array.FindIndex(this.visible, item => item.Entry == this.window.selectedRow);
             // Preselects the main window's row if it is listed. Otherwise it picks the first
             // entry, or -1 when the list is empty.
-            this.picker.SelectedIndex = ((num >= 0) ? num : ((this.visible.Length != 0) ? 0 : (-1)));
+            this.picker.SelectedIndex = index >= 0 ? index : this.visible.Length != 0 ? 0 : -1;
         }
     }
 
@@ -660,7 +654,7 @@ public sealed partial class MainWindow : Window
 
         public CancellationTokenSource token = null!;
 
-        internal void OnPickerChanged(object? a, SelectionChangedEventArgs b)
+        internal void OnPickerChanged(object? sender, SelectionChangedEventArgs e)
         {
             this.UpdateDatePeriod();
         }
@@ -717,10 +711,10 @@ public sealed partial class MainWindow : Window
 
             // Proposes the span from the earliest statement start to the latest end for the
             // account. A group always has at least one statement, so Min and Max have input.
-            PacketPeriod[] array = this.groups[this.picker.SelectedIndex]
+            PacketPeriod[] periods = this.groups[this.picker.SelectedIndex]
                 .Select(item => item.Metadata.Period).ToArray();
-            this.start.Text = MainWindow.DateEntry(array.Min(period => period.Start));
-            this.end.Text = MainWindow.DateEntry(array.Max(period => period.End));
+            this.start.Text = MainWindow.DateEntry(periods.Min(period => period.Start));
+            this.end.Text = MainWindow.DateEntry(periods.Max(period => period.End));
         }
     }
 
@@ -732,7 +726,7 @@ public sealed partial class MainWindow : Window
 
         public StackPanel content;
 
-        internal void OnCloseClicked(object? a, RoutedEventArgs b)
+        internal void OnCloseClicked(object? sender, RoutedEventArgs e)
         {
             this.dialog.Close();
         }
