@@ -159,7 +159,7 @@ public partial class MainWindow
             {
                 // Started without awaiting. ComparePacketDecisionAsync catches its own exceptions
                 // and ignores results once the selection moves on.
-                var task = ComparePacketDecisionAsync();
+                _ = ComparePacketDecisionAsync();
             }
         }
         else if (PacketWorkspace.IsVisible && packetCoverage
