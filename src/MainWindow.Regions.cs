@@ -180,10 +180,9 @@ public sealed partial class MainWindow : Window
         // The page is captured now so the callback re-reads the page the box was drawn on, even if
         // displayedPage changes later.
         var targetPage = displayedPage;
-        var hint = "Drag a box around the complete field.";
         // An existing box is offered only if it lies on this page and has a non-zero width.
         var existing = target.Source is { Page: var reviewed, Box: var box } && reviewed == targetPage && box.Width > 0 ? box : (Region?)null;
-        ArmRegion(hint, existing, selection => RereadRegionAsync(target, targetPage, selection));
+        ArmRegion("Drag a box around the complete field.", existing, selection => RereadRegionAsync(target, targetPage, selection));
     }
 
     private async Task RereadRegionAsync(RegionCorrection target, int page, Region selection)
