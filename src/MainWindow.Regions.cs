@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
         // displayedPage changes later.
         var targetPage = displayedPage;
         // An existing box is offered only if it lies on this page and has a non-zero width.
-        var existing = target.Source is { Page: var reviewed, Box: var box } && reviewed == targetPage && box.Width > 0 ? box : (Region?)null;
+        var existing = target.Source is { Page: var sourcePage, Box: var box } && sourcePage == targetPage && box.Width > 0 ? box : (Region?)null;
         ArmRegion("Drag a box around the complete field.", existing, selection => RereadRegionAsync(target, targetPage, selection));
     }
 
