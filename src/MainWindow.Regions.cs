@@ -131,12 +131,12 @@ public sealed partial class MainWindow : Window
         if (issue.Code == "OPENING" || issue.Source is not null && issue.Source == document.Opening?.Source)
             return new(document, true);
         if (issue.Code is "CLOSING" or "ENDING_VARIANCE") return new(document, false);
-        if (issue.Source is { } reading && document.Brokerage is { } record)
+        if (issue.Source is { } reading && document.Brokerage is { } brokerage)
         {
-            foreach (var holding in record.Holdings)
+            foreach (var holding in brokerage.Holdings)
                 foreach (var value in holding.Fields)
                     if (value.Source == reading) return new(document, holding, value.Field);
-            foreach (var value in record.AccountValues.Values)
+            foreach (var value in brokerage.AccountValues.Values)
                 if (value.Source == reading) return new(document, (BrokerageRecord?)null, value.Field);
         }
         return null;
