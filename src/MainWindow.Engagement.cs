@@ -52,11 +52,11 @@ public sealed partial class MainWindow : Window
         WorkpaperPreview preview;
         // The busy operation ends in the finally block before the preview dialogs open, so it
         // doesn't span the reviewer's decisions. It also ends when the comparison throws.
-        using (var token = BeginOperation("Comparing the next workpaper with its previous outputs…"))
+        using (var cancel = BeginOperation("Comparing the next workpaper with its previous outputs…"))
         {
             // The token passed to Task.Run only stops the delegate from starting if it is already
             // cancelled. Cancelling it does not interrupt the comparison once it is running.
-            try { preview = await Task.Run(() => FirmWorkpaper.PreviewRefresh(source, engagement, previous, token.Token), token.Token); }
+            try { preview = await Task.Run(() => FirmWorkpaper.PreviewRefresh(source, engagement, previous, cancel.Token), cancel.Token); }
             finally { EndOperation(); }
         }
         var changes = preview.Changes.Select(WorkpaperChangeItem).ToArray();
