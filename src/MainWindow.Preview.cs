@@ -540,10 +540,9 @@ public sealed partial class MainWindow
                     return error;
                 }
 
-                var fields = Enum.GetValues<Field>();
                 // Snapshot every field value and its evidence before mutating, so each change can
                 // be logged with before and after values and sources.
-                var oldValues = fields.ToDictionary(field => field, field => RegionCorrection.RowValue(row, field));
+                var oldValues = Enum.GetValues<Field>().ToDictionary(field => field, field => RegionCorrection.RowValue(row, field));
                 var oldEvidence = new Dictionary<Field, SourceSpan>(row.Evidence);
                 var oldExcluded = row.Excluded;
                 var oldConfirmed = row.SourceReviewed;
