@@ -131,12 +131,12 @@ public sealed partial class MainWindow : Window
         if (issue.Code == "OPENING" || issue.Source is not null && issue.Source == document.Opening?.Source)
             return new(document, true);
         if (issue.Code is "CLOSING" or "ENDING_VARIANCE") return new(document, false);
-        if (issue.Source is { } reading && document.Brokerage is { } record)
+        if (issue.Source is { } reading && document.Brokerage is { } brokerage)
         {
-            foreach (var holding in record.Holdings)
+            foreach (var holding in brokerage.Holdings)
                 foreach (var value in holding.Fields)
                     if (value.Source == reading) return new(document, holding, value.Field);
-            foreach (var value in record.AccountValues.Values)
+            foreach (var value in brokerage.AccountValues.Values)
                 if (value.Source == reading) return new(document, (BrokerageRecord?)null, value.Field);
         }
         return null;
@@ -180,10 +180,9 @@ public sealed partial class MainWindow : Window
         // The page is captured now so the callback re-reads the page the box was drawn on, even if
         // displayedPage changes later.
         var targetPage = displayedPage;
-        var hint = "Drag a box around the complete field.";
         // An existing box is offered only if it lies on this page and has a non-zero width.
-        var existing = target.Source is { Page: var reviewed, Box: var box } && reviewed == targetPage && box.Width > 0 ? box : (Region?)null;
-        ArmRegion(hint, existing, selection => RereadRegionAsync(target, targetPage, selection));
+        var existing = target.Source is { Page: var sourcePage, Box: var box } && sourcePage == targetPage && box.Width > 0 ? box : (Region?)null;
+        ArmRegion("Drag a box around the complete field.", existing, selection => RereadRegionAsync(target, targetPage, selection));
     }
 
     private async Task RereadRegionAsync(RegionCorrection target, int page, Region selection)
