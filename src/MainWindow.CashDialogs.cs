@@ -20,16 +20,16 @@ public sealed partial class MainWindow : Window
     }
 
     private sealed class RecurringRuleDialog { public ComboBox pick; public TextBox expected; public BankMovement[] choices; public TextBox category; public TextBox actor; public TextBox tolerance; public BankMovement chosen; public RecurringRule rule; public TextBox filter; public BankMovement[] cash; public MainWindow Owner;
-        internal void OnFilterChanged(object a, TextChangedEventArgs b) { RefreshChoices(); }
+        internal void OnFilterChanged(object? sender, TextChangedEventArgs e) { RefreshChoices(); }
         /// <summary>
         /// The amount is shown unsigned because the rule keeps direction separately as Deposit.
         /// </summary>
-        internal void OnPickChanged(object a, SelectionChangedEventArgs b) { if (pick.SelectedIndex >= 0) expected.Text = Math.Abs(choices[pick.SelectedIndex].Amount).ToString("0.00", Display.Culture); }
+        internal void OnPickChanged(object? sender, SelectionChangedEventArgs e) { if (pick.SelectedIndex >= 0) expected.Text = Math.Abs(choices[pick.SelectedIndex].Amount).ToString("0.00", Display.Culture); }
         /// <summary>
         /// Returns null on success, otherwise the message to show. A zero variation is allowed, but
         /// the expected amount must be positive. A zero amount is treated as a withdrawal.
         /// </summary>
-        internal string ValidateAndBuildRule() { decimal? expected1 = null, tolerant = null; if (pick.SelectedIndex < 0 || string.IsNullOrWhiteSpace(category.Text) || string.IsNullOrWhiteSpace(actor.Text) || !Display.TryReviewAmount(expected.Text ?? "", out expected1) || expected1 is not { } value || value <= 0 || !Display.TryReviewAmount(tolerance.Text ?? "", out tolerant) || tolerant is null || tolerant < 0) return "Choose a transaction, category, positive expected amount, variation, and reviewer name."; chosen = choices[pick.SelectedIndex]; rule = new(chosen.Statement.Metadata.AccountKey, LedgerImport.Normalize(chosen.Entry.Description), chosen.Amount > 0, value, tolerant.Value, category.Text.Trim(), actor.Text.Trim()); return null; }
+        internal string ValidateAndBuildRule() { decimal? expectedAmount = null, toleranceAmount = null; if (pick.SelectedIndex < 0 || string.IsNullOrWhiteSpace(category.Text) || string.IsNullOrWhiteSpace(actor.Text) || !Display.TryReviewAmount(expected.Text ?? "", out expectedAmount) || expectedAmount is not { } value || value <= 0 || !Display.TryReviewAmount(tolerance.Text ?? "", out toleranceAmount) || toleranceAmount is null || toleranceAmount < 0) return "Choose a transaction, category, positive expected amount, variation, and reviewer name."; chosen = choices[pick.SelectedIndex]; rule = new(chosen.Statement.Metadata.AccountKey, LedgerImport.Normalize(chosen.Entry.Description), chosen.Amount > 0, value, toleranceAmount.Value, category.Text.Trim(), actor.Text.Trim()); return null; }
         /// <summary>
         /// Amounts are ignored, so two rules for the same account, payee and direction count as the
         /// same rule.
