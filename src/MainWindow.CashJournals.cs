@@ -23,11 +23,11 @@ public partial class MainWindow
         // Keeps only open findings tied to exactly one bank transaction, so the draft can treat
         // Bank[0] as its single evidence row. Each finding is paired with its ledger because the
         // draft is built against that ledger.
-        var open = engagement.Ledgers.SelectMany(ledger => LedgerTieOut.Compare(ledger, movements, packet.Statements).Where(item => item.Open && item.Bank.Length == 1).Select(item => (ledger, item))).ToArray();
+        var open = engagement.Ledgers.SelectMany(ledger => LedgerTieOut.Compare(ledger, movements, packet.Statements).Where(finding => finding.Open && finding.Bank.Length == 1).Select(finding => (ledger, finding))).ToArray();
         // With no eligible finding, the editor would open with an empty picker and index -1, so it
         // stops here.
         if (open.Length == 0) throw new InvalidDataException("Import a ledger with an open finding linked to a bank transaction.");
-        var pick = Picker(open.Select(item => item.item.Status + " · " + item.item.Bank[0].Label));
+        var pick = Picker(open.Select(pair => pair.finding.Status + " · " + pair.finding.Bank[0].Label));
         var amount = Input(null, "Verified adjustment");
         var debit = Input(null, "Debit GL account");
         var credit = Input(null, "Credit GL account");
@@ -46,7 +46,7 @@ public partial class MainWindow
                 var selected = open[pick.SelectedIndex];
                 // Because draft is only assigned when the build succeeds, a validation failure
                 // leaves it null and the message stays on screen.
-                try { draft = CashWorkpaper.BuildLedgerDraft(selected.ledger, selected.item, actor.Text ?? "", value.Value, debit.Text ?? "", credit.Text ?? "", memo.Text ?? ""); } catch (InvalidDataException error) { return error.Message; }
+                try { draft = CashWorkpaper.BuildLedgerDraft(selected.ledger, selected.finding, actor.Text ?? "", value.Value, debit.Text ?? "", credit.Text ?? "", memo.Text ?? ""); } catch (InvalidDataException error) { return error.Message; }
                 return null;
             }, 700, "Save balanced draft");
         // A null draft means the editor was closed without a successful save, so nothing is
@@ -213,7 +213,7 @@ public partial class MainWindow
         // Direction is ignored when the amount is compared. With Expected 250.00 and Tolerance
         // 5.00, a row of -253.40 differs by 3.40 and gets "Category suggested". A row of -256.00
         // differs by 6.00 and gets "Amount needs review".
-        var matches = CashWorkpaper.RuleMatches(engagement, PacketIntake.Inspect(engagement).Statements).Select(item => new ReportItem(item.Item2.Entry.Description, item.Item2.Label + " · " + item.Item1.Category + " · " + (Math.Abs(Math.Abs(item.Item2.Amount) - item.Item1.Expected) <= item.Item1.Tolerance ? "Category suggested" : "Amount needs review"), [item.Item2.Evidence("Bank amount")])).ToArray();
+        var matches = CashWorkpaper.RuleMatches(engagement, PacketIntake.Inspect(engagement).Statements).Select(item => new ReportItem(item.Movement.Entry.Description, item.Movement.Label + " · " + item.Rule.Category + " · " + (Math.Abs(Math.Abs(item.Movement.Amount) - item.Rule.Expected) <= item.Rule.Tolerance ? "Category suggested" : "Amount needs review"), [item.Movement.Evidence("Bank amount")])).ToArray();
         return ShowReportAsync("Recurring rules", $"{engagement.CashRules.Count} approved rule(s) · {matches.Length} current matches.", ("Matches", matches));
     }
     private async Task MapTemplateAsync()
