@@ -100,7 +100,7 @@ public partial class MainWindow
     /// The packet's actor is preferred, and the engagement preparer is used only when that actor is
     /// empty.
     /// </summary>
-    Avalonia.Controls.TextBox CashActor() => Input(packetActor.Length == 0 ? engagement.Preparer : packetActor, "Your name");
+    TextBox CashActor() => Input(packetActor.Length == 0 ? engagement.Preparer : packetActor, "Your name");
     private async void CashSampleClick(object? sender, RoutedEventArgs e) => await CashActionAsync(async () =>
     {
         // The sample is loaded only into an engagement with no statements, client questions or
@@ -111,7 +111,7 @@ public partial class MainWindow
         {
             var demo = await Task.Run(async () =>
             {
-                using var source = OpenCashAsset("January Stripe checking.pdf")!;
+                using var source = OpenCashAsset("January Stripe checking.pdf");
                 // The asset is copied into memory because the reader takes a byte array. The copy
                 // honours the operation's cancel token.
                 using var buffer = new MemoryStream(); await source.CopyToAsync(buffer, cancel.Token);
@@ -119,7 +119,7 @@ public partial class MainWindow
                 var meta = PacketIntake.Metadata(statement);
                 var result = new Engagement { Name = "Northline Stripe · sample", PacketReviewEnabled = true, Preparer = "Alex" };
                 result.Statements.Add(statement);
-                using var reportSource = OpenCashAsset("Stripe itemized sample.csv")!;
+                using var reportSource = OpenCashAsset("Stripe itemized sample.csv");
                 // The processor report is keyed to the statement's account. Without a readable
                 // account key, the sample stops rather than loading an unlinked report.
                 result.ProcessorReports.Add(ProcessorReport.Read(reportSource, "Stripe itemized sample.csv", meta.AccountLabel, meta.AccountKey ?? throw new InvalidDataException("The sample account number could not be read."), cancel.Token));
@@ -135,7 +135,7 @@ public partial class MainWindow
         // does not run inside it.
         await ReviewPayoutsAsync();
     });
-    static Avalonia.Controls.ComboBox Picker(IEnumerable<string> values)
+    static ComboBox Picker(IEnumerable<string> values)
     {
         // An empty list gets index -1 and a non-empty one starts at 0. Callers rely on this when
         // they index with SelectedIndex.
@@ -249,8 +249,8 @@ public partial class MainWindow
         mapping.address.TextChanged += mapping.OnAddressTextChanged;
         var form = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,*,*"), ColumnSpacing = 10 };
         var controls = new Control[] { Labeled("App schedule", mapping.schedule), Labeled("Worksheet", mapping.sheet), Labeled("Workbook range", mapping.address) };
-        for (int item = 0; item < controls.Length; item++) { Grid.SetColumn(controls[item], item); form.Children.Add(controls[item]); }
-        mapping.dialog.Content = new StackPanel { Margin = new Thickness(23), Spacing = 9, Children = { new TextBlock { Text = "Select the heading row and output area", FontSize = 23, FontWeight = FontWeight.SemiBold }, new TextBlock { Text = "Click opposite corners in the preview, or type a larger range. Assign fields below if the firm uses different headings.", TextWrapping = TextWrapping.Wrap }, form, new ScrollViewer { MaxHeight = 336, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, Content = mapping.grid }, Labeled("Fields in column order, with an empty entry for a column to skip", mapping.fields), mapping.availableFields, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { add, remove } }, mapping.summary, clear, mapping.error, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { save, cancelButton } } } };
+        for (int index = 0; index < controls.Length; index++) { Grid.SetColumn(controls[index], index); form.Children.Add(controls[index]); }
+        mapping.dialog.Content = new StackPanel { Margin = new Thickness(23), Spacing = 9, Children = { new TextBlock { Text = "Select the heading row and output area", FontSize = 23, FontWeight = FontWeight.SemiBold }, new TextBlock { Text = "Click opposite corners in the preview, or type a larger range. Assign fields below if the firm uses different headings.", TextWrapping = TextWrapping.Wrap }, form, new ScrollViewer { MaxHeight = 336, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, Content = mapping.grid }, Labeled("Fields in column order, with an empty entry for a column to skip", mapping.fields), mapping.availableFields, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { add, remove } }, mapping.summary, clear, mapping.error, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { save, cancelButton } } } };
 
         // The grid is built before the summary and the schedule selection, which are drawn over
         // it.
