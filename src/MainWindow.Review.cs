@@ -117,8 +117,8 @@ public sealed partial class MainWindow
         if (TransactionList.SelectedItem is not Transaction transaction) return;
         selectedRow = transaction;
         EditRowButton.IsEnabled = operation is null;
-        if (TransactionsView.IsVisible && transaction.Brokerage is { } account)
-            ShowBrokerageFields("Activity " + transaction.Number, account);
+        if (TransactionsView.IsVisible && transaction.Brokerage is { } record)
+            ShowBrokerageFields("Activity " + transaction.Number, record);
         SetEvidence("Transaction " + transaction.Number, transaction.Source,
             transaction.Edited ? "Original row" : null);
     }
@@ -129,8 +129,8 @@ public sealed partial class MainWindow
                 transaction, Tag: string tag } || !Enum.TryParse(tag, out Field field)) return;
         TransactionList.SelectedItem = transaction;
         selectedRow = transaction;
-        if (transaction.Brokerage is { } account)
-            ShowBrokerageFields("Activity " + transaction.Number, account);
+        if (transaction.Brokerage is { } record)
+            ShowBrokerageFields("Activity " + transaction.Number, record);
         // When the cell has no located source, the whole row's source is highlighted instead.
         var located = transaction.Evidence.TryGetValue(field, out var source);
         // The Balance field is labelled as the printed balance.
