@@ -242,17 +242,17 @@ public sealed partial class MainWindow : Window
             {
                 // Reparse points are skipped for folders and files alike, so linked folders cannot
                 // cause loops. A selected folder that is itself a link yields nothing.
-                if ((File.GetAttributes(current!) & FileAttributes.ReparsePoint) != 0) continue;
-                foreach (string candidate in Directory.EnumerateFiles(current!))
+                if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) continue;
+                foreach (string candidate in Directory.EnumerateFiles(current))
                 {
                     cancellation.ThrowIfCancellationRequested();
                     if (DocumentReader.SupportsPath(candidate) && (File.GetAttributes(candidate) & FileAttributes.ReparsePoint) == 0)
                         _ = accepted.Add(candidate);
                 }
-                foreach (string child in Directory.EnumerateDirectories(current!)) pending.Push(child);
+                foreach (string child in Directory.EnumerateDirectories(current)) pending.Push(child);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-            { failures[IntakeFileLabel(current!, folders)] = "Folder could not be fully read."; }
+            { failures[IntakeFileLabel(current, folders)] = "Folder could not be fully read."; }
         }
         // Sorting gives a fixed order regardless of stack traversal order.
         return accepted.OrderBy(file => file, comparer).ToArray();
