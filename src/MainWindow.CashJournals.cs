@@ -23,11 +23,11 @@ public partial class MainWindow
         // Keeps only open findings tied to exactly one bank transaction, so the draft can treat
         // Bank[0] as its single evidence row. Each finding is paired with its ledger because the
         // draft is built against that ledger.
-        var open = engagement.Ledgers.SelectMany(ledger => LedgerTieOut.Compare(ledger, movements, packet.Statements).Where(item => item.Open && item.Bank.Length == 1).Select(item => (ledger, item))).ToArray();
+        var open = engagement.Ledgers.SelectMany(ledger => LedgerTieOut.Compare(ledger, movements, packet.Statements).Where(finding => finding.Open && finding.Bank.Length == 1).Select(finding => (ledger, finding))).ToArray();
         // With no eligible finding, the editor would open with an empty picker and index -1, so it
         // stops here.
         if (open.Length == 0) throw new InvalidDataException("Import a ledger with an open finding linked to a bank transaction.");
-        var pick = Picker(open.Select(item => item.item.Status + " · " + item.item.Bank[0].Label));
+        var pick = Picker(open.Select(pair => pair.finding.Status + " · " + pair.finding.Bank[0].Label));
         var amount = Input(null, "Verified adjustment");
         var debit = Input(null, "Debit GL account");
         var credit = Input(null, "Credit GL account");
@@ -46,7 +46,7 @@ public partial class MainWindow
                 var selected = open[pick.SelectedIndex];
                 // Because draft is only assigned when the build succeeds, a validation failure
                 // leaves it null and the message stays on screen.
-                try { draft = CashWorkpaper.BuildLedgerDraft(selected.ledger, selected.item, actor.Text ?? "", value.Value, debit.Text ?? "", credit.Text ?? "", memo.Text ?? ""); } catch (InvalidDataException error) { return error.Message; }
+                try { draft = CashWorkpaper.BuildLedgerDraft(selected.ledger, selected.finding, actor.Text ?? "", value.Value, debit.Text ?? "", credit.Text ?? "", memo.Text ?? ""); } catch (InvalidDataException error) { return error.Message; }
                 return null;
             }, 700, "Save balanced draft");
         // A null draft means the editor was closed without a successful save, so nothing is
@@ -100,7 +100,7 @@ public partial class MainWindow
     /// The packet's actor is preferred, and the engagement preparer is used only when that actor is
     /// empty.
     /// </summary>
-    Avalonia.Controls.TextBox CashActor() => Input(packetActor.Length == 0 ? engagement.Preparer : packetActor, "Your name");
+    TextBox CashActor() => Input(packetActor.Length == 0 ? engagement.Preparer : packetActor, "Your name");
     private async void CashSampleClick(object? sender, RoutedEventArgs e) => await CashActionAsync(async () =>
     {
         // The sample is loaded only into an engagement with no statements, client questions or
@@ -111,7 +111,7 @@ public partial class MainWindow
         {
             var demo = await Task.Run(async () =>
             {
-                using var source = OpenCashAsset("January Stripe checking.pdf")!;
+                using var source = OpenCashAsset("January Stripe checking.pdf");
                 // The asset is copied into memory because the reader takes a byte array. The copy
                 // honours the operation's cancel token.
                 using var buffer = new MemoryStream(); await source.CopyToAsync(buffer, cancel.Token);
@@ -119,7 +119,7 @@ public partial class MainWindow
                 var meta = PacketIntake.Metadata(statement);
                 var result = new Engagement { Name = "Northline Stripe · sample", PacketReviewEnabled = true, Preparer = "Alex" };
                 result.Statements.Add(statement);
-                using var reportSource = OpenCashAsset("Stripe itemized sample.csv")!;
+                using var reportSource = OpenCashAsset("Stripe itemized sample.csv");
                 // The processor report is keyed to the statement's account. Without a readable
                 // account key, the sample stops rather than loading an unlinked report.
                 result.ProcessorReports.Add(ProcessorReport.Read(reportSource, "Stripe itemized sample.csv", meta.AccountLabel, meta.AccountKey ?? throw new InvalidDataException("The sample account number could not be read."), cancel.Token));
@@ -135,7 +135,7 @@ public partial class MainWindow
         // does not run inside it.
         await ReviewPayoutsAsync();
     });
-    static Avalonia.Controls.ComboBox Picker(IEnumerable<string> values)
+    static ComboBox Picker(IEnumerable<string> values)
     {
         // An empty list gets index -1 and a non-empty one starts at 0. Callers rely on this when
         // they index with SelectedIndex.
@@ -213,7 +213,7 @@ public partial class MainWindow
         // Direction is ignored when the amount is compared. With Expected 250.00 and Tolerance
         // 5.00, a row of -253.40 differs by 3.40 and gets "Category suggested". A row of -256.00
         // differs by 6.00 and gets "Amount needs review".
-        var matches = CashWorkpaper.RuleMatches(engagement, PacketIntake.Inspect(engagement).Statements).Select(item => new ReportItem(item.Item2.Entry.Description, item.Item2.Label + " · " + item.Item1.Category + " · " + (Math.Abs(Math.Abs(item.Item2.Amount) - item.Item1.Expected) <= item.Item1.Tolerance ? "Category suggested" : "Amount needs review"), [item.Item2.Evidence("Bank amount")])).ToArray();
+        var matches = CashWorkpaper.RuleMatches(engagement, PacketIntake.Inspect(engagement).Statements).Select(item => new ReportItem(item.Movement.Entry.Description, item.Movement.Label + " · " + item.Rule.Category + " · " + (Math.Abs(Math.Abs(item.Movement.Amount) - item.Rule.Expected) <= item.Rule.Tolerance ? "Category suggested" : "Amount needs review"), [item.Movement.Evidence("Bank amount")])).ToArray();
         return ShowReportAsync("Recurring rules", $"{engagement.CashRules.Count} approved rule(s) · {matches.Length} current matches.", ("Matches", matches));
     }
     private async Task MapTemplateAsync()
@@ -249,8 +249,8 @@ public partial class MainWindow
         mapping.address.TextChanged += mapping.OnAddressTextChanged;
         var form = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("*,*,*"), ColumnSpacing = 10 };
         var controls = new Control[] { Labeled("App schedule", mapping.schedule), Labeled("Worksheet", mapping.sheet), Labeled("Workbook range", mapping.address) };
-        for (int item = 0; item < controls.Length; item++) { Grid.SetColumn(controls[item], item); form.Children.Add(controls[item]); }
-        mapping.dialog.Content = new StackPanel { Margin = new Thickness(23), Spacing = 9, Children = { new TextBlock { Text = "Select the heading row and output area", FontSize = 23, FontWeight = FontWeight.SemiBold }, new TextBlock { Text = "Click opposite corners in the preview, or type a larger range. Assign fields below if the firm uses different headings.", TextWrapping = TextWrapping.Wrap }, form, new ScrollViewer { MaxHeight = 336, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, Content = mapping.grid }, Labeled("Fields in column order, with an empty entry for a column to skip", mapping.fields), mapping.availableFields, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { add, remove } }, mapping.summary, clear, mapping.error, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { save, cancelButton } } } };
+        for (int index = 0; index < controls.Length; index++) { Grid.SetColumn(controls[index], index); form.Children.Add(controls[index]); }
+        mapping.dialog.Content = new StackPanel { Margin = new Thickness(23), Spacing = 9, Children = { new TextBlock { Text = "Select the heading row and output area", FontSize = 23, FontWeight = FontWeight.SemiBold }, new TextBlock { Text = "Click opposite corners in the preview, or type a larger range. Assign fields below if the firm uses different headings.", TextWrapping = TextWrapping.Wrap }, form, new ScrollViewer { MaxHeight = 336, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, Content = mapping.grid }, Labeled("Fields in column order, with an empty entry for a column to skip", mapping.fields), mapping.availableFields, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { add, remove } }, mapping.summary, clear, mapping.error, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { save, cancelButton } } } };
 
         // The grid is built before the summary and the schedule selection, which are drawn over
         // it.
