@@ -9,17 +9,17 @@ namespace BankStatementsExtractor
 {
     public sealed partial class MainWindow : Window
     {
-        private partial class MainWindowXamlBuilder
+        private partial class ListTemplates
         {
             /// <summary>
             /// Builds one account row. The paths Account, Period, Name and Status are read from the
             /// row's data context, so renaming a property on the bound item blanks that field
             /// rather than failing to compile.
             /// </summary>
-            public static object BuildAccountSummary(IServiceProvider serviceProvider)
+            public static object BuildPacketStatementRow(IServiceProvider serviceProvider)
             {
                 // Only the bottom edge has thickness, which draws a one-pixel divider between
-                // stacked rows. Padding and brush match BuildEntryRow so both lists look alike, so
+                // stacked rows. Padding and brush match BuildPacketChangeRow so both lists look alike, so
                 // change them together.
                 return new Border
                 {
@@ -96,7 +96,7 @@ namespace BankStatementsExtractor
             /// actor is reached through its Entry property. When Entry is null, that path does not
             /// resolve and the cell shows no text.
             /// </summary>
-            public static object BuildEntryRow(IServiceProvider serviceProvider)
+            public static object BuildPacketChangeRow(IServiceProvider serviceProvider)
             {
                 return new Border
                 {

@@ -25,7 +25,7 @@ namespace BankStatementsExtractor;
 
 public sealed partial class MainWindow : Window
 {
-    private partial class MainWindowXamlBuilder
+    private partial class ListTemplates
     {
         /// <summary>
         /// Resolves the window that owns the template so the controls built here can wire its click
@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
             return button;
         }
 
-        public static object BuildFieldHeader(IServiceProvider serviceProvider)
+        public static object BuildHoldingRow(IServiceProvider serviceProvider)
         {
             var window = GetRootWindow(serviceProvider);
 
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
             return new WrapPanel();
         }
 
-        public static object BuildSecondaryButton(IServiceProvider serviceProvider)
+        public static object BuildBrokerageFieldButton(IServiceProvider serviceProvider)
         {
             var window = GetRootWindow(serviceProvider);
 

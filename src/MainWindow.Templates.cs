@@ -17,12 +17,12 @@ public sealed partial class MainWindow
     private void WireTemplates()
     {
         var provider = new TemplateRoot(this);
-        TransactionList.ItemTemplate = new FuncDataTemplate<Transaction>((_, _) => (Control)MainWindowXamlBuilder.Build_5(provider), true);
-        HoldingsList.ItemTemplate = new FuncDataTemplate<BrokerageRecord>((_, _) => (Control)MainWindowXamlBuilder.BuildFieldHeader(provider), true);
-        ExceptionList.ItemTemplate = new FuncDataTemplate<ReviewIssue>((_, _) => (Control)MainWindowXamlBuilder.BuildMessageRow(provider), true);
-        BrokerageFieldList.ItemTemplate = new FuncDataTemplate<BrokerageValue>((_, _) => (Control)MainWindowXamlBuilder.BuildSecondaryButton(provider), true);
-        BrokerageFieldList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MainWindowXamlBuilder.BuildWrapPanel(provider));
-        PacketCoverageList.ItemTemplate = new FuncDataTemplate<PacketStatement>((_, _) => (Control)MainWindowXamlBuilder.BuildAccountSummary(provider), true);
-        PacketChangesList.ItemTemplate = new FuncDataTemplate<PacketChange>((_, _) => (Control)MainWindowXamlBuilder.BuildEntryRow(provider), true);
+        TransactionList.ItemTemplate = new FuncDataTemplate<Transaction>((_, _) => (Control)ListTemplates.BuildTransactionRow(provider), true);
+        HoldingsList.ItemTemplate = new FuncDataTemplate<BrokerageRecord>((_, _) => (Control)ListTemplates.BuildHoldingRow(provider), true);
+        ExceptionList.ItemTemplate = new FuncDataTemplate<ReviewIssue>((_, _) => (Control)ListTemplates.BuildMessageRow(provider), true);
+        BrokerageFieldList.ItemTemplate = new FuncDataTemplate<BrokerageValue>((_, _) => (Control)ListTemplates.BuildBrokerageFieldButton(provider), true);
+        BrokerageFieldList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListTemplates.BuildWrapPanel(provider));
+        PacketCoverageList.ItemTemplate = new FuncDataTemplate<PacketStatement>((_, _) => (Control)ListTemplates.BuildPacketStatementRow(provider), true);
+        PacketChangesList.ItemTemplate = new FuncDataTemplate<PacketChange>((_, _) => (Control)ListTemplates.BuildPacketChangeRow(provider), true);
     }
 }

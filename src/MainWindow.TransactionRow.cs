@@ -12,13 +12,13 @@ namespace BankStatementsExtractor;
 
 public sealed partial class MainWindow : Window
 {
-    private partial class MainWindowXamlBuilder
+    private partial class ListTemplates
     {
         /// <summary>
         /// Builds one transaction row. Each field button sends its Tag to the window's FieldClick,
         /// and each text is bound by name to the row's data context.
         /// </summary>
-        public static object Build_5(IServiceProvider sp)
+        public static object BuildTransactionRow(IServiceProvider sp)
         {
             var rootProvider = (IRootObjectProvider)sp.GetService(typeof(IRootObjectProvider));
             // Handlers must be attached to the owning MainWindow, so it is taken from the root
