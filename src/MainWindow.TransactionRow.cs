@@ -18,12 +18,11 @@ public sealed partial class MainWindow : Window
         /// Builds one transaction row. Each field button sends its Tag to the window's FieldClick,
         /// and each text is bound by name to the row's data context.
         /// </summary>
-        public static object BuildTransactionRow(IServiceProvider sp)
+        public static object BuildTransactionRow(IServiceProvider serviceProvider)
         {
-            var rootProvider = (IRootObjectProvider)sp.GetService(typeof(IRootObjectProvider));
             // Handlers must be attached to the owning MainWindow, so it is taken from the root
             // object provider.
-            var window = (MainWindow)rootProvider.RootObject;
+            var window = GetRootWindow(serviceProvider);
 
             var border = new Border
             {
