@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
 
             var border = new Border
             {
-                BorderBrush = new ImmutableSolidColorBrush(4293979636u),
+                BorderBrush = new ImmutableSolidColorBrush(0xFFF0EDF4),
                 BorderThickness = new Thickness(0d, 0d, 0d, 1d),
                 Padding = new Thickness(11d, 3d, 10d, 3d),
                 Height = 39d
@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
             ((TextBlock)descriptionButton.Content).Bind(ToolTip.TipProperty, new ReflectionBinding("Description"));
 
             var creditButton = AddFieldButton(2, "Credit", "CreditText", true);
-            creditButton.Foreground = new ImmutableSolidColorBrush(4280577877u);
+            creditButton.Foreground = new ImmutableSolidColorBrush(0xFF246F55);
 
             AddFieldButton(3, "Debit", "DebitText", true);
 
