@@ -12,22 +12,21 @@ namespace BankStatementsExtractor;
 
 public sealed partial class MainWindow : Window
 {
-    private partial class MainWindowXamlBuilder
+    private partial class ListTemplates
     {
         /// <summary>
         /// Builds one transaction row. Each field button sends its Tag to the window's FieldClick,
         /// and each text is bound by name to the row's data context.
         /// </summary>
-        public static object Build_5(IServiceProvider sp)
+        public static object BuildTransactionRow(IServiceProvider serviceProvider)
         {
-            var rootProvider = (IRootObjectProvider)sp.GetService(typeof(IRootObjectProvider));
             // Handlers must be attached to the owning MainWindow, so it is taken from the root
             // object provider.
-            var window = (MainWindow)rootProvider.RootObject;
+            var window = GetRootWindow(serviceProvider);
 
             var border = new Border
             {
-                BorderBrush = new ImmutableSolidColorBrush(4293979636u),
+                BorderBrush = new ImmutableSolidColorBrush(0xFFF0EDF4),
                 BorderThickness = new Thickness(0d, 0d, 0d, 1d),
                 Padding = new Thickness(11d, 3d, 10d, 3d),
                 Height = 39d
@@ -82,7 +81,7 @@ public sealed partial class MainWindow : Window
             ((TextBlock)descriptionButton.Content).Bind(ToolTip.TipProperty, new ReflectionBinding("Description"));
 
             var creditButton = AddFieldButton(2, "Credit", "CreditText", true);
-            creditButton.Foreground = new ImmutableSolidColorBrush(4280577877u);
+            creditButton.Foreground = new ImmutableSolidColorBrush(0xFF246F55);
 
             AddFieldButton(3, "Debit", "DebitText", true);
 
