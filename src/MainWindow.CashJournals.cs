@@ -262,7 +262,7 @@ public partial class MainWindow
             try
             {
                 var state = new MappedCopySaveState();
-                state.gridView = mapping;
+                state.mapping = mapping;
                 // Schedule names are matched case-insensitively. When the box is unchecked the set
                 // is empty, so no input columns are cleared.
                 state.names = clear.IsChecked == true ? mapping.mapped.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase) : new HashSet<string>();

@@ -114,12 +114,12 @@ public sealed partial class MainWindow : Window
     {
         public HashSet<string> names = null!;
 
-        public MappingDialog gridView = null!;
+        public MappingDialog mapping = null!;
 
         internal Task SaveAsync()
         {
             // The mapped values are copied into an array at the moment the save starts.
-            return FirmWorkpaper.SaveTemplateAsync(gridView.source, gridView.destination, [.. gridView.mapped.Values], names, gridView.token.Token);
+            return FirmWorkpaper.SaveTemplateAsync(mapping.source, mapping.destination, [.. mapping.mapped.Values], names, mapping.token.Token);
         }
     }
 
@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
     {
         public WorkpaperSnapshot snapshot = null!;
 
-        public int next;
+        public int actionIndex;
 
         public ComboBox action = null!;
 
@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal string? ReadActionIndex()
         {
-            this.next = this.action.SelectedIndex;
+            this.actionIndex = this.action.SelectedIndex;
             return null;
         }
 

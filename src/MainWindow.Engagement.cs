@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
         var sheets = snapshot.Cells.Select(item => item.Sheet).Distinct().ToArray();
         if (sheets.Length == 0)
             throw new InvalidDataException("The current workbook has no mapped data or formulas to review.");
-        var state = new SheetApprovalState { snapshot = snapshot, window = this, next = -1 };
+        var state = new SheetApprovalState { snapshot = snapshot, window = this, actionIndex = -1 };
         var pick = Picker(sheets.Select(name => state.DescribeSheet(name)!));
         state.action = Picker(new[] {
             "Inspect changes awaiting review",
@@ -104,11 +104,11 @@ public sealed partial class MainWindow : Window
             "Scope is limited to the saved workbook " + snapshot.FileName + ".",
             new[] { Labeled("Worksheet", pick), Labeled("Action", state.action) },
             state.ReadActionIndex, 680, "Continue");
-        // next stays -1 unless Continue is pressed.
-        if (state.next < 0) return;
+        // actionIndex stays -1 unless Continue is pressed.
+        if (state.actionIndex < 0) return;
         state.sheet = sheets[pick.SelectedIndex];
         var sheet = state.sheet;
-        if (state.next == 0)
+        if (state.actionIndex == 0)
         {
             // A missing PendingChanges list counts as no changes.
             var changes = (snapshot.PendingChanges ?? Array.Empty<WorkpaperChange>())
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
             await ShowReportAsync(sheet, "Changes since the last recorded review for this worksheet.", ("Changes", changes));
             return;
         }
-        if (state.next == 1)
+        if (state.actionIndex == 1)
         {
             var outputs = snapshot.Cells.Where(state.IsCellInSheet).Select(content => new ReportItem(
                 content.Sheet + "!" + content.Address + " · " + content.Schedule, FirmWorkpaper.DisplayValue(content),

@@ -650,9 +650,9 @@ public sealed partial class MainWindow
 
         var cancel = new Button { Content = "Cancel", IsCancel = true };
         // IsCancel and IsDefault bind Escape and Enter to these buttons.
-        var save_button = new Button { Content = commit, IsDefault = true, Background = Brush.Parse("#593FAD"), Foreground = Brushes.White };
+        var saveButton = new Button { Content = commit, IsDefault = true, Background = Brush.Parse("#593FAD"), Foreground = Brushes.White };
         cancel.Click += (_, _) => dialog.Close();
-        save_button.Click += (_, _) =>
+        saveButton.Click += (_, _) =>
         {
             error.Text = save();
             if (error.Text is null)
@@ -669,7 +669,7 @@ public sealed partial class MainWindow
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
             Spacing = 8,
-            Children = { cancel, save_button }
+            Children = { cancel, saveButton }
         });
 
         dialog.Content = content;
