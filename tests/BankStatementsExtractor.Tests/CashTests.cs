@@ -134,7 +134,6 @@ public class CashTests
 
     static string Activity(MainWindow window) => window.FindControl<TextBlock>("Activity")!.Text!;
 
-    // C1
     [Fact]
     public Task CashMenuListsItsCountsAndRunsTheChosenAction() => Headless.Run(async () =>
     {
@@ -152,7 +151,6 @@ public class CashTests
         window.Close();
     });
 
-    // C3
     [Fact]
     public async Task StripeCsvIsReadAndGroupedIntoAPayoutMatchedToTheExactDeposit()
     {
@@ -163,7 +161,6 @@ public class CashTests
         Assert.Equal("STRIPE PAYOUT", payout.Candidates.Single().Entry.Description);
     }
 
-    // C4
     [Fact]
     public Task PayoutReviewShowsTheBankEvidenceAndTheProcessorTotals() => Headless.Run(async () =>
     {
@@ -180,7 +177,6 @@ public class CashTests
         window.Close();
     });
 
-    // C5
     [Fact]
     public Task VerifyingTheDepositMarksThePayoutVerified() => Headless.Run(async () =>
     {
@@ -197,7 +193,6 @@ public class CashTests
         window.Close();
     });
 
-    // C6
     [Fact]
     public Task PayoutJournalIsDraftedBalancedFromTheVerifiedDeposit() => Headless.Run(async () =>
     {
@@ -215,7 +210,6 @@ public class CashTests
         window.Close();
     });
 
-    // C7
     [Fact]
     public Task LedgerFindingIsDraftedAsABalancedAdjustment() => Headless.Run(async () =>
     {
@@ -233,7 +227,6 @@ public class CashTests
         window.Close();
     });
 
-    // C8
     [Fact]
     public Task JournalApprovalRefusesThePreparerAndAcceptsASeparateReviewer() => Headless.Run(async () =>
     {
@@ -255,7 +248,6 @@ public class CashTests
         window.Close();
     });
 
-    // C9
     [Fact]
     public Task ApprovedJournalExportIsGatedInTrialAndTheWriterProducesTheCsv() => Headless.Run(async () =>
     {
@@ -278,7 +270,6 @@ public class CashTests
         finally { File.Delete(path); }
     });
 
-    // C10
     [Fact]
     public async Task PriorEngagementSetupIsBroughtForwardAndFlagsMissingAndNewAccounts()
     {
@@ -299,7 +290,6 @@ public class CashTests
         finally { File.Delete(path); }
     }
 
-    // C11
     [Fact]
     public Task RecurringRuleIsSetFromAFilteredBankRow() => Headless.Run(async () =>
     {
@@ -318,7 +308,6 @@ public class CashTests
         window.Close();
     });
 
-    // C12
     [Fact]
     public Task RuleMatchesReportSendsAnAmountOutsideTheToleranceToReview() => Headless.Run(async () =>
     {
@@ -334,7 +323,6 @@ public class CashTests
         window.Close();
     });
 
-    // C13
     [Fact]
     public Task ClientQuestionIsDraftedFromAFindingWithinTheLengthLimits() => Headless.Run(async () =>
     {
@@ -356,7 +344,6 @@ public class CashTests
         window.Close();
     });
 
-    // C14
     [Fact]
     public Task SavingTheShareableRequestAsksForActivationInTrial() => Headless.Run(async () =>
     {
@@ -369,7 +356,6 @@ public class CashTests
         window.Close();
     });
 
-    // C15
     [Fact]
     public Task RequestReviewShowsTheQuestionAndItsReplies() => Headless.Run(async () =>
     {
@@ -386,7 +372,6 @@ public class CashTests
         window.Close();
     });
 
-    // C16
     [Fact]
     public Task ReplyFileIsMatchedByItsFirstLineReferenceAndAttached() => Headless.Run(async () =>
     {
@@ -402,7 +387,6 @@ public class CashTests
         window.Close();
     });
 
-    // C17
     [Fact]
     public Task PastedReplyIsAttachedFromTheRequestReview() => Headless.Run(async () =>
     {
@@ -420,7 +404,6 @@ public class CashTests
         window.Close();
     });
 
-    // C18
     [Fact]
     public Task LatestReplyReviewIsRecorded() => Headless.Run(async () =>
     {
@@ -436,7 +419,7 @@ public class CashTests
         window.Close();
     });
 
-    // C19: the dialog state ImportLedgerClick builds after the file is picked.
+    // The dialog state ImportLedgerClick builds after the file is picked.
     [Fact]
     public Task LedgerImportDialogProposesThePeriodRefusesOverlapsAndReadsTheChosenScope() => Headless.Run(async () =>
     {
@@ -471,7 +454,6 @@ public class CashTests
         finally { File.Delete(path); window.Close(); }
     });
 
-    // C20
     [Fact]
     public Task TieOutReportListsOpenFindingsWithBankEvidence() => Headless.Run(async () =>
     {
@@ -488,7 +470,6 @@ public class CashTests
         window.Close();
     });
 
-    // C21
     [Fact]
     public Task TransferIsFollowedToDepositsInAnotherAccountAndShownSideBySide() => Headless.Run(async () =>
     {

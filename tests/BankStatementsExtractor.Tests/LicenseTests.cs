@@ -50,7 +50,7 @@ public class LicenseTests
         Assert.False(entered);
     });
 
-    /// <summary>L2: activation against the refusing stand-in shows the code's message, stores nothing, and keeps the workspace closed.</summary>
+    /// <summary>Activation against the refusing stand-in shows the code's message, stores nothing, and keeps the workspace closed.</summary>
     [Theory]
     [InlineData("ABCD-1234-EFGH", "invalid", "Corvane did not recognize this purchase key or activation for Bank Statements Extractor.", 1)]
     [InlineData("ABCD-1234-EFGH", "limit", "All seats for this purchase are assigned. Contact Corvane support to move a seat.", 1)]
@@ -73,7 +73,7 @@ public class LicenseTests
         gate.Close();
     });
 
-    /// <summary>L3: a stored receipt or lease that does not verify against the program's key asks for activation, and no check is sent.</summary>
+    /// <summary>A stored receipt or lease that does not verify against the program's key asks for activation, and no check is sent.</summary>
     [Theory]
     [InlineData("BSE1.eyJ2IjoxLCJwdXJwb3NlIjoicGVycGV0dWFsLXNlYXQiLCJwcm9kdWN0IjoiYmFuay1zdGF0ZW1lbnRzLWV4dHJhY3RvciIsImRldmljZSI6ImRldmljZS1jb2RlIiwibGljZW5zZSI6IkwxIn0.MEUCIQ", "BSEL1.e30.AAAA")]
     [InlineData("not a receipt", "BSEL1.e30.AAAA")]

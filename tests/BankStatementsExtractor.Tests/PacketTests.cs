@@ -14,7 +14,7 @@ using UglyToad.PdfPig.Writer;
 
 namespace BankStatementsExtractor.Tests;
 
-/// <summary>Engagement queue jobs P2–P10, on a client folder of two accounts built in code.</summary>
+/// <summary>Engagement queue jobs, on a client folder of two accounts built in code.</summary>
 public class PacketTests
 {
     const string Bank = "Northline Bank";

@@ -220,7 +220,7 @@ public class WorkpaperTests
         Workspace.Call(mapping, "OnApplyClick", null, Click);
         Assert.True(Workspace.Get<bool>(mapping, "apply"));
         var save = Activator.CreateInstance(typeof(MainWindow).GetNestedType("MappedCopySaveState", BindingFlags.NonPublic)!)!;
-        Workspace.Set(save, "gridView", mapping);
+        Workspace.Set(save, "mapping", mapping);
         Workspace.Set(save, "names", new HashSet<string>());
         await (Task)Workspace.Call(save, "SaveAsync")!;
         var range = FirmWorkpaper.ReadTemplate(Workspace.Get<string>(mapping, "destination")).Ranges.Single();
@@ -332,7 +332,7 @@ public class WorkpaperTests
         other.Close();
     });
 
-    /// <summary>E4: each answer to the unsaved-changes prompt; in trial "Activate and save" opens the gate and saves nothing.</summary>
+    /// <summary>Each answer to the unsaved-changes prompt; in trial "Activate and save" opens the gate and saves nothing.</summary>
     [Theory]
     [InlineData("Cancel", false)]
     [InlineData("Activate and save", false)]
