@@ -223,7 +223,7 @@ public class ReviewTests
     [Fact]
     public Task OpeningAStatementShowsItsBalancesRowsExceptionsAndPages() => Headless.Run(async () =>
     {
-        var (main, _) = await OpenStatement(StatementPdf("open.pdf", "1,249.50", ErrorRows, pages: 2));
+        var (main, statement) = await OpenStatement(StatementPdf("open.pdf", "1,249.50", ErrorRows, pages: 2));
         Assert.Equal(["$1,000.00", "$1,249.50", "$1,249.50", "$0.00"], new[] { "OpeningValue", "CalculatedValue", "ClosingValue", "VarianceValue" }.Select(name => Text(main, name)));
         Assert.Equal(3, main.FindControl<ListBox>("TransactionList")!.ItemCount);
         Assert.Equal("Exceptions (2)", main.FindControl<Button>("ExceptionsTab")!.Content);
@@ -232,8 +232,12 @@ public class ReviewTests
         await Headless.Until(() => Get<int>(main, "displayedPage") == 2);
         Assert.Equal("Page 2 / 2", Text(main, "PageLabel"));
         // Back to the page on screen before the other page's render ends: the page stays shown.
-        Click(main, "PreviousClick");
-        Click(main, "NextClick");
+        // Page 1 is cached, so the lock holds its render back until both clicks are done.
+        lock (statement.PageImages)
+        {
+            Click(main, "PreviousClick");
+            Click(main, "NextClick");
+        }
         Assert.True(main.FindControl<Control>("PageCanvas")!.IsVisible && !main.FindControl<Control>("PreviewMessage")!.IsVisible);
         var zoomIn = main.FindControl<StackPanel>("PageTools")!.Children.OfType<Button>().Single(button => button.Content is "+");
         double place = zoomIn.Bounds.X;
